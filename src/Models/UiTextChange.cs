@@ -1,0 +1,8 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace Valdazo.Models;
+
+/// <summary>
+/// Holds both values so a receiver can compare old and new text.
+/// </summary>
+public sealed record UiTextChange(UiText Before, UiText After);

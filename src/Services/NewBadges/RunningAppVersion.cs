@@ -1,0 +1,4 @@
+namespace Valdazo.Services.NewBadges;
+
+// The running application's release version.
+public sealed record RunningAppVersion(string Value);

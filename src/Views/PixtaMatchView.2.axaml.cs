@@ -1,0 +1,125 @@
+#pragma warning disable CA1416
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Valdazo.Markup;
+using Valdazo.ViewModels;
+
+namespace Valdazo.Views;
+
+public partial class PixtaMatchView : UserControl
+{
+    private partial class XamlClosure_12
+    {
+        public static object Build_2(IServiceProvider serviceProvider)
+        {
+            var card = new Border
+            {
+                Background = new ImmutableSolidColorBrush(4294967295u),
+                Padding = new Thickness(14.0, 12.0, 14.0, 4.0),
+                Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
+            };
+            // The corner radius comes from the RadiusMd resource as an observable, so it follows
+            // theme changes after the card is created.
+            card.Bind(Border.CornerRadiusProperty, card.GetResourceObservable("RadiusMd"));
+
+            var content = new StackPanel { Spacing = 10.0 };
+            card.Child = content;
+
+            var header = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions
+                {
+                    new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
+                    new ColumnDefinition(new GridLength(12.0, GridUnitType.Pixel)),
+                    new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+                }
+            };
+            content.Children.Add(header);
+
+            var title = new TextBlock
+            {
+                FontSize = 12.0,
+                Foreground = new ImmutableSolidColorBrush(4279111442u),
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            Grid.SetColumn(title, 0);
+            title.Bind(TextBlock.TextProperty, new Binding("Text"));
+            title.Bind(TextBlock.FontFamilyProperty, title.GetResourceObservable("JetBrainsMono"));
+            header.Children.Add(title);
+
+            var todoBadge = new Border();
+            Grid.SetColumn(todoBadge, 2);
+            todoBadge.Classes.Add("badge");
+            todoBadge.Classes.Add("badge-todo");
+            // Exactly one badge shows at a time: this one binds to the negation of the same
+            // property the done badge uses, so both share grid column 2 without overlapping.
+            todoBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsLowConfidence"));
+            header.Children.Add(todoBadge);
+
+            var todoText = new TextBlock
+            {
+                FontSize = 11.0,
+                Foreground = new ImmutableSolidColorBrush(4287258402u)
+            };
+            SetLocalizedText(todoText, "PixtaMatch_ResolveChooseOne", serviceProvider);
+            todoBadge.Child = todoText;
+
+            var doneBadge = new Border();
+            Grid.SetColumn(doneBadge, 2);
+            doneBadge.Classes.Add("badge");
+            doneBadge.Classes.Add("badge-done");
+            doneBadge.Bind(Visual.IsVisibleProperty, new Binding("IsLowConfidence"));
+            header.Children.Add(doneBadge);
+
+            var doneContent = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 5.0
+            };
+            doneBadge.Child = doneContent;
+
+            var doneIcon = new PathIcon { VerticalAlignment = VerticalAlignment.Center };
+            doneIcon.Bind(PathIcon.DataProperty, doneIcon.GetResourceObservable("IconSuccess"));
+            doneIcon.Classes.Add("sm");
+            doneIcon.Bind(TemplatedControl.ForegroundProperty, doneIcon.GetResourceObservable("AccentInkBrush"));
+            doneContent.Children.Add(doneIcon);
+
+            var doneText = new TextBlock
+            {
+                FontSize = 11.0,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            SetLocalizedText(doneText, "PixtaMatch_ResolveResolved", serviceProvider);
+            doneText.Bind(TextBlock.ForegroundProperty, doneText.GetResourceObservable("AccentInkBrush"));
+            doneContent.Children.Add(doneText);
+
+            var candidates = new ItemsControl
+            {
+                ItemTemplate = new FuncDataTemplate<PixtaCandidateViewModel>(
+                    (_, _) => (Control)Build_3(serviceProvider))
+            };
+            candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding("Candidates"));
+            content.Children.Add(candidates);
+
+            return card;
+        }
+
+        private static void SetLocalizedText(TextBlock target, string key, IServiceProvider serviceProvider)
+        {
+            // The markup extension may return a live binding that follows language changes, or a
+            // plain value; only the binding form updates after the card is built.
+            var value = new LocalizeExtension(key).ProvideValue(serviceProvider);
+            if (value is IBinding binding)
+                target.Bind(TextBlock.TextProperty, binding);
+            else
+                target.Text = value?.ToString();
+        }
+    }
+}

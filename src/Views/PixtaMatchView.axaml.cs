@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Valdazo.Views;
+
+public partial class PixtaMatchView : UserControl
+{
+}
