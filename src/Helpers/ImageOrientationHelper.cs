@@ -16,7 +16,8 @@ internal static class ImageOrientationHelper
         try
         {
             var exif = Image.Identify(filePath)?.Metadata?.ExifProfile;
-            if (exif is not null && exif.TryGetValue(ExifTag.Orientation, out var val))
+            var val = exif?.GetValue(ExifTag.Orientation);
+            if (val is not null)
                 return Convert.ToInt32(val.Value);
         }
         catch { }

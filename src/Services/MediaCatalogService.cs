@@ -3,7 +3,6 @@ using System.Text.Json;
 using Valdazo.Data;
 using Valdazo.Data.Entities;
 using Valdazo.Models;
-using Valdazo.Services.ImageProcessing;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -330,7 +329,9 @@ public sealed class MediaCatalogService : IMediaCatalogService, ICatalogMetadata
     {
         var current = entry.Entity;
         var id = current.Id;
-        var loadedTitle = current.Title, loadedDescription = current.Description, loadedKeywords = current.KeywordsJson;
+        var loadedTitle = current.Title;
+        var loadedDescription = current.Description;
+        var loadedKeywords = current.KeywordsJson;
         var loadedSize = current.FileSize;
         var loadedTime = current.LastWriteTimeUtc;
         // The guard matches every column the scan would overwrite plus size and mtime. If any of

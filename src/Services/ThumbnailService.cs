@@ -1,6 +1,7 @@
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Valdazo.Data;
+using Valdazo.Helpers;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -14,7 +14,7 @@ public sealed class Pond5CsvExportFormat : IMediaSplitCsvExportFormat, ICsvExpor
     public string Id => "pond5";
     public string DisplayName => "Pond5";
 
-    public Task WriteAsync(StreamWriter writer, IReadOnlyList<ExportRow> rows, Valdazo.Data.Models.MediaKind kind)
+    public Task WriteAsync(StreamWriter writer, IReadOnlyList<ExportRow> rows, MediaKind kind)
         => WriteAsync(writer, rows);
 
     public async Task WriteAsync(StreamWriter writer, IReadOnlyList<ExportRow> rows)

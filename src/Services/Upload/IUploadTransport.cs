@@ -8,6 +8,10 @@ namespace Valdazo.Services.Upload;
 /// </remarks>
 public interface IUploadTransport : IAsyncDisposable
 {
+    /// <summary>
+    /// Call ConnectAsync before the other operations.
+    /// </summary>
+    bool IsConnected { get; }
     Task ConnectAsync(CancellationToken ct);
 
     /// <summary>

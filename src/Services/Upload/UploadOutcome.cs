@@ -2,7 +2,7 @@ namespace Valdazo.Services.Upload;
 
 /// <summary>
 /// How a file's session with the server ended: the server's own confirmation,
-/// its refusal, or the bytes having gone through while the confirmation did
+/// or the bytes having gone through while the confirmation did
 /// not arrive.
 /// </summary>
 public enum UploadOutcome
@@ -14,7 +14,4 @@ public enum UploadOutcome
     /// Every byte left; no confirmation arrived, so the outcome is unknowable.
     /// </summary>
     SentWithoutConfirmation,
-
-    /// <summary>The server answered negatively for this file.</summary>
-    Declined,
 }

@@ -4,10 +4,6 @@ using System.Text.Json;
 using Valdazo.Data;
 using Valdazo.Data.Entities;
 using Valdazo.Models;
-using Valdazo.Models.ApiResults;
-using Valdazo.Models.Upload;
-using Valdazo.Services.Upload.Providers;
-using Valdazo.Services.Upload.Providers.ImgBB;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -770,16 +766,4 @@ public sealed class UploadQueueService(
             .Where(OpenSession(folderId))
             .OrderByDescending(s => s.Id)
             .FirstOrDefaultAsync(ct);
-}
-
-/// <summary>Outcome of an UploadQueueService.RelinkFolderAsync call.</summary>
-public enum RelinkResult
-{
-    Relinked,
-    NoHistory,
-    SamePath,
-    TargetMissing,
-    Busy,
-    TargetHasHistory,
-    NoMatchingFiles,
 }

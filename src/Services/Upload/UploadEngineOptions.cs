@@ -35,6 +35,3 @@ public sealed record UploadEngineOptions
     /// instantaneous without altering any of the paths they drive.</summary>
     public Func<TimeSpan, CancellationToken, Task> Delay { get; init; } = Task.Delay;
 }
-
-/// <summary>A classified terminal failure with the server's reply code when there is one.</summary>
-public sealed record UploadError(UploadErrorKind Kind, string? ReplyCode, string Message);
