@@ -146,12 +146,11 @@ public partial class FileRowItem : ObservableObject
     }
 
     /// <summary>
-    /// A row counts as generated when a result arrived: its status is Completed, Overwritten,
-    /// Duplicate or QuotaReached and the generated title is non-empty.
+    /// A row counts as generated when a result arrived: its status is Saved or SavedDbOnly and the
+    /// generated title is non-empty.
     /// </summary>
     private bool HasGeneratedMetadata => Status is
-        FileRowStatus.Completed or FileRowStatus.Overwritten or
-        FileRowStatus.Duplicate or FileRowStatus.QuotaReached
+        FileRowStatus.Saved or FileRowStatus.SavedDbOnly
         && !string.IsNullOrEmpty(GeneratedTitle);
 
     private void OnKeywordsCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)

@@ -140,18 +140,21 @@ public sealed class LocalRunService
         foreach (var run in runs)
         {
             run.Status = LocalRunStatus.Cancelled;
-            run.CancelledAt = DateTime.UtcNow;
             run.LastActivityAt = DateTime.UtcNow;
             foreach (var job in run.Jobs)
             {
-                // A finished upload keeps its Succeeded status so the record still shows the image
-                // went up; only pending work is marked Cancelled.
-                if (job.UploadStatus is not LocalUploadStatus.Succeeded)
+                // A finished upload keeps its Uploaded status so the record still shows the image
+                // went up, and an applied result keeps its outcome; only pending work is marked
+                // Cancelled.
+                if (job.UploadStatus is not LocalUploadStatus.Uploaded)
                 {
                     job.UploadStatus = LocalUploadStatus.Cancelled;
                 }
-                job.ServerStatus = LocalServerJobStatus.Cancelled;
-                job.ApplyStatus = LocalApplyStatus.Cancelled;
+                if (LocalApplyStatuses.IsStillToApply(job.ApplyStatus))
+                {
+                    job.ServerStatus = LocalServerJobStatus.Cancelled;
+                    job.ApplyStatus = LocalApplyStatus.Cancelled;
+                }
                 job.UpdatedAt = DateTime.UtcNow;
             }
             paths.Add(run.Id);

@@ -177,6 +177,31 @@ public sealed class MediaCatalogService : IMediaCatalogService, ICatalogMetadata
         return folder == null ? [] : SnapshotsOf(normalizedFolder, folder.Files);
     }
 
+    public async Task<IReadOnlyList<MediaFileSnapshot>> GetSnapshotsAsync(
+        string folderPath, IReadOnlyCollection<string> fileNames, CancellationToken ct = default)
+    {
+        var normalizedFolder = NormalizeFolder(folderPath);
+        await using var ctx = await _contextFactory.CreateDbContextAsync(ct);
+        // A folder is scanned top-level only, so a file's relative path is its name.
+        var rows = await ctx.MediaFiles
+            .Include(f => f.CurrentJob).ThenInclude(j => j.LocalRun)
+            .Where(f => f.Folder.Path == normalizedFolder && fileNames.Contains(f.RelativePath))
+            .ToListAsync(ct);
+        return SnapshotsOf(normalizedFolder, rows);
+    }
+
+    public async Task<IReadOnlyList<MediaFileSnapshot>> FindByFileNamesAsync(
+        IReadOnlyCollection<string> fileNames, CancellationToken ct = default)
+    {
+        await using var ctx = await _contextFactory.CreateDbContextAsync(ct);
+        var rows = await ctx.MediaFiles
+            .Include(f => f.Folder)
+            .Include(f => f.CurrentJob).ThenInclude(j => j.LocalRun)
+            .Where(f => fileNames.Contains(f.RelativePath))
+            .ToListAsync(ct);
+        return [.. rows.Select(row => SnapshotOf(row, Path.GetFullPath(Path.Combine(row.Folder.Path, row.RelativePath))))];
+    }
+
     public async Task RecordWrittenMetadataAsync(
         string folderPath, string filePath, MediaMetadata metadata,
         IReadOnlyDictionary<string, IReadOnlyList<string>> categories,
@@ -385,10 +410,10 @@ public sealed class MediaCatalogService : IMediaCatalogService, ICatalogMetadata
     }
 
     private static MediaFileSnapshot SnapshotOf(MediaFile row, string fullPath) => new(
-        FullPath: fullPath,
+        FilePath: fullPath,
         FileName: Path.GetFileName(row.RelativePath),
         IsVideo: row.IsVideo,
-        Size: row.FileSize,
+        FileSize: row.FileSize,
         LastWriteTimeUtc: row.LastWriteTimeUtc,
         Title: row.Title,
         Description: row.Description,
@@ -404,7 +429,7 @@ public sealed class MediaCatalogService : IMediaCatalogService, ICatalogMetadata
         UploadStatus: row.CurrentJob?.UploadStatus,
         ServerStatus: row.CurrentJob?.ServerStatus,
         ApplyStatus: row.CurrentJob?.ApplyStatus,
-        LastError: row.CurrentJob?.LastError,
+        JobError: row.CurrentJob?.LastError,
         RunStatus: row.CurrentJob?.LocalRun?.Status);
 
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };

@@ -31,7 +31,7 @@ public static class MediaStatusMapper
             return hasContent ? FileRowStatus.Saved : FileRowStatus.Queued;
         // Any failure, including saves that have used up their attempts, outranks cancelled and
         // in-progress states.
-        if (snapshot.UploadStatus is LocalUploadStatus.FailedRetryable or
+        if (snapshot.UploadStatus is LocalUploadStatus.Failed or
                LocalUploadStatus.FailedPermanent ||
             snapshot.ServerStatus == LocalServerJobStatus.Failed ||
             snapshot.ApplyStatus == LocalApplyStatus.Failed ||
@@ -42,8 +42,7 @@ public static class MediaStatusMapper
         }
         if (snapshot.ServerStatus == LocalServerJobStatus.Cancelled)
             return FileRowStatus.Cancelled;
-        if (snapshot.ServerStatus is LocalServerJobStatus.Accepted or
-            LocalServerJobStatus.Processing)
+        if (snapshot.ServerStatus is LocalServerJobStatus.Processing)
         {
             return FileRowStatus.Processing;
         }
@@ -88,13 +87,12 @@ public static class MediaStatusMapper
         {
             return true;
         }
-        // Without the brackets, && binds tighter than or, so these three conditions attach to
-        // Completed alone; AwaitingServerReservation, Reserved and Inflight count as in flight
-        // whatever the other states are.
+        // The pattern binds before &&, so the conditions below apply to every run status listed.
         return run is
-                   LocalRunStatus.AwaitingServerReservation or
-                   LocalRunStatus.Reserved or
-                   LocalRunStatus.Inflight or
+                   LocalRunStatus.Creating or
+                   LocalRunStatus.AwaitingUpload or
+                   LocalRunStatus.Committing or
+                   LocalRunStatus.Processing or
                    LocalRunStatus.Completed &&
                !(apply is not null &&
                  LocalApplyStatuses.IsSettled(

@@ -87,7 +87,7 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
     [ObservableProperty]
     private FileRowItem? _selectedFile;
 
-    public WorkspaceStage Stage { get; private set; } = WorkspaceStage.Preview;
+    public WorkspaceStage Stage { get; private set; } = WorkspaceStage.Metadata;
     public bool IsUploadStage => Stage == WorkspaceStage.Upload;
     public object StageContent => IsUploadStage ? Upload : this;
     public object? StagePanelContent => IsUploadStage ? Upload : null;
@@ -754,8 +754,8 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
         state ??= new PersistedState();
         var layout = state.Layout ?? new PersistedLayout();
         JobConfig.IsCollapsed = layout.FormCollapsed;
-        // Any stored stage other than Upload falls back to Preview.
-        ShowStage(layout.Stage == WorkspaceStage.Upload ? WorkspaceStage.Upload : WorkspaceStage.Preview);
+        // Any stored stage other than Upload falls back to Metadata.
+        ShowStage(layout.Stage == WorkspaceStage.Upload ? WorkspaceStage.Upload : WorkspaceStage.Metadata);
     }
 
     public PersistedState ExtractState() => new()

@@ -17,4 +17,6 @@ public enum LocalApplyStatus
     WrittenDbOnly,
     /// <summary>Replaced by a later edit of the same file.</summary>
     Superseded,
+    /// <summary>Its run was cancelled before the result was applied.</summary>
+    Cancelled,
 }

@@ -6,5 +6,5 @@ public enum LocalUploadStatus
     /// <summary>
     /// FailedPermanent is kept apart from Failed so one can be retried and the other left alone.
     /// </summary>
-    Pending, Uploading, Uploaded, Failed, FailedPermanent,
+    Pending, Uploading, Uploaded, Failed, FailedPermanent, Cancelled,
 }

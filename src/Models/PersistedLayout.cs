@@ -1,0 +1,7 @@
+namespace Valdazo.Models;
+
+public record PersistedLayout
+{
+    public bool FormCollapsed { get; set; }
+    public WorkspaceStage Stage { get; set; }
+}
