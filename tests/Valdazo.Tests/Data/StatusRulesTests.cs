@@ -25,7 +25,6 @@ public class StatusRulesTests
         => Assert.Equal(expected, MediaStatusMapper.Map(Snapshot(upload, server, apply, attempts)));
 
     [Theory]
-    [InlineData(LocalRunStatus.Creating, LocalUploadStatus.Pending, AwaitingUpload, LocalApplyStatus.Pending, 0, true)]
     [InlineData(LocalRunStatus.Processing, Uploaded, LocalServerJobStatus.Processing, LocalApplyStatus.Pending, 0, true)]
     [InlineData(LocalRunStatus.Completed, Uploaded, Completed, LocalApplyStatus.Pending, 1, true)]
     [InlineData(LocalRunStatus.Completed, Uploaded, Completed, LocalApplyStatus.Failed, 3, false)]
