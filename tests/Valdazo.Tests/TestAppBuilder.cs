@@ -1,0 +1,30 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(Valdazo.Tests.TestAppBuilder))]
+
+namespace Valdazo.Tests;
+
+/// <summary>
+/// The headless application the view tests run in: Skia drawing, FluentTheme and the program's
+/// own resources and styles at application level, as App.axaml merges them.
+/// </summary>
+public class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+        .UseSkia()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    private sealed class TestApp : Application
+    {
+        public override void Initialize()
+        {
+            var baseUri = new Uri("avares://Valdazo/");
+            Resources.MergedDictionaries.Add(new ResourceInclude(baseUri) { Source = new Uri("avares://Valdazo/Themes/Resources.axaml") });
+            Styles.Add(new FluentTheme());
+            Styles.Add(new StyleInclude(baseUri) { Source = new Uri("avares://Valdazo/Themes/Styles.axaml") });
+        }
+    }
+}
