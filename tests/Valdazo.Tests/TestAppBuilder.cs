@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(Valdazo.Tests.TestAppBuilder))]
@@ -8,14 +9,16 @@ using Avalonia.Themes.Fluent;
 namespace Valdazo.Tests;
 
 /// <summary>
-/// The headless application the view tests run in: Skia drawing, FluentTheme and the program's
-/// own resources and styles at application level, as App.axaml merges them.
+/// The headless application the view tests run in: Skia drawing, the program's fonts, FluentTheme
+/// and the program's own resources and styles at application level, as App.axaml merges them.
 /// </summary>
 public class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
         .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+        .WithInterFont()
+        .With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" });
 
     private sealed class TestApp : Application
     {
