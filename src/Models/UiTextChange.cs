@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Valdazo.Services;
 
 namespace Valdazo.Models;
 

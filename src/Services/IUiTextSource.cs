@@ -1,3 +1,5 @@
+using Valdazo.Models;
+
 namespace Valdazo.Services;
 
 /// <summary>

@@ -162,9 +162,9 @@ public partial class FileTable : UserControl
         var statusTip = new MultiBinding { Converter = (IMultiValueConverter?)Res("StatusToTooltip") };
         statusTip.Bindings.Add(new Binding("Status"));
         statusTip.Bindings.Add(new Binding("ErrorMessage"));
-        // The language binding is included so the tooltip is recomputed when CurrentLanguage
+        // The language binding is included so the tooltip is recomputed when Text
         // changes, even though Status itself stays the same.
-        statusTip.Bindings.Add(Localized("CurrentLanguage"));
+        statusTip.Bindings.Add(Localized("Text"));
         status.Bind(ToolTip.TipProperty, statusTip);
         grid.Children.Add(status);
 
@@ -183,10 +183,10 @@ public partial class FileTable : UserControl
         {
             Converter = (IValueConverter?)Res("StatusToForeground"),
         });
-        // Same idea as the tooltip: the label is re-evaluated when CurrentLanguage changes.
+        // Same idea as the tooltip: the label is re-evaluated when Text changes.
         var statusLabel = new MultiBinding { Converter = (IMultiValueConverter?)Res("StatusToText") };
         statusLabel.Bindings.Add(new Binding("Status"));
-        statusLabel.Bindings.Add(Localized("CurrentLanguage"));
+        statusLabel.Bindings.Add(Localized("Text"));
         statusText.Bind(TextBlock.TextProperty, statusLabel);
         statusContent.Children.Add(statusText);
 
@@ -216,7 +216,7 @@ public partial class FileTable : UserControl
         tip.Bindings.Add(new Binding(severityPath));
         tip.Bindings.Add(new Binding(lengthPath));
         tip.Bindings.Add(new Binding(maxLengthPath));
-        tip.Bindings.Add(Localized("CurrentLanguage"));
+        tip.Bindings.Add(Localized("Text"));
         badge.Bind(ToolTip.TipProperty, tip);
 
         var text = new TextBlock { FontSize = 12 };
