@@ -26,6 +26,7 @@ public class TestAppBuilder
         {
             var baseUri = new Uri("avares://Valdazo/");
             Resources.MergedDictionaries.Add(new ResourceInclude(baseUri) { Source = new Uri("avares://Valdazo/Themes/Resources.axaml") });
+            Resources.MergedDictionaries.Add(new ResourceInclude(baseUri) { Source = new Uri("avares://Valdazo/Themes/TextConverters.axaml") });
             Styles.Add(new FluentTheme());
             Styles.Add(new StyleInclude(baseUri) { Source = new Uri("avares://Valdazo/Themes/Styles.axaml") });
         }

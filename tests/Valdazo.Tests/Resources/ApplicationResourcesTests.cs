@@ -33,7 +33,7 @@ public class ApplicationResourcesTests
             + "IconRefresh IconRenew IconSettings IconSettingsFill IconStats IconStop IconSuccess IconUpload IconUploadFill "
             + "IconWarning IconXMark IconZoom"),
         (typeof(IValueConverter), "StatusToBackground StatusToForeground LengthSeverityToBackground LengthSeverityToForeground"),
-        (typeof(IMultiValueConverter), "SortIndicator"),
+        (typeof(IMultiValueConverter), "SortIndicator StatusToText StatusToTooltip LengthSeverityToTooltip"),
     ];
 
     [AvaloniaFact]
