@@ -177,7 +177,7 @@ public static class ConnectionStatusRules
 
         // A warning still counts as connected. Any failure at the login step reads as a login
         // problem; failures at every other step share one state.
-        return last.Outcome is ConnectionTestOutcome.Connected or ConnectionTestOutcome.ConnectedWithWarnings
+        return last.Outcome is ConnectionTestOutcome.Ok or ConnectionTestOutcome.Warning
             ? ConnectionStatus.Connected
             : last.Step == ConnectionTestStep.Login
                 ? ConnectionStatus.LoginFailed

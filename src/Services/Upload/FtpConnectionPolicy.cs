@@ -74,16 +74,17 @@ internal static class FtpConnectionPolicy
             ?? addresses[0];
     }
 
+    /// <summary>Passive mode (the default) uses PASV, or EPSV over IPv6; active mode uses EPRT or PORT.</summary>
     public static FtpDataConnectionType ChooseDataConnectionType(bool activeMode, AddressFamily family)
     {
         if (activeMode)
         {
-            return FtpDataConnectionType.AutoPassive;
+            return FtpDataConnectionType.AutoActive;
         }
 
         return family == AddressFamily.InterNetworkV6
             ? FtpDataConnectionType.EPSV
-            : FtpDataConnectionType.EPRT;
+            : FtpDataConnectionType.PASV;
     }
 
     /// <summary>

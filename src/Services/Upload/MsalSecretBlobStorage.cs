@@ -46,7 +46,7 @@ internal sealed class MsalSecretBlobStorage : ISecretBlobStorage
 
         StorageCreationPropertiesBuilder builder = new StorageCreationPropertiesBuilder(CacheFileName, directory);
         builder.WithLinuxKeyring(KeychainName, "default", "Valdazo stock credentials",
-            new KeyValuePair<string, string>("Version", "1"), new KeyValuePair<string, string>("Product", "Valdazo"))
+            new KeyValuePair<string, string>("Version", "1"), new KeyValuePair<string, string>("Product", "Valdazo stock credentials"))
         .WithMacKeyChain(KeychainName, "default");
         StorageCreationProperties properties = builder.Build();
 

@@ -82,8 +82,8 @@ public sealed class StockConnectionTester : IStockConnectionTester
                 // anything else counts as the connection step.
                 var error = UploadErrorClassifier.Classify(ex, secrets);
                 var step = error.Kind == UploadErrorKind.Authentication
-                    ? ConnectionTestStep.Authentication
-                    : ConnectionTestStep.Connection;
+                    ? ConnectionTestStep.Login
+                    : ConnectionTestStep.Connect;
                 return Fail(step, ex, error);
             }
 

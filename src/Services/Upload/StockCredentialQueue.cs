@@ -291,7 +291,7 @@ public sealed class StockCredentialQueue
         if (unchanged && fresh.HasCredentials != hasCredentials)
             _logger.LogInformation("Corrected a stale HasCredentials flag on connection {Id}.", id);
         _store.UpdateConnection(id, c => c with { HasCredentials = hasCredentials });
-        return unchanged ? CredentialSaveOutcome.Unchanged : CredentialSaveOutcome.Written;
+        return unchanged ? CredentialSaveOutcome.Unchanged : CredentialSaveOutcome.Saved;
     }
 
     /// <summary>

@@ -476,7 +476,7 @@ public sealed class UploadAccountWorker
 
                 // Delays follow the list and then stay on its last entry; with 1 s, 5 s and 30 s,
                 // the fourth and later waits are 30 s. A zero delay retries at once.
-                var delay = _options.RetryDelays[Math.Min(attempt, _options.RetryDelays.Length - 1)];
+                var delay = _options.Backoff[Math.Min(attempt, _options.Backoff.Count - 1)];
                 if (delay > TimeSpan.Zero) await backOff(delay);
             }
         }

@@ -9,7 +9,7 @@ public static class UploadRetryPolicy
         // remain; any other authentication failure stops the account at once.
         return error.Kind switch
         {
-            UploadErrorKind.Transient => canTryAgain ? RetryDecision.Retry : RetryDecision.StopTransfer,
+            UploadErrorKind.Transient => canTryAgain ? RetryDecision.Retry : RetryDecision.GiveUp,
             UploadErrorKind.Unreachable => canTryAgain ? RetryDecision.Retry : RetryDecision.StopAccount,
             UploadErrorKind.Authentication when error.ReplyCode == "530" && hasWorkingLogin && canTryAgain
                 => RetryDecision.Retry,

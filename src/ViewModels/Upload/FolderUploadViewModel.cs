@@ -826,8 +826,8 @@ public sealed partial class FolderUploadViewModel : ObservableObject, IDisposabl
     [RelayCommand(AllowConcurrentExecutions = true)]
     private Task ToggleSelectionChipAsync(SelectionChipItem? chip)
     {
-        // Inactive chips ignore their own command.
-        if (chip is null || chip.State == SelectionChipState.Inactive) return Task.CompletedTask;
+        // Disabled chips ignore their own command.
+        if (chip is null || chip.State == ChipState.Disabled) return Task.CompletedTask;
 
         // Only the editable slots of the picked rows on that destination are
         // toggled.
@@ -1147,9 +1147,9 @@ public sealed partial class FolderUploadViewModel : ObservableObject, IDisposabl
     private void ApplyHeader(UploadPlan plan, UploadSession? session, UiText text)
     {
         SummaryText = UploadActionRules.Summary(plan, text);
-        // Paused and Stopped both count as on hold. Any other state, or no session, hides the
+        // Paused and Interrupted both count as on hold. Any other state, or no session, hides the
         // reason.
-        var onHold = session?.State is UploadSessionState.Paused or UploadSessionState.Stopped;
+        var onHold = session?.State is UploadSessionState.Paused or UploadSessionState.Interrupted;
         PauseReasonText = onHold ? UploadActionRules.PauseReasonText(session!.PauseReason, text) : null;
         UploadedPercentText = UploadedPercent(plan, text);
     }
@@ -1465,7 +1465,7 @@ public sealed partial class FolderUploadViewModel : ObservableObject, IDisposabl
         UploadError? stop = null;
         // An account stop marks the destination's status whatever its summary says.
         if (_runtime is not null && _runtime.AccountStops.TryGetValue(accountKey, out var found)) stop = found;
-        var onHold = OpenSession?.State is UploadSessionState.Paused or UploadSessionState.Stopped;
+        var onHold = OpenSession?.State is UploadSessionState.Paused or UploadSessionState.Interrupted;
         return DestinationStatusRules.For(summary, stop, transfer, onHold, text);
     }
 

@@ -207,9 +207,9 @@ public sealed partial class UploadRowItem : ObservableObject
         // language.
         DoneText = file.Eligible == 0 ? "—" : string.Create(CultureInfo.InvariantCulture, $"{file.Done}/{file.Eligible}");
         // A failed slot wins over completion, so a fully done file with any failed slot still
-        // shows Failed; Success needs at least one eligible file, all done.
-        DoneTone = file.HasFailedSlot ? DoneTone.Failed
-            : file.Eligible > 0 && file.Done == file.Eligible ? DoneTone.Success
+        // shows HasErrors; Complete needs at least one eligible file, all done.
+        DoneTone = file.HasFailedSlot ? DoneTone.HasErrors
+            : file.Eligible > 0 && file.Done == file.Eligible ? DoneTone.Complete
             : DoneTone.Neutral;
         IsChangedAfterUpload = file.ChangedAfterUpload;
         UploadedAccountCount = file.UploadedAccountCount;

@@ -33,14 +33,14 @@ public static class UploadActionRules
             // An opened session is the user's last deliberate act: reopening it pauses it. Enabled
             // even mid-upload — a click only makes the cycle stop after the file it is on, so there
             // is nothing to wait for first.
-            UploadSessionState.Open => new UploadAction(UploadActionKind.Pause, 0, true),
+            UploadSessionState.Running => new UploadAction(UploadActionKind.Pause, 0, true),
             // A parked session is resumable. Resume starts a cycle, and at most one cycle runs at
             // once, so while that is not yet true the click must not be offered at all — not offered
             // and ignored, and not rejected with a message after the fact. Once the file in flight
             // lands the park finishes and this button comes back.
-            UploadSessionState.Paused or UploadSessionState.PausedByFolderAbsence when !anyUploading
+            UploadSessionState.Paused or UploadSessionState.Interrupted when !anyUploading
                 => new UploadAction(UploadActionKind.Resume, 0, true),
-            UploadSessionState.Paused or UploadSessionState.PausedByFolderAbsence when anyUploading
+            UploadSessionState.Paused or UploadSessionState.Interrupted when anyUploading
                 => new UploadAction(UploadActionKind.Pausing, 0, false),
             _ => null,
         };
@@ -109,8 +109,8 @@ public static class UploadActionRules
 
         // Auto mode keeps pulling in new work by itself, so the offer to add more only makes sense
         // there when the session is a fixed selection.
-        if (openSession is { State: UploadSessionState.Open or UploadSessionState.Paused
-                                 or UploadSessionState.PausedByFolderAbsence }
+        if (openSession is { State: UploadSessionState.Running or UploadSessionState.Paused
+                                 or UploadSessionState.Interrupted }
             && (!autoUpload || openSession.IsSelection))
         {
             // With no selection the offer covers every ready file in the plan; with one it covers

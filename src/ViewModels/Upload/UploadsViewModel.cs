@@ -584,7 +584,7 @@ public sealed partial class UploadsViewModel : ObservableObject, IDisposable
         HasAttention = attention.Count > 0;
         // The worst row sets the page's tone; the Max call needs the count check because it throws
         // on an empty list.
-        AttentionTone = attention.Count > 0 ? attention.Max(r => r.StateTone) : StatusTone.Neutral;
+        AttentionTone = attention.Count > 0 ? attention.Max(r => r.StateTone) : StatusTone.Normal;
         var interrupted = InterruptedFolders().ToList();
         HasArchive = archive.Years.Count > 0;
         DeriveBanner(interrupted, text);
