@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Valdazo.Data;
 using Valdazo.Data.Entities;
 using Valdazo.ViewModels.Queue;
+using Valdazo.ViewModels.Upload;
 
 namespace Valdazo.Services;
 
@@ -128,36 +129,16 @@ public sealed class RecentFoldersService : IRecentFoldersService, IDisposable
 
     private void MergeInto(IReadOnlyList<RecentFolderRow> rows)
     {
-        var rowsById = rows.Select(r => r.FolderId).ToHashSet();
-        // Walks backwards so RemoveAt does not shift the indexes of items still to be checked.
-        // After this pass every remaining item has a matching row.
-        for (var i = Items.Count - 1; i >= 0; i--)
+        // Rows arrive newest first. An existing row keeps the same view model instance, so
+        // bindings survive a reorder.
+        var items = rows.Select(row =>
         {
-            if (!rowsById.Contains(Items[i].FolderId))
-                Items.RemoveAt(i);
-        }
-
-        // Rows arrive newest first, so placing row i at index i leaves Items in the same order as
-        // the query. Items before i are already final, so Insert(i) and Move(oldIndex, i) only
-        // disturb the tail.
-        for (var i = 0; i < rows.Count; i++)
-        {
-            var row = rows[i];
-            var existing = Items.FirstOrDefault(it => it.FolderId == row.FolderId);
-            if (existing is null)
-            {
-                var item = new RecentFolderItemViewModel(row.FolderId, row.Path);
-                item.Apply(row.LastRun, row.WrittenCount, row.TotalCount);
-                Items.Insert(i, item);
-                continue;
-            }
-
-            var oldIndex = Items.IndexOf(existing);
-            // Move rather than remove and re-add keeps the same view model instance, so bindings
-            // survive a reorder.
-            if (oldIndex != i) Items.Move(oldIndex, i);
-            existing.Apply(row.LastRun, row.WrittenCount, row.TotalCount);
-        }
+            var item = Items.FirstOrDefault(it => it.FolderId == row.FolderId)
+                ?? new RecentFolderItemViewModel(row.FolderId, row.Path);
+            item.Apply(row.LastRun, row.WrittenCount, row.TotalCount);
+            return item;
+        }).ToList();
+        CollectionSync.Apply(Items, items);
     }
 
     private async Task<List<RecentFolderRow>> LoadRowsAsync()

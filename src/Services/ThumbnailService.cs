@@ -164,22 +164,30 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
         try
         {
             ct.ThrowIfCancellationRequested();
-
-            if (MediaProcessor.IsSvg(filePath))
-            {
-                return _rasterizer.RenderSvgToBitmap(filePath, ThumbSize);
-            }
-
-            int orientation = ImageOrientationHelper.ReadOrientation(filePath);
-            using var fs = File.OpenRead(filePath);
-            return ImageOrientationHelper.Apply(
-                Bitmap.DecodeToWidth(fs, ThumbSize, BitmapInterpolationMode.HighQuality), orientation);
+            return DecodeImage(filePath, ThumbSize, _rasterizer);
         }
         catch (OperationCanceledException) { throw; }
         catch { return null; }
     }
 
-    private static async Task SaveToDiskCacheAsync(Bitmap bmp, string cachePath, CancellationToken ct)
+    /// <summary>
+    /// Decodes an image to the given width with its EXIF orientation applied; a vector drawing is
+    /// rendered at that width. The preview service decodes the same way.
+    /// </summary>
+    internal static Bitmap DecodeImage(string filePath, int width, IVectorRasterizer rasterizer)
+    {
+        if (MediaProcessor.IsSvg(filePath))
+        {
+            return rasterizer.RenderSvgToBitmap(filePath, width);
+        }
+
+        int orientation = ImageOrientationHelper.ReadOrientation(filePath);
+        using var fs = File.OpenRead(filePath);
+        return ImageOrientationHelper.Apply(
+            Bitmap.DecodeToWidth(fs, width, BitmapInterpolationMode.HighQuality), orientation);
+    }
+
+    internal static async Task SaveToDiskCacheAsync(Bitmap bmp, string cachePath, CancellationToken ct)
     {
         string tmpPath = cachePath + ".tmp";
         try
@@ -198,7 +206,7 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
         }
     }
 
-    private static string ComputeCacheKey(string filePath)
+    internal static string ComputeCacheKey(string filePath)
     {
         var fi = new FileInfo(filePath);
         // Path, write time and length together form the key, so an edited file gets a new disk

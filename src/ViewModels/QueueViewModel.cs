@@ -163,17 +163,9 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
 
         var ordered = FileRowSorting.Sort(Files, SortColumn, SortAscending, _texts.Text.Language);
         // Rows are reordered in place with Move rather than rebuilt, so each row keeps its
-        // selection and event subscription. When step i runs, positions 0..i-1 already hold
-        // ordered[0..i-1], so ordered[i] sits at index i or later. Because IndexOf makes this
-        // quadratic, the per-folder cap keeps it cheap.
-        for (var i = 0; i < ordered.Count; i++)
-        {
-            var current = Files.IndexOf(ordered[i]);
-            if (current != i)
-            {
-                Files.Move(current, i);
-            }
-        }
+        // selection and event subscription. The search for each row makes this quadratic; the
+        // per-folder cap keeps it cheap.
+        CollectionSync.Apply(Files, ordered);
     }
 
     public bool IsScanningFiles => ScanPhase is not QueueScanPhase.None;

@@ -16,6 +16,12 @@ public sealed record UserInfo(
     /// </summary>
     private const int GracePeriodDays = 30;
 
+    /// <summary>
+    /// True once deletion was requested and the account waits out the grace period.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsPendingDeletion => DeletedAt is not null;
+
     [JsonIgnore]
     public DateTimeOffset? DeletionDate => DeletedAt?.AddDays(GracePeriodDays);
 

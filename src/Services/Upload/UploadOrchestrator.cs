@@ -53,7 +53,7 @@ public sealed class UploadOrchestrator : BackgroundService
         INotificationService notifications,
         UploadEngineOptions options,
         ILogger<UploadOrchestrator> logger)
-        : this(db, connections, transports, store, queue, plans, runtime, catalog, metadataEvents, notifications, options, logger, PostToUiThread)
+        : this(db, connections, transports, store, queue, plans, runtime, catalog, metadataEvents, notifications, options, logger, UiThread.Run)
     {
     }
 
@@ -815,18 +815,6 @@ public sealed class UploadOrchestrator : BackgroundService
             _logger.LogWarning(
                 "Could not handle the settings becoming trusted ({ExceptionType})", error.GetType().Name);
         }
-    }
-
-    private static void PostToUiThread(Action action)
-    {
-        // On the UI thread the action runs at once; elsewhere it is posted and runs later.
-        if (global::Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
-        {
-            action();
-            return;
-        }
-
-        global::Avalonia.Threading.Dispatcher.UIThread.Post(action);
     }
 
     /// One live worker per account. Done lets StopAsync wait for the worker to
