@@ -19,7 +19,7 @@ internal static class AuthRegistrations
 
         // Valdazo API client
         services.AddHttpClient<IValdazoAuthApiClient, ValdazoAuthApiClient>(client =>
-            client.BaseAddress = new Uri("https://api.photo-service.example/api/"));
+            client.BaseAddress = new Uri(ApiConstants.BaseUrl));
 
         return services;
     }

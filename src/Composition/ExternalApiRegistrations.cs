@@ -14,10 +14,10 @@ internal static class ExternalApiRegistrations
         // The auth handler is added per client, so only clients that chain it send authenticated
         // requests.
         services.AddHttpClient<IGenerationRunApiClient, GenerationRunApiClient>(client =>
-            client.BaseAddress = new Uri("https://api.photo-service.example/api/"))
+            client.BaseAddress = new Uri(ApiConstants.BaseUrl))
             .AddHttpMessageHandler<AuthDelegatingHandler>();
         services.AddHttpClient<IAccountApiClient, AccountApiClient>(client =>
-            client.BaseAddress = new Uri("https://api.photo-service.example/api/"))
+            client.BaseAddress = new Uri(ApiConstants.BaseUrl))
             .AddHttpMessageHandler<AuthDelegatingHandler>();
 
         return services;

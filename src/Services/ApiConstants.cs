@@ -5,11 +5,14 @@ public static class ApiConstants
 {
     /// <summary>
     /// The trailing slash matters: relative request paths resolve under api/ only when the base
-    /// ends in a slash.
+    /// ends in a slash. The environment variable VALDAZO_API_BASE_URL replaces it when set.
     /// </summary>
-    public const string BaseUrl = "https://api.contributor-tools.example/api/";
+    public static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("VALDAZO_API_BASE_URL") ?? "https://api.contributor-tools.example/api/";
     /// <summary>
-    /// Has no trailing slash, so paths added to it need a leading one.
+    /// Has no trailing slash, so paths added to it need a leading one. The environment variable
+    /// VALDAZO_FRONTEND_BASE_URL replaces it when set.
     /// </summary>
-    public const string FrontendBaseUrl = "https://contributor-tools.example";
+    public static readonly string FrontendBaseUrl =
+        Environment.GetEnvironmentVariable("VALDAZO_FRONTEND_BASE_URL") ?? "https://contributor-tools.example";
 }

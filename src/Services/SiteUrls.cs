@@ -18,7 +18,7 @@ public static class SiteUrls
             ? "/" + language.ToLowerInvariant()
             : string.Empty;
         // The path is appended as given, so callers supply its leading slash.
-        return "https://www.product-site.example" + prefix + path;
+        return ApiConstants.FrontendBaseUrl + prefix + path;
     }
 
     // The "#v" + version anchor deep-links to that version's section of the changelog page.
