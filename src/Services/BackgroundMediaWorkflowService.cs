@@ -20,7 +20,7 @@ public sealed partial class BackgroundMediaWorkflowService
     /// A folder with a run in any of these states is treated as busy by
     /// EnsureNoActiveRunForFolderAsync.
     /// </summary>
-    private static readonly LocalRunStatus[] ActiveRunStatuses =
+    internal static readonly LocalRunStatus[] ActiveRunStatuses =
     [
         LocalRunStatus.Creating,
         LocalRunStatus.AwaitingUpload,
@@ -160,5 +160,19 @@ public sealed partial class BackgroundMediaWorkflowService
 
         await ctx.SaveChangesAsync(ct);
         _broadcaster.Notify(new RunStatusChange(run.FolderId, run.Id));
+    }
+
+    private async Task EnsureNoActiveRunForFolderAsync(string folderPath, CancellationToken ct)
+    {
+        await using var ctx = await _contextFactory.CreateDbContextAsync(ct);
+        var normalizedFolder = Path.GetFullPath(folderPath);
+        var activeRunId = await ctx.LocalRuns
+            .Where(run => run.Folder.Path == normalizedFolder && ActiveRunStatuses.Contains(run.Status))
+            .Select(run => run.Id)
+            .FirstOrDefaultAsync(ct);
+        if (activeRunId is not null)
+        {
+            throw new RunAlreadyActiveException(folderPath, activeRunId);
+        }
     }
 }

@@ -415,6 +415,34 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
         StopCommand.NotifyCanExecuteChanged();
     }
 
+    /// <summary>
+    /// Reads from the catalog whether the open folder has a run in progress; once none is, the
+    /// last run's outcome becomes the progress shown.
+    /// </summary>
+    private async Task RefreshIsRunningAsync(string runId)
+    {
+        if (_contextFactory == null || !HasImageDirectory) return;
+
+        try
+        {
+            await using var ctx = await _contextFactory.CreateDbContextAsync();
+            var folderPath = Path.GetFullPath(ImageDirectory);
+            var folder = await ctx.Folders.FirstOrDefaultAsync(f => f.Path == folderPath);
+            var running = folder != null && await ctx.LocalRuns.AnyAsync(r => r.FolderId == folder.Id
+                && BackgroundMediaWorkflowService.ActiveRunStatuses.Contains(r.Status));
+
+            ShowRunning(running);
+            if (!running && folder != null)
+            {
+                await ApplyTerminalProgressAsync(ctx, folder.Id);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Failed to refresh the run state after {RunId}", runId);
+        }
+    }
+
     private async Task ApplyTerminalProgressAsync(ValdazoDbContext ctx, int folderId)
     {
         // Only the most recently active run for the folder decides the terminal progress.
@@ -436,14 +464,12 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
 
         var total = lastRun.Jobs.Count;
         var done = lastRun.Jobs.Count(j => LocalApplyStatuses.IsDone(j.ApplyStatus));
-        var inFlight = lastRun.Jobs.Any(j => MediaStatusMapper.IsJobInFlight(
-            lastRun.Status, j.UploadStatus, j.ServerStatus, j.ApplyStatus, j.ApplyAttempts));
 
-        // A completed run that still has a job in flight is reported as completed with failures,
-        // with done/total such as 8/10. Failed and cancelled runs carry no counts.
+        // A completed run whose jobs did not all finish shows its done/total, such as 8/10.
+        // Failed and cancelled runs carry no counts.
         Progress = lastRun.Status switch
         {
-            LocalRunStatus.Completed => new QueueProgress(inFlight ? QueueProgressKind.CompletedWithFailures : QueueProgressKind.Completed, done, total),
+            LocalRunStatus.Completed => new QueueProgress(QueueProgressKind.Done, done, total),
             LocalRunStatus.Failed => new QueueProgress(QueueProgressKind.Failed, 0, 0),
             LocalRunStatus.Cancelled => new QueueProgress(QueueProgressKind.Cancelled, 0, 0),
             _ => QueueProgress.Ready
