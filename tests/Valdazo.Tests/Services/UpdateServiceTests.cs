@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Microsoft.Extensions.Logging.Abstractions;
 using Valdazo.Services;
 using Xunit;
@@ -14,6 +15,7 @@ public class UpdateServiceTests
         var updates = new UpdateService(NullLogger<UpdateService>.Instance, CancellationToken.None);
 
         var result = await updates.CheckAsync();
+        Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(CheckOutcome.NotInstalled, result.Outcome);
         Assert.Equal(UpdateStatus.NotInstalled, updates.Status);
