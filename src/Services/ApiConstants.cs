@@ -8,11 +8,11 @@ public static class ApiConstants
     /// ends in a slash. The environment variable VALDAZO_API_BASE_URL replaces it when set.
     /// </summary>
     public static readonly string BaseUrl =
-        Environment.GetEnvironmentVariable("VALDAZO_API_BASE_URL") ?? "https://api.contributor-tools.example/api/";
+        Environment.GetEnvironmentVariable("VALDAZO_API_BASE_URL") ?? "https://api.photo-service.example/api/";
     /// <summary>
     /// Has no trailing slash, so paths added to it need a leading one. The environment variable
     /// VALDAZO_FRONTEND_BASE_URL replaces it when set.
     /// </summary>
     public static readonly string FrontendBaseUrl =
-        Environment.GetEnvironmentVariable("VALDAZO_FRONTEND_BASE_URL") ?? "https://contributor-tools.example";
+        Environment.GetEnvironmentVariable("VALDAZO_FRONTEND_BASE_URL") ?? "https://www.product-site.example";
 }
