@@ -120,8 +120,8 @@ public sealed class LocalRunService
     }
 
     /// <summary>
-    /// Returns the ids of the runs it cancelled; an uncatalogued folder returns an empty list
-    /// without error.
+    /// Returns the server ids of the runs it cancelled (a run still being created has none); an
+    /// uncatalogued folder returns an empty list without error.
     /// </summary>
     public async Task<IReadOnlyList<string>> CancelActiveForFolderAsync(string folderPath, CancellationToken ct = default)
     {
@@ -165,6 +165,6 @@ public sealed class LocalRunService
         {
             _broadcaster.Notify(new RunStatusChange(folder.Id, path));
         }
-        return paths;
+        return runs.Where(run => run.ServerRunId is not null).Select(run => run.ServerRunId!).ToList();
     }
 }

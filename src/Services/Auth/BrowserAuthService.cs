@@ -51,8 +51,8 @@ public sealed class BrowserAuthService : IBrowserAuthService
         var responses = new LoopbackResponseStrings(
             SuccessTitle: texts["BrowserAuth_SuccessTitle"],
             SuccessMessage: texts["BrowserAuth_SuccessMessage"],
-            ErrorTitle: texts["BrowserAuth_FailedTitle"],
-            ErrorMessage: texts["BrowserAuth_FailedMessage"]);
+            FailedTitle: texts["BrowserAuth_FailedTitle"],
+            FailedMessage: texts["BrowserAuth_FailedMessage"]);
 
         LoopbackCallback callback;
         try
