@@ -57,9 +57,9 @@ public sealed class CatalogTests : IDisposable
         var run = await _runs.CreateAsync(_folder, [Path.Combine(_folder, "a.jpg"), Path.Combine(_folder, "b.jpg")], new JobConfig());
         await SetJobAsync("a.jpg", LocalUploadStatus.Uploaded, LocalServerJobStatus.Completed, LocalApplyStatus.Written);
         await using (var ctx = await _db.Factory.CreateDbContextAsync())
-            await ctx.LocalRuns.ExecuteUpdateAsync(s => s.SetProperty(r => r.Status, LocalRunStatus.Processing));
+            await ctx.LocalRuns.ExecuteUpdateAsync(s => s.SetProperty(r => r.Status, LocalRunStatus.Processing).SetProperty(r => r.ServerRunId, "run_1"));
 
-        Assert.Equal([run.Id], await _runs.CancelActiveForFolderAsync(_folder));
+        Assert.Equal(["run_1"], await _runs.CancelActiveForFolderAsync(_folder));
 
         var byName = (await _catalog.GetSnapshotsAsync(_folder)).ToDictionary(s => s.FileName);
         Assert.Equal(FileRowStatus.Saved, MediaStatusMapper.Map(byName["a.jpg"]));
