@@ -171,17 +171,17 @@ public sealed class UploadAccountWorker
     private async Task<Pick?> PickAsync(EffectiveConnectionSettings settings, CancellationToken ct)
     {
         await using var ctx = await _db.CreateDbContextAsync(ct);
-        // Ordered by higher session priority first, then the older session, then folder, then file
-        // name, so the first candidate that survives the walk is the one to send.
-        var candidates = await ctx.UploadRecords.AsNoTracking()
-            .Where(r => r.Connection.Key == _accountKey
-                && r.State == Queued
-                && r.Session.State == Data.Entities.UploadSessionState.Running)
-            .OrderByDescending(r => r.Session.Priority)
-            .ThenBy(r => r.Session.CreatedAt)
-            .ThenBy(r => r.FolderId)
-            .ThenBy(r => r.FileName)
-            .Select(r => new Candidate(r.Id, r.SessionId!.Value, r.FolderId, r.Session.Folder.Path, r.FileName, r.Session.ConnectionId))
+        // Ordered by the older session first, then folder, then file name, so the first candidate
+        // that survives the walk is the one to send.
+        var candidates = await (
+                from r in ctx.UploadRecords.AsNoTracking()
+                join s in ctx.UploadSessions on r.SessionId equals (int?)s.Id
+                join f in ctx.UploadFolders on r.UploadFolderId equals f.Id
+                where r.AccountKey == _accountKey
+                    && r.State == Queued
+                    && s.State == Data.Entities.UploadSessionState.Running
+                orderby s.StartedAt, s.Id, r.UploadFolderId, r.FileName
+                select new Candidate(r.Id, s.Id, r.UploadFolderId, f.Path, r.FileName, r.ConnectionId))
             .ToListAsync(ct);
         // An empty queue ends the worker; it does not poll.
         if (candidates.Count == 0) return null;
@@ -444,8 +444,8 @@ public sealed class UploadAccountWorker
         Func<TimeSpan, Task> backOff,
         CancellationToken ct)
     {
-        // The loop only ends by returning or throwing; a server failure other than the kinds below
-        // retries without limit.
+        // The loop only ends by returning or throwing; UploadRetryPolicy decides how long a server
+        // failure is retried.
         for (var attempt = 0; ; attempt++)
         {
             ct.ThrowIfCancellationRequested();
@@ -471,11 +471,16 @@ public sealed class UploadAccountWorker
                 // account still shows the attempt.
                 await afterServerFailure();
 
-                if (error.Kind == UploadErrorKind.AccountAttention)
-                    return new RetryEnd<T>(RetryEndKind.StopAccount, default!, error);
+                switch (UploadRetryPolicy.Decide(error, attempt, _options.Backoff.Count, _runtime.HasWorkingLogin(_accountKey, settings)))
+                {
+                    case RetryDecision.StopAccount:
+                        return new RetryEnd<T>(RetryEndKind.StopAccount, default!, error);
+                    case RetryDecision.GiveUp:
+                        return new RetryEnd<T>(RetryEndKind.GaveUp, default!, error);
+                }
 
-                // Delays follow the list and then stay on its last entry; with 1 s, 5 s and 30 s,
-                // the fourth and later waits are 30 s. A zero delay retries at once.
+                // One retry per entry of the list, each after its delay; with 1 s, 5 s and 30 s
+                // there are three retries. A zero delay retries at once.
                 var delay = _options.Backoff[Math.Min(attempt, _options.Backoff.Count - 1)];
                 if (delay > TimeSpan.Zero) await backOff(delay);
             }

@@ -1,7 +1,7 @@
 namespace Valdazo.Services.Upload;
 
 /// <summary>
-/// Tunables for <see cref="UploadEngine"/>. Defaults are the §6.4 production values.
+/// Tunables for <see cref="UploadOrchestrator"/>. Defaults are the §6.4 production values.
 /// Only the tests override them, and only to make the backoff and the idle wake
 /// infinitely fast — no timing exists in the engine beyond these intervals, so the
 /// production loop contains nothing driven only under test.

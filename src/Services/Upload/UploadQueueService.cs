@@ -358,6 +358,65 @@ public sealed class UploadQueueService(
     }
 
     /// <summary>
+    /// Removes the queued records of accounts that are no longer destinations: no worker
+    /// picks them, so their sessions would never finish. False when the destinations
+    /// could not be read, so nothing is judged against a list that failed.
+    /// </summary>
+    public async Task<bool> DropQueuedOfRemovedDestinationsAsync(CancellationToken ct = default)
+    {
+        if (connections.SettingsLoadFailed)
+            return false;
+
+        List<string> keys;
+        try
+        {
+            keys = (await connections.GetDestinationsAsync(ct)).Select(d => d.AccountKey).ToList();
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            logger.LogWarning("Could not list the upload destinations ({ExceptionType})", ex.GetType().Name);
+            return false;
+        }
+
+        List<string> folders;
+        await _gate.WaitAsync(ct);
+        try
+        {
+            await using var ctx = await db.CreateDbContextAsync(ct);
+            var dropped = ctx.UploadRecords.Where(r => r.State == UploadRecordState.Queued && !keys.Contains(r.AccountKey));
+            folders = await (from r in dropped
+                             join f in ctx.UploadFolders on r.UploadFolderId equals f.Id
+                             select f.Path).Distinct().ToListAsync(ct);
+            if (folders.Count > 0)
+                await dropped.ExecuteDeleteAsync(ct);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+
+        foreach (var path in folders)
+            runtime.NotifyFolderChanged(path);
+        return true;
+    }
+
+    /// <summary>
+    /// Takes the folder's queued records of these files out of the queue: their files
+    /// are not ready to send, so their slots go back to waiting in the plan.
+    /// </summary>
+    public Task<int> ReleaseWaitingAsync(
+        string folderPath, IReadOnlyCollection<string> fileNames, CancellationToken ct = default)
+        => RunAsync<int>(folderPath, createFolder: false, async (ctx, folder) =>
+        {
+            var folderId = folder.Id;
+            var released = await ctx.UploadRecords
+                .Where(r => r.UploadFolderId == folderId && r.State == UploadRecordState.Queued
+                    && fileNames.Contains(r.FileName))
+                .ExecuteDeleteAsync(ct);
+            return (released, released > 0);
+        }, ct);
+
+    /// <summary>
     /// Pauses the folder's running session. The engine finishes the uploads already in
     /// flight first (<see cref="UploadRecordState.Uploading"/> records are never touched),
     /// then stops handing out new ones.
