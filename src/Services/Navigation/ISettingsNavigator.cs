@@ -24,5 +24,5 @@ public interface ISettingsNavigator
     /// <summary>
     /// Takes the pending request, leaving none behind.
     /// </summary>
-    SettingsRequest TakePending();
+    SettingsRequest? TakePending();
 }

@@ -712,7 +712,6 @@ public partial class StockConnectionsView : UserControl
         };
 
         var reset = Action("Stocks_ResetToPreset", "ResetToPresetCommand");
-        reset.HorizontalAlignment = HorizontalAlignment.Left;
         reset.Bind(Visual.IsVisibleProperty, new Binding("IsEdited"));
 
         var settingsKey = new TextBlock();
@@ -847,7 +846,7 @@ public partial class StockConnectionsView : UserControl
 
         Button Action(string key, string command)
         {
-            var button = new Button();
+            var button = new Button { HorizontalAlignment = HorizontalAlignment.Left };
             button.SetValue(ThemeProperty, FindStaticResource("Btn"));
             SetLocalized(button, ContentControl.ContentProperty, key);
             button.Bind(Button.CommandProperty, new Binding(command));
@@ -989,14 +988,14 @@ public partial class StockConnectionsView : UserControl
             // "Root" is registered in the name scope so styles and code can find the container's
             // border by that name.
             scope.Register("Root", root);
-            root.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-            root.Bind(Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
-            root.Bind(Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            root.Bind(Border.BackgroundProperty, (IBinding)new TemplateBinding(TemplatedControl.BackgroundProperty));
+            root.Bind(Border.CornerRadiusProperty, (IBinding)new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+            root.Bind(Decorator.PaddingProperty, (IBinding)new TemplateBinding(TemplatedControl.PaddingProperty));
 
             var presenter = new ContentPresenter();
             root.Child = presenter;
-            presenter.Bind(Layoutable.HorizontalAlignmentProperty, new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
-            presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            presenter.Bind(Layoutable.HorizontalAlignmentProperty, (IBinding)new TemplateBinding(ContentControl.HorizontalContentAlignmentProperty));
+            presenter.Bind(ContentPresenter.ContentProperty, (IBinding)new TemplateBinding(ContentControl.ContentProperty));
 
             return root;
         });
@@ -1039,7 +1038,7 @@ public partial class StockConnectionsView : UserControl
             // still replaces this centring.
             contentPresenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
             contentPresenter.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
-            AvaloniaObjectExtensions.Bind(contentPresenter, ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
+            contentPresenter.Bind(ContentPresenter.ContentProperty, (IBinding)new TemplateBinding(ContentControl.ContentProperty));
             return rootInstance;
         }
     }

@@ -1,0 +1,179 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Valdazo.Composition;
+using Valdazo.Services;
+using Valdazo.Services.Navigation;
+using Valdazo.Services.Upload;
+using Valdazo.ViewModels;
+using Valdazo.ViewModels.Upload;
+using Valdazo.Views;
+using Valdazo.Views.Upload;
+using Xunit;
+
+namespace Valdazo.Tests.Settings;
+
+/// <summary>
+/// The Settings page as a user drives it, with its view models built by the program's
+/// ViewModelRegistrations. The stock logins go to the Secret Service (run inside .ci/run's D-Bus
+/// session).
+/// </summary>
+public sealed class SettingsPageTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("valdazo-settings-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    /// <summary>
+    /// The view model registrations, with the services they take registered the way the
+    /// program's InfrastructureRegistrations and UploadRegistrations register them, the stock
+    /// connections kept in the test's folder; the queue and the tray are stand-ins.
+    /// </summary>
+    private ServiceProvider Services()
+    {
+        var services = new ServiceCollection().AddLogging().AddProcessing().AddNavigation().AddViewModels();
+        services.AddSingleton(new QueueViewModel());
+        services.AddSingleton<ITrayController, DesignTimeTrayController>();
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<IThumbnailService, DesignTimeThumbnailService>();
+        services.AddSingleton<IAboutDialog, DesignTimeAboutDialog>();
+        services.AddSingleton(sp => new UpdateService(sp.GetRequiredService<ILogger<UpdateService>>(), CancellationToken.None));
+        services.AddSingleton<ManualUpdateCheck>();
+        services.AddSingleton(StockPresetCatalog.Shipped);
+        services.AddSingleton(sp => new StockConnectionStore(
+            sp.GetRequiredService<ILogger<StockConnectionStore>>(), StockPresetCatalog.Shipped, _dir));
+        services.AddSingleton<IStockCredentialStore, KeychainStockCredentialStore>();
+        services.AddSingleton<IEffectiveConnectionProvider, EffectiveConnectionProvider>();
+        services.AddSingleton<IUploadTransportFactory, UploadTransportFactory>();
+        services.AddSingleton<IStockConnectionTester, StockConnectionTester>();
+        services.AddSingleton<StockConnectionEditor>();
+        services.AddSingleton<StockCredentialQueue>();
+        var provider = services.BuildServiceProvider();
+        provider.GetRequiredService<INavigationHost>().Bind(_ => { });
+        return provider;
+    }
+
+    private static Window Show(Control page)
+    {
+        var window = new Window { Width = 1200, Height = 1600, Content = page };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static void Click(Window window, Control target)
+    {
+        var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static Button ButtonWith(Control page, string text)
+        => page.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.Content as string == text);
+
+    /// <summary>The input beside a form label.</summary>
+    private static TextBox Field(Control page, string label)
+        => page.GetVisualDescendants().OfType<TextBlock>().Where(t => t.Text == label && t.Classes.Contains("key"))
+            .Select(t => ((Panel)t.Parent!).Children.OfType<TextBox>().Single()).Single();
+
+    [AvaloniaFact]
+    public void LanguageSavedInThePage_ChangesTheText()
+    {
+        using var services = Services();
+        var page = new SettingsView { DataContext = services.GetRequiredService<SettingsWindowViewModel>() };
+        var window = Show(page);
+        try
+        {
+            page.GetVisualDescendants().OfType<ComboBox>().Single().SelectedIndex = 3;
+            Click(window, ButtonWith(page, "Save"));
+
+            // App saves CurrentLanguage to settings.json on exit and applies it at the next start.
+            Assert.Equal("de", LocalizationService.Instance.CurrentLanguage);
+            Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Einstellungen");
+        }
+        finally
+        {
+            LocalizationService.Instance.SetLanguage("en");
+            window.Close();
+        }
+    }
+
+    /// <summary>Adds a custom server in the page's form and saves it with the Save button.</summary>
+    private static async Task AddCustomServer(
+        Window window, StockConnectionsView page, string host, string port, string directory, string login, string password)
+    {
+        Click(window, page.GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("add-row")));
+        Field(page, "Name").Text = "Local FTP";
+        Field(page, "Host").Text = host;
+        Field(page, "Port").Text = port;
+        Field(page, "Photo folder").Text = directory;
+        Field(page, "Video folder").Text = directory;
+        Field(page, "Login").Text = login;
+        Field(page, "Password").Text = password;
+        Click(window, ButtonWith(page, "Save"));
+        await ((StockConnectionsViewModel)page.DataContext!).Form!.CommitCommand.ExecutionTask!;
+    }
+
+    [AvaloniaFact]
+    public async Task CustomServerAddedInTheForm_IsStoredWithItsLoginInTheKeyring()
+    {
+        using var services = Services();
+        var page = new StockConnectionsView { DataContext = services.GetRequiredService<StockConnectionsViewModel>() };
+        var window = Show(page);
+        try
+        {
+            await AddCustomServer(window, page, "ftp.example.org", "2121", "/photos", "valdazo", "valdazo-upload");
+
+            var saved = services.GetRequiredService<StockConnectionStore>().Current.Connections.Single();
+            Assert.Equal((null, "Local FTP", "ftp.example.org", 2121, "/photos", true),
+                (saved.PresetId, saved.Name, saved.Overrides.Host, saved.Overrides.Port, saved.Overrides.PhotoDir, saved.HasCredentials));
+            var login = await services.GetRequiredService<IStockCredentialStore>().GetAsync(saved.Id);
+            Assert.Equal(("valdazo", "valdazo-upload"), (login?.Login, login?.Password));
+            await services.GetRequiredService<StockCredentialQueue>().RemoveAsync(saved.Id);
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+
+    /// <summary>
+    /// Tests the server against the local FTP server of .ci/servers.sh: the form's test line says
+    /// how the test went, naming the step a failure stopped at.
+    /// </summary>
+    [AvaloniaTheory]
+    [InlineData("", ": OK", false)]
+    [InlineData("-wrong", ": failed at signing in", true)]
+    public async Task TestingTheConnection_ShowsTheResultInTheForm(string passwordSuffix, string expected, bool failed)
+    {
+        var server = File.ReadAllLines(Environment.GetEnvironmentVariable("VALDAZO_SERVERS_ENV") ?? "/tmp/valdazo-servers.env")
+            .Select(line => line.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
+        using var services = Services();
+        var connections = services.GetRequiredService<StockConnectionsViewModel>();
+        var page = new StockConnectionsView { DataContext = connections };
+        var window = Show(page);
+        try
+        {
+            await AddCustomServer(window, page, server["VALDAZO_SERVER_HOST"], server["VALDAZO_FTP_PORT"], server["VALDAZO_FTP_DIR"],
+                server["VALDAZO_UPLOAD_LOGIN"], server["VALDAZO_UPLOAD_PASSWORD"] + passwordSuffix);
+            Click(window, ButtonWith(page, "Test connection"));
+            await connections.Form!.TestConnectionCommand.ExecutionTask!;
+            Dispatcher.UIThread.RunJobs();
+
+            var testLine = page.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Classes.Contains("test-line"));
+            Assert.Equal((true, failed), (testLine.Text!.Contains(expected), testLine.Classes.Contains("failed")));
+            await services.GetRequiredService<StockCredentialQueue>().RemoveAsync(connections.Form.ConnectionId!.Value);
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+}
