@@ -711,7 +711,7 @@ public partial class StockConnectionsView : UserControl
             }
         };
 
-        var reset = Action("Stocks_ResetToPreset", "ResetToPresetCommand");
+        var reset = ActionButton("Stocks_ResetToPreset", "ResetToPresetCommand");
         reset.Bind(Visual.IsVisibleProperty, new Binding("IsEdited"));
 
         var settingsKey = new TextBlock();
@@ -752,20 +752,20 @@ public partial class StockConnectionsView : UserControl
         settings.Bind(Expander.IsExpandedProperty, new Binding("IsEditingSettings") { Mode = BindingMode.TwoWay });
         settings.Bind(InputElement.IsEnabledProperty, new Binding("!IsRetired"));
 
-        var save = Action("Common_Save", "CommitCommand");
+        var save = ActionButton("Common_Save", "CommitCommand");
         save.Classes.Add("primary");
-        var remove = Action("Stocks_Remove", "RemoveCommand");
+        var remove = ActionButton("Stocks_Remove", "RemoveCommand");
         remove.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingRemove"));
         var confirmText = new TextBlock();
         confirmText.Classes.Add("value");
         SetLocalized(confirmText, TextBlock.TextProperty, "Stocks_RemoveConfirm");
-        var confirm = Action("Stocks_Remove", "ConfirmRemoveCommand");
+        var confirm = ActionButton("Stocks_Remove", "ConfirmRemoveCommand");
         confirm.Classes.Add("primary");
         var confirmRow = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
-            Children = { confirmText, confirm, Action("Common_Cancel", "CancelRemoveCommand") }
+            Children = { confirmText, confirm, ActionButton("Common_Cancel", "CancelRemoveCommand") }
         };
         confirmRow.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingRemove"));
 
@@ -786,13 +786,13 @@ public partial class StockConnectionsView : UserControl
                     Message(null, "CredentialError"),
                     Message(null, "SameAccountWarning"),
                     show,
-                    Action("Stocks_TestConnection", "TestConnectionCommand"),
+                    ActionButton("Stocks_TestConnection", "TestConnectionCommand"),
                     settings,
                     new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
                         Spacing = 8,
-                        Children = { save, Action("Stocks_Duplicate", "DuplicateCommand"), remove, confirmRow }
+                        Children = { save, ActionButton("Stocks_Duplicate", "DuplicateCommand"), remove, confirmRow }
                     }
                 }
             }
@@ -844,7 +844,7 @@ public partial class StockConnectionsView : UserControl
             return line;
         }
 
-        Button Action(string key, string command)
+        Button ActionButton(string key, string command)
         {
             var button = new Button { HorizontalAlignment = HorizontalAlignment.Left };
             button.SetValue(ThemeProperty, FindStaticResource("Btn"));
