@@ -1,23 +1,33 @@
+using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using Valdazo.Converters;
 using Valdazo.Markup;
 using Valdazo.ViewModels.Upload;
 using Valdazo.Views.Controls;
-using System;
 
 namespace Valdazo.Views.Upload
 {
     public partial class UploadsView : UserControl
     {
+        /// <summary>
+        /// The page is built in code; without this call the view would show nothing.
+        /// </summary>
+        public UploadsView() => BuildLayout();
+
         /// <summary>
         /// Builds the whole view in code rather than loading markup: local styles first, then the
         /// page tree inside a vertical scroll viewer, then an empty name scope for this control.
@@ -151,9 +161,13 @@ namespace Valdazo.Views.Upload
                 }
             });
 
+            // The pieces built below all get one provider, naming this view's content as their target.
+            var services = new ValueTarget(this, ContentProperty);
+
             // Registered before the tree is built, so templates created below can look up
             // "RelocateStrip" among this control's resources.
-            Resources.Add("RelocateStrip", CreateRelocateStripTemplate());
+            Resources.Add("RelocateStrip", new FuncDataTemplate<UploadFolderRowItem>(
+                (_, _) => (Control)UploadsViewMarkup.BuildContent(services)));
 
             // Horizontal scrolling is disabled so children are measured to the view's width; that
             // is what lets the trimming and wrapping styles above take effect instead of the page
@@ -209,8 +223,8 @@ namespace Valdazo.Views.Upload
             };
             root.Children.Add(attention);
             // The whole attention panel, badge and folder list included, is hidden unless the data
-            // context reports HasWarn.
-            attention.Bind(Visual.IsVisibleProperty, new Binding("HasWarn"));
+            // context reports HasAttention.
+            attention.Bind(Visual.IsVisibleProperty, new Binding("HasAttention"));
             SetResource(attention, Border.BackgroundProperty, "WarnSoftBrush");
             SetResource(attention, Border.BorderBrushProperty, "LineBrush");
             SetResource(attention, Border.CornerRadiusProperty, "RadiusMd");
@@ -243,8 +257,8 @@ namespace Valdazo.Views.Upload
             // "on-tint" marks the badge as sitting on the warning-tinted background of the
             // attention panel.
             countBadge.Classes.Add("on-tint");
-            countBadge.Bind(CountBadge.CountProperty, new Binding("Count"));
-            countBadge.Bind(CountBadge.ToneProperty, new Binding("CountTone"));
+            countBadge.Bind(CountBadge.CountProperty, new Binding("AttentionCount"));
+            countBadge.Bind(CountBadge.ToneProperty, new Binding("AttentionTone"));
 
             var attentionHint = new TextBlock();
             attentionHeader.Children.Add(attentionHint);
@@ -262,10 +276,10 @@ namespace Valdazo.Views.Upload
             // Makes this ItemsControl a shared-size scope so grid columns with a shared size group
             // inside each folder row line up across all rows.
             Grid.SetIsSharedSizeScope(folderRows, true);
-            folderRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Folders"));
-            // Each folder row is built by CreateFolderRow; the data template ignores its arguments
+            folderRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Attention"));
+            // Each folder row is built by BuildFolderRow; the data template ignores its arguments
             // and takes the row's data from the inherited data context.
-            folderRows.ItemTemplate = new FuncDataTemplate<UploadFolderRowItem>((_, _) => CreateFolderRow());
+            folderRows.ItemTemplate = new FuncDataTemplate<UploadFolderRowItem>((_, _) => BuildFolderRow(services));
 
             // Archive block
             var archive = new StackPanel
@@ -319,11 +333,11 @@ namespace Valdazo.Views.Upload
 
             var years = new ItemsControl();
             yearSegment.Child = years;
-            // The year selector is fed from ArchivedMonths, while the month list below is fed from
-            // Files; the items are templated as YearItem and ArchiveMonthItem respectively.
-            years.Bind(ItemsControl.ItemsSourceProperty, new Binding("ArchivedMonths"));
-            years.ItemsPanel = new FuncTemplate<Panel?>(CreateArchiveYearsPanel);
-            years.ItemTemplate = new FuncDataTemplate<YearItem>((_, _) => CreateArchiveYear());
+            // The year selector is fed from Years, while the month list below is fed from
+            // Months; the items are templated as YearItem and ArchiveMonthItem respectively.
+            years.Bind(ItemsControl.ItemsSourceProperty, new Binding("Years"));
+            years.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)UploadsViewMarkup.BuildHorizontalStackPanel(services));
+            years.ItemTemplate = new FuncDataTemplate<YearItem>((_, _) => (Control)UploadsViewMarkup.BuildSegmentButton(services));
 
             var archiveEmpty = new TextBlock
             {
@@ -339,10 +353,10 @@ namespace Valdazo.Views.Upload
 
             var months = new ItemsControl();
             archive.Children.Add(months);
-            months.Bind(ItemsControl.ItemsSourceProperty, new Binding("Files"));
+            months.Bind(ItemsControl.ItemsSourceProperty, new Binding("Months"));
             months.Bind(Visual.IsVisibleProperty, new Binding("HasArchive"));
-            months.ItemsPanel = new FuncTemplate<Panel?>(CreateArchiveMonthsPanel);
-            months.ItemTemplate = new FuncDataTemplate<ArchiveMonthItem>((_, _) => CreateArchiveMonth());
+            months.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)UploadsViewMarkup.BuildSpacedStackPanel(services));
+            months.ItemTemplate = new FuncDataTemplate<ArchiveMonthItem>((_, _) => (Control)UploadsViewMarkup.BuildFolderListPanel(services));
 
             // Gives this control its own name scope and completes it at once, so nothing can be
             // registered in it afterwards.
@@ -397,6 +411,582 @@ namespace Valdazo.Views.Upload
             public object TargetProperty { get; }
 
             public object? GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
+        }
+
+        private Control BuildFolderRow(IServiceProvider services)
+        {
+            var row = new Border();
+            row.Classes.Add("folder-row");
+
+            var layout = new StackPanel();
+            row.Child = layout;
+
+            var header = new Grid { ColumnSpacing = 16 };
+            layout.Children.Add(header);
+            header.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
+            // A fixed 300 pixel column keeps the target badges aligned from row to row, whatever
+            // the length of the folder name.
+            header.ColumnDefinitions.Add(new ColumnDefinition(300, GridUnitType.Pixel));
+            // The actions column shares its width with every other row through the
+            // "AttentionActions" group, so button stacks line up across rows. This only takes
+            // effect when an ancestor sets Grid.IsSharedSizeScope. MinWidth 150 keeps the column
+            // from collapsing when a row shows few buttons.
+            header.ColumnDefinitions.Add(new ColumnDefinition
+            {
+                Width = GridLength.Auto,
+                MinWidth = 150,
+                SharedSizeGroup = "AttentionActions"
+            });
+
+            // Folder name and status
+            var info = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(info, 0);
+            header.Children.Add(info);
+
+            var name = new TextBlock();
+            name.Classes.Add("folder-name");
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(ToolTip.TipProperty, new Binding("Path"));
+            info.Children.Add(name);
+
+            var meta = new TextBlock();
+            meta.Classes.Add("folder-meta");
+            // StateTone is compared against "Warn" and "Danger", so at most one of these two
+            // classes applies. Any other value leaves the plain meta style in place.
+            meta.BindClass("warn", new Binding("StateTone")
+            {
+                Converter = ValueEqualsConverter.Instance,
+                ConverterParameter = "Warn"
+            }, null);
+            meta.BindClass("danger", new Binding("StateTone")
+            {
+                Converter = ValueEqualsConverter.Instance,
+                ConverterParameter = "Danger"
+            }, null);
+            meta.Bind(TextBlock.TextProperty, new Binding("StateText"));
+            // Status text can be cut off in the narrow star column, so the tooltip repeats it in
+            // full.
+            meta.Bind(ToolTip.TipProperty, new Binding("StateText"));
+            info.Children.Add(meta);
+
+            // Upload targets
+            var targets = new ItemsControl { VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(targets, 1);
+            targets.Bind(ItemsControl.ItemsSourceProperty, new Binding("Bars"));
+            // Each items control gets its own panel instance from the template, so a panel is
+            // never shared between rows.
+            targets.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)UploadsViewMarkup.BuildColumnGrid(services));
+            targets.ItemTemplate = new FuncDataTemplate<TargetBarItem>((_, _) => (Control)UploadsViewMarkup.BuildProgressRowsPanel(services));
+            header.Children.Add(targets);
+
+            // Actions
+            var actions = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(actions, 2);
+            header.Children.Add(actions);
+
+            var primary = CreateActionButton("sm");
+            primary.Bind(ContentControl.ContentProperty, new Binding("ActionText"));
+            // Visibility depends on whether an action exists at all, while enablement is bound
+            // separately. This lets a known action stay visible but greyed out when it cannot run
+            // yet.
+            primary.Bind(Visual.IsVisibleProperty, new Binding("Action") { Converter = ObjectConverters.IsNotNull });
+            primary.Bind(InputElement.IsEnabledProperty, new Binding("IsActionEnabled"));
+            primary.Bind(Button.CommandProperty, ViewModelBinding("PauseOrResumeCommand"));
+            // An empty binding passes the row's own item as the parameter, so the shared command
+            // knows which folder was clicked. The same applies to the other action buttons.
+            primary.Bind(Button.CommandParameterProperty, new Binding());
+            actions.Children.Add(primary);
+
+            var secondary = CreateActionButton("sm");
+            secondary.Bind(ContentControl.ContentProperty, new Binding("RetryText"));
+            secondary.Bind(Visual.IsVisibleProperty, new Binding("ShowRetry"));
+            secondary.Bind(Button.CommandProperty, ViewModelBinding("RetryCommand"));
+            secondary.Bind(Button.CommandParameterProperty, new Binding());
+            actions.Children.Add(secondary);
+
+            var dismiss = CreateActionButton("ghost", "sm");
+            SetDynamic(dismiss, ContentControl.ContentProperty, new LocalizeExtension("Uploads_Dismiss").ProvideValue(services));
+            SetDynamic(dismiss, ToolTip.TipProperty, new LocalizeExtension("Uploads_DismissTooltip").ProvideValue(services));
+            dismiss.Bind(Visual.IsVisibleProperty, new Binding("ShowDismiss"));
+            dismiss.Bind(Button.CommandProperty, ViewModelBinding("DismissCommand"));
+            dismiss.Bind(Button.CommandParameterProperty, new Binding());
+            actions.Children.Add(dismiss);
+
+            var open = CreateActionButton("primary", "sm");
+            SetDynamic(open, ContentControl.ContentProperty, new LocalizeExtension("Uploads_Open").ProvideValue(services));
+            open.Bind(Button.CommandProperty, ViewModelBinding("OpenCommand"));
+            open.Bind(Button.CommandParameterProperty, new Binding());
+            actions.Children.Add(open);
+
+            // Relocation strip
+            var relocate = new ContentControl();
+            relocate.Bind(ContentControl.ContentProperty, new Binding());
+            // If the "RelocateStrip" resource cannot be found, the template is null and the strip
+            // shows the item with the default presentation instead.
+            relocate.ContentTemplate = this.FindResource("RelocateStrip") as IDataTemplate;
+            relocate.Bind(Visual.IsVisibleProperty, new Binding("IsRelocating"));
+            layout.Children.Add(relocate);
+
+            return row;
+        }
+
+        private Button CreateActionButton(params string[] classes)
+        {
+            var button = new Button { Theme = this.FindResource("Btn") as ControlTheme };
+            foreach (var cls in classes)
+                button.Classes.Add(cls);
+            return button;
+        }
+
+        /// <summary>
+        /// Commands live on the view's own view model, not on the row item, so the binding climbs
+        /// to the nearest UserControl ancestor and reads its DataContext. If a row is ever hosted
+        /// inside another UserControl, this finds that one instead.
+        /// </summary>
+        private static Binding ViewModelBinding(string path) => new Binding("DataContext." + path)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+        };
+
+        /// <summary>
+        /// A localized value may arrive either as a binding, which keeps the text in step with the
+        /// current language, or as a plain value. Binding covers the first case and SetValue the
+        /// second, so both shapes work here.
+        /// </summary>
+        private static void SetDynamic(AvaloniaObject target, AvaloniaProperty property, object? value)
+        {
+            if (value is IBinding binding)
+                target.Bind(property, binding);
+            else
+                target.SetValue(property, value);
+        }
+
+        /// <summary>
+        /// Builds the template the upload list uses to render folder rows; only UploadFolderRowItem
+        /// items match it.
+        /// </summary>
+        private DataTemplate CreateFolderRowTemplate()
+        {
+            // The Func is called to build the row content each time a matching item is shown.
+            return new DataTemplate
+            {
+                DataType = typeof(UploadFolderRowItem),
+                Content = new Func<IServiceProvider, object>(UploadsViewMarkup.BuildFolderRow)
+            };
+        }
+
+        private class UploadsViewMarkup
+        {
+            public static object BuildContent(IServiceProvider serviceProvider)
+            {
+                var border = new Border
+                {
+                    BorderThickness = new Thickness(1),
+                    Padding = new Thickness(10, 8, 10, 8),
+                    Margin = new Thickness(0, 10, 0, 0)
+                };
+                BindResource(border, Border.BackgroundProperty, "SideBrush");
+                BindResource(border, Border.BorderBrushProperty, "LineBrush");
+                BindResource(border, Border.CornerRadiusProperty, "RadiusSm");
+
+                // The star column takes the remaining width, so the message wraps while the buttons
+                // keep their natural width.
+                var grid = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+                    ColumnSpacing = 12
+                };
+                border.Child = grid;
+
+                var textPanel = new StackPanel
+                {
+                    Spacing = 2,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(textPanel, 0);
+                grid.Children.Add(textPanel);
+
+                var messageText = new TextBlock
+                {
+                    FontSize = 12,
+                    TextWrapping = TextWrapping.Wrap
+                };
+                messageText.Bind(TextBlock.TextProperty, new Binding("RelocateText"));
+                BindResource(messageText, TextBlock.ForegroundProperty, "Ink2Brush");
+                textPanel.Children.Add(messageText);
+
+                var errorText = new TextBlock
+                {
+                    FontSize = 12,
+                    TextWrapping = TextWrapping.Wrap
+                };
+                errorText.Bind(TextBlock.TextProperty, new Binding("RelocateError"));
+                BindResource(errorText, TextBlock.ForegroundProperty, "DangerBrush");
+                // The error line is hidden when RelocateError is null or empty, so no blank line takes
+                // space under the message.
+                errorText.Bind(Visual.IsVisibleProperty, new Binding("RelocateError")
+                {
+                    Converter = StringConverters.IsNotNullOrEmpty
+                });
+                textPanel.Children.Add(errorText);
+
+                var buttonPanel = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Spacing = 6,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                Grid.SetColumn(buttonPanel, 1);
+                grid.Children.Add(buttonPanel);
+
+                // IsConfirmingRelink picks which buttons show. Without a mismatch only this one appears.
+                // With a mismatch, the next two appear instead, and both the first and third run
+                // ChooseLocationCommand. Cancel has no visibility path, so it is always shown.
+                buttonPanel.Children.Add(CreateButton(serviceProvider, "Uploads_ChooseFolder",
+                    "!IsConfirmingRelink", "ChooseLocationCommand", "primary", "sm"));
+                buttonPanel.Children.Add(CreateButton(serviceProvider, "Uploads_RelinkAnyway",
+                    "IsConfirmingRelink", "ConfirmRelinkCommand", "primary", "sm"));
+                buttonPanel.Children.Add(CreateButton(serviceProvider, "Uploads_ChooseAnotherFolder",
+                    "IsConfirmingRelink", "ChooseLocationCommand", "sm"));
+                buttonPanel.Children.Add(CreateButton(serviceProvider, "Common_Cancel",
+                    null, "CancelRelocateCommand", "ghost", "sm"));
+
+                return border;
+            }
+
+            private static Button CreateButton(IServiceProvider serviceProvider, string contentKey,
+                string? visibilityPath, string commandName, params string[] classes)
+            {
+                var button = new Button();
+                BindResource(button, StyledElement.ThemeProperty, "Btn");
+                foreach (var className in classes)
+                {
+                    button.Classes.Add(className);
+                }
+
+                SetMarkupValue(button, ContentControl.ContentProperty,
+                    new LocalizeExtension(contentKey).ProvideValue(serviceProvider));
+
+                if (visibilityPath != null)
+                {
+                    button.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+                }
+
+                // The button's own DataContext is the current item, so the command is read from the
+                // DataContext of the nearest UserControl ancestor, which is the screen's view model.
+                button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                    {
+                        AncestorType = typeof(UserControl)
+                    }
+                });
+                // An empty binding passes the button's DataContext, which is the current item, as the
+                // command argument.
+                button.Bind(Button.CommandParameterProperty, new Binding());
+                return button;
+            }
+
+            private static void BindResource(StyledElement target, AvaloniaProperty property, string key)
+            {
+                // The observable tracks the resource lookup, so the value follows later changes to the
+                // resource.
+                target.Bind(property, target.GetResourceObservable(key));
+            }
+
+            private static void SetMarkupValue(AvaloniaObject target, AvaloniaProperty property, object? value)
+            {
+                // The localized content may come back as a binding rather than a plain value, and a
+                // binding has to be attached with Bind.
+                if (value is IBinding binding)
+                {
+                    target.Bind(property, binding);
+                }
+                else
+                {
+                    target.SetValue(property, value);
+                }
+            }
+
+            public static object BuildColumnGrid(IServiceProvider serviceProvider)
+            {
+                var grid = new UniformGrid();
+                // Template priority sits below a local value, so a column count set directly on the
+                // grid overrides this six.
+                grid.SetValue(UniformGrid.ColumnsProperty, 6, BindingPriority.Template);
+                return grid;
+            }
+
+            public static object BuildProgressRowsPanel(IServiceProvider serviceProvider)
+            {
+                // A transparent brush, unlike no background, makes gaps between children hit-testable,
+                // so the tooltip shows anywhere over the row.
+                var panel = new StackPanel
+                {
+                    Spacing = 4,
+                    Margin = new Thickness(0, 2, 6, 2),
+                    Background = new ImmutableSolidColorBrush(Colors.Transparent)
+                };
+                panel.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+
+                var label = new TextBlock();
+                panel.Children.Add(label);
+                label.Classes.Add("bar-label");
+                label.Bind(TextBlock.TextProperty, new Binding("Label"));
+
+                var bar = new ProgressBar();
+                panel.Children.Add(bar);
+                // Fraction is read as 0 to 1, so 0.25 shows a quarter-filled bar.
+                bar.Minimum = 0;
+                bar.Maximum = 1;
+                // RangeBase.Value binds two-way by default, so OneWay stops the bar writing values
+                // back into Fraction.
+                bar.Bind(RangeBase.ValueProperty, new Binding("Fraction") { Mode = BindingMode.OneWay });
+                bar.Height = 4;
+                bar.BindClass("error", new Binding("IsError"), null);
+
+                return panel;
+            }
+
+            public static object BuildHorizontalStackPanel(IServiceProvider serviceProvider)
+            {
+                var panel = new StackPanel();
+                panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
+                return panel;
+            }
+
+            public static object BuildSegmentButton(IServiceProvider serviceProvider)
+            {
+                var button = new Button();
+                button.Classes.Add("seg");
+                button.BindClass("seg-active", new Binding("IsSelected"), null);
+                button.Bind(ContentControl.ContentProperty, new Binding("Year"));
+                // The item's DataContext is the segment, so the command is looked up on the nearest
+                // enclosing UserControl's DataContext, which is the screen view model.
+                button.Bind(Button.CommandProperty, new Binding("DataContext.SelectYearCommand")
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                    {
+                        AncestorType = typeof(UserControl)
+                    }
+                });
+                // The command receives the segment's own year.
+                button.Bind(Button.CommandParameterProperty, new Binding("Year"));
+                return button;
+            }
+
+            public static object BuildSpacedStackPanel(IServiceProvider serviceProvider)
+            {
+                var panel = new StackPanel();
+                panel.SetValue(StackPanel.SpacingProperty, 10d, BindingPriority.Template);
+                return panel;
+            }
+
+            public static object BuildFolderListPanel(IServiceProvider serviceProvider)
+            {
+                var panel = new StackPanel { Spacing = 10 };
+
+                var header = new TextBlock();
+                panel.Children.Add(header);
+                header.Margin = new Thickness(2, 0, 2, 0);
+
+                var title = new Run();
+                title.Bind(Run.TextProperty, new Binding("Name"));
+                title.FontSize = 13;
+                title.FontWeight = FontWeight.SemiBold;
+                // A resource observable keeps the brush following changes to InkBrush, such as a theme
+                // switch.
+                title.Bind(TextElement.ForegroundProperty, title.GetResourceObservable("InkBrush"));
+                header.Inlines.Add(title);
+                // One space, a two-space run and one space give a four-space gap between title and
+                // summary.
+                header.Inlines.Add(" ");
+                header.Inlines.Add(new Run { Text = "  " });
+                header.Inlines.Add(" ");
+
+                var summary = new Run();
+                summary.Bind(Run.TextProperty, new Binding("Counts"));
+                summary.Bind(TextElement.FontFamilyProperty, summary.GetResourceObservable("JetBrainsMono"));
+                summary.FontSize = 11;
+                summary.Bind(TextElement.ForegroundProperty, summary.GetResourceObservable("Ink3Brush"));
+                header.Inlines.Add(summary);
+
+                var card = new Border();
+                panel.Children.Add(card);
+                card.Classes.Add("card");
+
+                var rows = new ItemsControl();
+                card.Child = rows;
+                rows.Classes.Add("folder-rows");
+                rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Rows"));
+                // The template only matches UploadFolderRowItem items and ignores the item argument,
+                // so rows get their data through DataContext.
+                rows.ItemTemplate = new FuncDataTemplate<UploadFolderRowItem>(
+                    (_, _) => (Control)BuildFolderRow(serviceProvider));
+
+                return panel;
+            }
+
+            /// <summary>
+            /// Builds one folder row: name and meta, archive chips, the open button
+            /// and the relocate strip below.
+            /// </summary>
+            public static object BuildFolderRow(IServiceProvider serviceProvider)
+            {
+                // The name column takes the remaining width, the chips get a fixed 440, and the open
+                // button gets 70.
+                var grid = new Grid
+                {
+                    ColumnDefinitions = new ColumnDefinitions("*,440,70"),
+                    ColumnSpacing = 16,
+                };
+
+                // ----- Column 0: Name + meta -----
+                var nameText = new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding { Path = "Name" },
+                    [!ToolTip.TipProperty] = new Avalonia.Data.Binding { Path = "Name" }
+                };
+                nameText.Classes.Add("folder-name");
+
+                var metaText = new TextBlock
+                {
+                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding { Path = "FinishedText" }
+                };
+                metaText.Classes.Add("folder-meta");
+
+                var nameStack = new StackPanel
+                {
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Children =
+                    {
+                        nameText,
+                        metaText
+                    }
+                };
+                Grid.SetColumn(nameStack, 0);
+                grid.Children.Add(nameStack);
+
+                // ----- Column 1: Archive chips -----
+                var archivesControl = new ItemsControl
+                {
+                    VerticalAlignment = VerticalAlignment.Center,
+                    [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding { Path = "Chips" },
+                    ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel),
+                    ItemTemplate = new FuncDataTemplate<ArchiveChipItem>((_, _) => BuildArchiveChip())
+                };
+
+                Grid.SetColumn(archivesControl, 1);
+                grid.Children.Add(archivesControl);
+
+                // ----- Column 2: Open button -----
+                var openButton = new Button
+                {
+                    HorizontalAlignment = HorizontalAlignment.Right,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+                // The theme follows the "Btn" resource once the row is in the page's tree, as the
+                // relocate strip's buttons get theirs.
+                BindResource(openButton, ThemeProperty, "Btn");
+                openButton.Classes.Add("sm");
+
+                // The localize extension may return a binding, which keeps the text in step with
+                // language changes, or a plain value. Both cases are handled.
+                var openText = new LocalizeExtension("Uploads_Open").ProvideValue(serviceProvider);
+                if (openText is IBinding openTextBinding)
+                    openButton.Bind(ContentControl.ContentProperty, openTextBinding);
+                else
+                    openButton.Content = openText;
+
+                // The row's DataContext is the folder item, so the command is looked up on the nearest
+                // UserControl's DataContext instead. An empty binding passes the folder item itself as
+                // the parameter.
+                openButton.Bind(Button.CommandProperty, new Avalonia.Data.Binding
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+                    {
+                        AncestorType = typeof(UserControl)
+                    },
+                    Path = "DataContext.OpenCommand"
+                });
+                openButton.Bind(Button.CommandParameterProperty, new Avalonia.Data.Binding());
+
+                Grid.SetColumn(openButton, 2);
+                grid.Children.Add(openButton);
+
+                // The content is bound to the folder item itself, so the RelocateStrip template
+                // receives the folder. The strip is shown only while IsRelocating is true.
+                var expander = new ContentControl
+                {
+                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(),
+                    [!IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsRelocating" }
+                };
+                // "RelocateStrip" lives in the page's own resources, so it is found once the row is in
+                // the page's tree.
+                BindResource(expander, ContentControl.ContentTemplateProperty, "RelocateStrip");
+
+                var row = new Border
+                {
+                    Child = new StackPanel
+                    {
+                        Children =
+                        {
+                            grid,
+                            expander
+                        }
+                    }
+                };
+                row.Classes.Add("folder-row");
+                return row;
+            }
+
+            /// <summary>
+            /// A horizontal WrapPanel moves chips onto further lines when they exceed the 440-wide
+            /// column.
+            /// </summary>
+            public static Panel BuildItemsPanel()
+            {
+                return new WrapPanel
+                {
+                    Orientation = Orientation.Horizontal
+                };
+            }
+
+            public static Control BuildArchiveChip()
+            {
+                var chip = new Border
+                {
+                    [!ToolTip.TipProperty] = new Avalonia.Data.Binding { Path = "Tooltip" },
+                    Child = new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 4,
+                        Children =
+                        {
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding { Path = "Label" }
+                            },
+                            new TextBlock
+                            {
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding { Path = "Value" },
+                                Opacity = 0.75
+                            }
+                        }
+                    }
+                };
+                chip.Classes.Add("chip");
+                // The path "!IsComplete" negates the value, so the "part" class is applied only when
+                // IsComplete is false.
+                chip.BindClass("part", new Avalonia.Data.Binding { Path = "!IsComplete" }, null);
+                return chip;
+            }
         }
     }
 }
