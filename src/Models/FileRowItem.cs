@@ -128,6 +128,11 @@ public partial class FileRowItem : ObservableObject
     public LengthSeverity DescriptionLengthSeverity =>
         ComputeSeverity(DescriptionLength, DescriptionLimit);
 
+    /// <summary>Characters past the limit, for the length tooltip (zero or less within it).</summary>
+    public int TitleOverLimit => TitleLength - TitleLimit;
+
+    public int DescriptionOverLimit => DescriptionLength - DescriptionLimit;
+
     private LengthSeverity ComputeSeverity(int length, int limit)
     {
         // Before generation the indicator must show no metric, so every length counts as Ok
@@ -197,5 +202,7 @@ public partial class FileRowItem : ObservableObject
         OnPropertyChanged(nameof(DescriptionLengthText));
         OnPropertyChanged(nameof(TitleLengthSeverity));
         OnPropertyChanged(nameof(DescriptionLengthSeverity));
+        OnPropertyChanged(nameof(TitleOverLimit));
+        OnPropertyChanged(nameof(DescriptionOverLimit));
     }
 }
