@@ -1,0 +1,60 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Valdazo.Models;
+using Valdazo.Views;
+
+namespace Valdazo.Tests.Queue;
+
+public class MetadataStageTests
+{
+    private static async Task<(QueueWorkspace, Window, ListBox)> OpenShootAsync()
+    {
+        var ws = new QueueWorkspace();
+        await ws.MakeAsync("beach.jpg", "blue");
+        await ws.MakeAsync("alps.jpg", "white");
+        await ws.MakeAsync("waves.mp4");
+        await File.WriteAllTextAsync(Path.Combine(ws.Folder, "logo.svg"),
+            "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"40\" height=\"30\"><rect width=\"40\" height=\"30\" fill=\"green\"/></svg>");
+        var window = ws.Show(new MetadataStageView { DataContext = ws.Queue });
+        await ws.Queue.SetImageDirectoryAsync(ws.Folder);
+        var list = window.GetVisualDescendants().OfType<ListBox>().Single(l => l.Name == "FileListBox");
+        return (ws, window, list);
+    }
+
+    private static List<string?> Texts(Visual root) =>
+        root.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+
+    [AvaloniaFact]
+    public async Task Opening_a_folder_lists_its_photos_videos_and_svg_with_thumbnails_counts_and_statuses()
+    {
+        var (ws, window, list) = await OpenShootAsync();
+        await using var _ = ws;
+        var rows = list.Items.Cast<FileRowItem>().ToList();
+
+        Assert.Equal(["alps.jpg", "beach.jpg", "logo.svg", "waves.mp4"], rows.Select(r => r.FileName).Order());
+        await QueueWorkspace.UntilAsync(() => rows.Where(r => !r.IsVideo).All(r => r.Thumbnail != null));
+        var shown = Texts(window);
+        Assert.Contains("4 of 4 selected", shown);
+        Assert.Contains("3 images · 1 video", shown);
+        Assert.Equal(4, Texts(list).Count(t => t == "Queued"));
+    }
+
+    [AvaloniaFact]
+    public async Task The_name_header_sorts_by_name_one_way_then_the_other_and_shows_the_arrow()
+    {
+        var (ws, window, list) = await OpenShootAsync();
+        await using var _ = ws;
+        var header = window.GetVisualDescendants().OfType<Button>().Single(b => "Name".Equals(b.CommandParameter));
+        var arrow = header.GetVisualDescendants().OfType<PathIcon>().Single();
+
+        QueueWorkspace.Click(window, header);
+        Assert.Equal(["alps.jpg", "beach.jpg", "logo.svg", "waves.mp4"], list.Items.Cast<FileRowItem>().Select(r => r.FileName));
+        Assert.Same(Application.Current!.FindResource("IconChevronUp"), arrow.Data);
+
+        QueueWorkspace.Click(window, header);
+        Assert.Equal(["waves.mp4", "logo.svg", "beach.jpg", "alps.jpg"], list.Items.Cast<FileRowItem>().Select(r => r.FileName));
+        Assert.Same(Application.Current!.FindResource("IconChevronDown"), arrow.Data);
+    }
+}

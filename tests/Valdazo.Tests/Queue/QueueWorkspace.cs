@@ -1,0 +1,106 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using Valdazo.Composition;
+using Valdazo.Data;
+using Valdazo.Services;
+using Valdazo.Tests.Data;
+using Valdazo.ViewModels;
+
+namespace Valdazo.Tests.Queue;
+
+/// <summary>
+/// The Queue page's services registered as the program's Composition registers them, over a
+/// migrated test database, with App.Services pointing at them for the views; and a folder to fill
+/// with media made by ffmpeg.
+/// </summary>
+internal sealed class QueueWorkspace : IAsyncDisposable
+{
+    private readonly TestDb _db = new();
+    private readonly List<Window> _windows = [];
+
+    public ServiceProvider Services { get; }
+    public string Folder { get; }
+    public QueueViewModel Queue => Services.GetRequiredService<QueueViewModel>();
+
+    public QueueWorkspace()
+    {
+        Folder = Directory.CreateDirectory(Path.Combine(_db.Root, "shoot")).FullName;
+        var services = new ServiceCollection().AddLogging().AddSingleton(_db.Factory);
+        services.AddProcessing().AddViewModels();
+        // The part of InfrastructureRegistrations the Queue page uses.
+        services.AddSingleton<IThumbnailService, ThumbnailService>();
+        services.AddSingleton<INotificationService, NotificationService>();
+        services.AddSingleton<IClipboardService, ClipboardService>();
+        services.AddSingleton<IExternalLauncher, ExternalLauncher>();
+        services.AddSingleton<IMediaContentReader>(sp => sp.GetRequiredService<ExifToolService>());
+        services.AddSingleton<IMetadataWriter>(sp => sp.GetRequiredService<ExifToolService>());
+        services.AddSingleton<MetadataWriteGate>();
+        services.AddSingleton<MediaCatalogService>();
+        services.AddSingleton<IMediaCatalogService>(sp => sp.GetRequiredService<MediaCatalogService>());
+        services.AddSingleton<ICatalogMetadataWrites>(sp => sp.GetRequiredService<MediaCatalogService>());
+        services.AddSingleton<IMetadataEditService, MetadataEditService>();
+        services.AddSingleton<IFolderConfigService, FolderConfigService>();
+        services.AddSingleton<IRunStatusBroadcaster, RunStatusBroadcaster>();
+        services.AddSingleton<IMediaMetadataEvents, MediaMetadataEvents>();
+        services.AddSingleton<IRecentFoldersService, RecentFoldersService>();
+        Services = services.BuildServiceProvider();
+        App.Services = Services;
+    }
+
+    /// <summary>Writes <paramref name="name"/> into the folder: a still (.jpg) or a one-second clip (.mp4).</summary>
+    public async Task<string> MakeAsync(string name, string colour = "red")
+    {
+        var path = Path.Combine(Folder, name);
+        string[] input = name.EndsWith(".mp4")
+            ? ["-f", "lavfi", "-i", $"color=c={colour}:s=64x48:d=1", "-pix_fmt", "yuv420p"]
+            : ["-f", "lavfi", "-i", $"color=c={colour}:s=64x48", "-frames:v", "1"];
+        using var ffmpeg = Process.Start("ffmpeg", ["-v", "error", .. input, path])!;
+        await ffmpeg.WaitForExitAsync();
+        return path;
+    }
+
+    /// <summary>Shows <paramref name="content"/> in a window that closes with the workspace.</summary>
+    public Window Show(Control content, double width = 1100, double height = 1600)
+    {
+        var window = new Window { Width = width, Height = height, Content = content };
+        _windows.Add(window);
+        window.Show();
+        return window;
+    }
+
+    /// <summary>Lets the UI thread run until <paramref name="done"/> holds, for at most 20 seconds.</summary>
+    public static async Task UntilAsync(Func<bool> done)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.True(done());
+    }
+
+    /// <summary>A left click at the middle of <paramref name="control"/>, as the mouse gives it.</summary>
+    public static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        // Closed first: the services dispose the thumbnails the windows draw.
+        foreach (var window in _windows)
+            window.Close();
+        App.Services = null;
+        await Services.DisposeAsync();
+        _db.Dispose();
+    }
+}
