@@ -14,7 +14,7 @@ namespace Valdazo.Tests.Queue;
 public class FilePreviewTests
 {
     [AvaloniaFact]
-    public async Task An_edit_of_title_description_and_keywords_saved_from_the_preview_lands_in_the_file()
+    public async Task An_edit_of_title_description_and_keywords_saved_from_the_preview_lands_in_the_file_and_its_title_copies()
     {
         await using var ws = new QueueWorkspace();
         var photo = await ws.MakeAsync("beach.jpg", "blue");
@@ -46,6 +46,10 @@ public class FilePreviewTests
         var written = (await ws.Services.GetRequiredService<ExifToolService>().ReadFullMetadataBatchAsync([photo]))[0]!;
         Assert.Equal(("Blue beach", "An empty blue beach at noon"), (written.Title, written.Description));
         Assert.Equal(["sky", "sea"], written.Keywords);
+        ((ClipboardService)ws.Services.GetRequiredService<IClipboardService>()).Attach(window);
+        QueueWorkspace.Click(window, ButtonFor(selection.CopyTitleCommand));
+        await selection.CopyTitleCommand.ExecutionTask!;
+        Assert.Equal("Blue beach", await window.Clipboard!.GetTextAsync());
     }
 
     [AvaloniaFact]

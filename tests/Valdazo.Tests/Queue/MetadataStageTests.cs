@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.VisualTree;
 using Valdazo.Models;
 using Valdazo.Views;
@@ -20,6 +21,7 @@ public class MetadataStageTests
         var window = ws.Show(new MetadataStageView { DataContext = ws.Queue });
         await ws.Queue.SetImageDirectoryAsync(ws.Folder);
         var list = window.GetVisualDescendants().OfType<ListBox>().Single(l => l.Name == "FileListBox");
+        await QueueWorkspace.UntilAsync(() => list.GetRealizedContainers().Count() == 4);
         return (ws, window, list);
     }
 
@@ -56,5 +58,33 @@ public class MetadataStageTests
         QueueWorkspace.Click(window, header);
         Assert.Equal(["waves.mp4", "logo.svg", "beach.jpg", "alps.jpg"], list.Items.Cast<FileRowItem>().Select(r => r.FileName));
         Assert.Same(Application.Current!.FindResource("IconChevronDown"), arrow.Data);
+    }
+
+    [AvaloniaFact]
+    public async Task A_shift_click_on_a_row_box_marks_every_row_from_the_last_clicked_one()
+    {
+        var (ws, window, list) = await OpenShootAsync();
+        await using var _ = ws;
+        ws.Queue.AreAllFilesSelected = false;
+        var boxes = list.GetVisualDescendants().OfType<CheckBox>().ToList();
+
+        QueueWorkspace.Click(window, boxes[0]);
+        QueueWorkspace.Click(window, boxes[2], RawInputModifiers.Shift);
+
+        Assert.Equal([true, true, true, false], ws.Queue.Files.Select(f => f.IsSelected));
+    }
+
+    [AvaloniaFact]
+    public async Task A_title_past_its_limit_shows_by_how_many_characters_in_the_rows_tooltip()
+    {
+        var (ws, _, list) = await OpenShootAsync();
+        await using var _ = ws;
+        var row = ws.Queue.Files[0];
+
+        row.GeneratedTitle = new string('a', ws.Queue.JobConfig.TitleLength + 3);
+        row.Status = FileRowStatus.Saved;
+
+        var tips = list.GetVisualDescendants().OfType<Border>().Select(ToolTip.GetTip).OfType<string>();
+        Assert.Contains("3 characters over the limit, still within the allowed margin", tips);
     }
 }

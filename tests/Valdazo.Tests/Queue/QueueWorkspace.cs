@@ -86,11 +86,11 @@ internal sealed class QueueWorkspace : IAsyncDisposable
     }
 
     /// <summary>A left click at the middle of <paramref name="control"/>, as the mouse gives it.</summary>
-    public static void Click(Window window, Control control)
+    public static void Click(Window window, Control control, RawInputModifiers modifiers = RawInputModifiers.None)
     {
         var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(at, MouseButton.Left);
-        window.MouseUp(at, MouseButton.Left);
+        window.MouseDown(at, MouseButton.Left, modifiers);
+        window.MouseUp(at, MouseButton.Left, modifiers);
         Dispatcher.UIThread.RunJobs();
     }
 
