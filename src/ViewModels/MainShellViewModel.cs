@@ -40,6 +40,8 @@ public partial class MainShellViewModel : ObservableObject
 
     public NewBadgesViewModel Badges => Queue.Badges;
 
+    public StatusBarViewModel StatusBar { get; } = new();
+
     /// <summary>
     /// Each page-selection flag is computed from this value, so all four must be re-raised whenever
     /// it changes.
@@ -204,6 +206,10 @@ public partial class MainShellViewModel : ObservableObject
 
     [RelayCommand]
     private void OpenStats() => _launcher.Open(SiteUrls.Page(_texts.Text.LanguageCode, "/account"));
+
+    /// <summary>The deletion banner's button: an account pending deletion is restored on the site's account page.</summary>
+    [RelayCommand]
+    private void RestoreAccount() => _launcher.Open(SiteUrls.Page(_texts.Text.LanguageCode, "/account"));
 
     /// <summary>
     /// Requires an auth service and blocks a second sign-in while one is running or a session

@@ -38,7 +38,7 @@ namespace Valdazo.Views.Controls
             // The command comes from the nearest UserControl ancestor's DataContext rather than
             // the item's own, because each generated entry's DataContext is the list item; the
             // item's Path is passed as the parameter.
-            button.Bind(Button.CommandProperty, new Binding("DataContext.Navigation.Recents.OpenCommand")
+            button.Bind(Button.CommandProperty, new Binding("DataContext.Queue.RecentFolders.OpenCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -66,7 +66,7 @@ namespace Valdazo.Views.Controls
 
             var detail = new TextBlock();
             Grid.SetColumn(detail, 1);
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("StatusText"));
             detail.Margin = new Thickness(6, 0, 0, 0);
             detail.FontFamily = this.FindResource("JetBrainsMono") as FontFamily;
             detail.FontSize = 11;
