@@ -5,50 +5,27 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using Valdazo.Composition;
-using Valdazo.Data;
-using Valdazo.Services;
 using Valdazo.Tests.Data;
 using Valdazo.ViewModels;
 
 namespace Valdazo.Tests.Queue;
 
 /// <summary>
-/// The Queue page's services registered as the program's Composition registers them, over a
-/// migrated test database, with App.Services pointing at them for the views; and a folder to fill
-/// with media made by ffmpeg.
+/// The Queue page over the program's services (TestDb), with App.Services pointing at them for the
+/// views; and a folder to fill with media made by ffmpeg.
 /// </summary>
 internal sealed class QueueWorkspace : IAsyncDisposable
 {
     private readonly TestDb _db = new();
     private readonly List<Window> _windows = [];
 
-    public ServiceProvider Services { get; }
+    public IServiceProvider Services => _db.Services;
     public string Folder { get; }
     public QueueViewModel Queue => Services.GetRequiredService<QueueViewModel>();
 
     public QueueWorkspace()
     {
         Folder = Directory.CreateDirectory(Path.Combine(_db.Root, "shoot")).FullName;
-        var services = new ServiceCollection().AddLogging().AddSingleton(_db.Factory);
-        services.AddProcessing().AddViewModels();
-        // The part of InfrastructureRegistrations the Queue page uses.
-        services.AddSingleton<IThumbnailService, ThumbnailService>();
-        services.AddSingleton<INotificationService, NotificationService>();
-        services.AddSingleton<IClipboardService, ClipboardService>();
-        services.AddSingleton<IExternalLauncher, ExternalLauncher>();
-        services.AddSingleton<IMediaContentReader>(sp => sp.GetRequiredService<ExifToolService>());
-        services.AddSingleton<IMetadataWriter>(sp => sp.GetRequiredService<ExifToolService>());
-        services.AddSingleton<MetadataWriteGate>();
-        services.AddSingleton<MediaCatalogService>();
-        services.AddSingleton<IMediaCatalogService>(sp => sp.GetRequiredService<MediaCatalogService>());
-        services.AddSingleton<ICatalogMetadataWrites>(sp => sp.GetRequiredService<MediaCatalogService>());
-        services.AddSingleton<IMetadataEditService, MetadataEditService>();
-        services.AddSingleton<IFolderConfigService, FolderConfigService>();
-        services.AddSingleton<IRunStatusBroadcaster, RunStatusBroadcaster>();
-        services.AddSingleton<IMediaMetadataEvents, MediaMetadataEvents>();
-        services.AddSingleton<IRecentFoldersService, RecentFoldersService>();
-        Services = services.BuildServiceProvider();
         App.Services = Services;
     }
 
@@ -100,7 +77,6 @@ internal sealed class QueueWorkspace : IAsyncDisposable
         foreach (var window in _windows)
             window.Close();
         App.Services = null;
-        await Services.DisposeAsync();
-        _db.Dispose();
+        await _db.DisposeAsync();
     }
 }

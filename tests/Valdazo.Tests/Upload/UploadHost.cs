@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using Valdazo.Composition;
-using Valdazo.Data;
 using Valdazo.Models;
 using Valdazo.Services;
 using Valdazo.Services.Upload;
@@ -12,14 +9,12 @@ using Valdazo.Tests.Data;
 namespace Valdazo.Tests.Upload;
 
 /// <summary>
-/// The upload engine as UploadRegistrations wires it, over a migrated test database, the real
-/// ExifTool catalog and the keyring, with the settings file in a temp folder. The local servers
-/// are the ones .ci/servers.sh starts (values from /tmp/valdazo-servers.env).
+/// The upload engine as the program's services wire it (TestDb), with the real ExifTool catalog
+/// and the keyring. The local servers are the ones .ci/servers.sh starts (values from /tmp/valdazo-servers.env).
 /// </summary>
 internal sealed class UploadHost : IAsyncDisposable
 {
     private readonly TestDb _db = new();
-    private ServiceProvider _services;
 
     public static IReadOnlyDictionary<string, string> Servers { get; } = File
         .ReadAllLines(Environment.GetEnvironmentVariable("VALDAZO_SERVERS_ENV") ?? "/tmp/valdazo-servers.env")
@@ -28,37 +23,17 @@ internal sealed class UploadHost : IAsyncDisposable
     public static string Login => Servers["VALDAZO_UPLOAD_LOGIN"];
     public static string Password => Servers["VALDAZO_UPLOAD_PASSWORD"];
 
-    public UploadHost() => _services = Build();
-
     /// <summary>Builds the services again over the same database, settings file and keyring: the next start.</summary>
     public async Task RestartAsync()
     {
         await Get<StockConnectionStore>().FlushAsync();
-        await _services.DisposeAsync();
-        _services = Build();
+        await _db.RestartAsync();
     }
 
-    private ServiceProvider Build() =>
-        new ServiceCollection()
-            .AddLogging()
-            .AddSingleton(_db.Factory)
-            .AddProcessing()
-            .AddSingleton<IMediaContentReader>(sp => sp.GetRequiredService<ExifToolService>())
-            .AddSingleton<IMediaMetadataEvents, MediaMetadataEvents>()
-            .AddSingleton<IRunStatusBroadcaster, RunStatusBroadcaster>()
-            .AddSingleton<IMediaCatalogService, MediaCatalogService>()
-            .AddSingleton<IFolderConfigService, FolderConfigService>()
-            .AddSingleton<INotificationService, NotificationService>()
-            .AddUpload()
-            .AddViewModels()
-            .AddSingleton(sp => new StockConnectionStore(
-                sp.GetRequiredService<ILogger<StockConnectionStore>>(), StockPresetCatalog.Shipped, _db.Root))
-            .BuildServiceProvider();
-
-    public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    public T Get<T>() where T : notnull => _db.Get<T>();
 
     public UploadOrchestrator Orchestrator =>
-        _services.GetServices<IHostedService>().OfType<UploadOrchestrator>().Single();
+        _db.Services.GetServices<IHostedService>().OfType<UploadOrchestrator>().Single();
 
     /// <summary>A custom server or a preset pointed at a local server, with its login in the keyring.</summary>
     public async Task<Guid> AddConnectionAsync(string? presetId, UploadProtocol protocol, string password)
@@ -115,7 +90,6 @@ internal sealed class UploadHost : IAsyncDisposable
         var credentials = Get<StockCredentialQueue>();
         foreach (var connection in Get<StockConnectionStore>().Current.Connections)
             await credentials.RemoveAsync(connection.Id);
-        await _services.DisposeAsync();
-        _db.Dispose();
+        await _db.DisposeAsync();
     }
 }
