@@ -3,7 +3,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using Valdazo.Composition;
 using Valdazo.Data.Entities;
 using Valdazo.Models;
 using Valdazo.Services;
@@ -13,35 +12,25 @@ using Valdazo.Tests.Data;
 namespace Valdazo.Tests.Api;
 
 /// <summary>
-/// Sign-in, runs and the account against stubs/ApiStandIn, with the services built by the
-/// program's own Composition modules; only the database and the balance sink are the test's.
+/// Sign-in, runs and the account against stubs/ApiStandIn, over the program's services (TestDb);
+/// the balance sink is the test's.
 /// </summary>
 public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
 {
     private readonly StandInFixture _standIn;
-    private readonly TestDb _db = new();
     private readonly List<int> _balances = [];
-    private readonly ServiceProvider _services;
+    private readonly TestDb _db;
     private readonly string _folder;
     private MediaWorkflowBackgroundService? _worker;
 
     public RunPathTests(StandInFixture standIn)
     {
         _standIn = standIn;
+        _db = new(services => services.AddSingleton<IAccountBalanceSink>(new BalanceSink(_balances)));
         _folder = Directory.CreateDirectory(Path.Combine(_db.Root, "photos")).FullName;
-        _services = new ServiceCollection()
-            .AddLogging()
-            .AddInfrastructure()
-            .AddProcessing()
-            .AddExternalApis()
-            .AddAuth()
-            .AddSingleton<IUiTextSource>(LocalizationService.Instance)
-            .AddSingleton(_db.Factory)
-            .AddSingleton<IAccountBalanceSink>(new BalanceSink(_balances))
-            .BuildServiceProvider();
     }
 
-    private IAuthService Auth => _services.GetRequiredService<IAuthService>();
+    private IAuthService Auth => _db.Get<IAuthService>();
 
     public Task InitializeAsync() => Task.CompletedTask;
 
@@ -49,8 +38,7 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
     {
         if (_worker is not null)
             await _worker.StopAsync(default);
-        await _services.DisposeAsync();
-        _db.Dispose();
+        await _db.DisposeAsync();
     }
 
     [Fact]
@@ -60,7 +48,7 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
 
         Assert.Equal(("contributor@example.test", "Contributor"), (Auth.User!.Email, Auth.User.DisplayName));
         Assert.Equal(Auth.User, (await new MsalTokenStore(NullLogger<MsalTokenStore>.Instance).LoadAsync())?.User);
-        var account = await _services.GetRequiredService<IAccountApiClient>().GetSubscriptionAsync();
+        var account = await _db.Get<IAccountApiClient>().GetSubscriptionAsync();
         Assert.Equal(("Stand-in plan", 100), (account.PlanName, account.Total));
 
         await Auth.LogoutAsync();
@@ -78,7 +66,7 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
 
         await SyncUntilAsync(run => run.Jobs.All(job => job.ApplyStatus == LocalApplyStatus.Written));
 
-        var exifTool = _services.GetRequiredService<ExifToolService>();
+        var exifTool = _db.Get<ExifToolService>();
         var read = await exifTool.ReadFullMetadataBatchAsync([Path.Combine(_folder, "red_apple.jpg"), Path.Combine(_folder, "blue_sea.jpg")]);
         Assert.StartsWith("Red apple in red tones", read[0]!.Title);
         Assert.StartsWith("Blue sea in blue tones", read[1]!.Title);
@@ -94,7 +82,7 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
         var expired = await Auth.GetAccessTokenAsync();
         (await _standIn.Http.PostAsync("standin/expire-tokens", null)).EnsureSuccessStatusCode();
 
-        var account = await _services.GetRequiredService<IAccountApiClient>().GetSubscriptionAsync();
+        var account = await _db.Get<IAccountApiClient>().GetSubscriptionAsync();
 
         Assert.Equal("Stand-in plan", account.PlanName);
         Assert.NotEqual(expired, await Auth.GetAccessTokenAsync());
@@ -121,8 +109,8 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
         await Auth.SignInAsync();
         var run = await StartRunAsync(new JobConfig(), ("grey_wall.jpg", new Rgb24(128, 128, 128)));
 
-        var serverRunIds = await _services.GetRequiredService<LocalRunService>().CancelActiveForFolderAsync(_folder);
-        var cancelled = await _services.GetRequiredService<IGenerationRunApiClient>().CancelRunAsync(Assert.Single(serverRunIds));
+        var serverRunIds = await _db.Get<LocalRunService>().CancelActiveForFolderAsync(_folder);
+        var cancelled = await _db.Get<IGenerationRunApiClient>().CancelRunAsync(Assert.Single(serverRunIds));
 
         Assert.Equal((run.ServerRunId, "Cancelled"), (cancelled.ServerRunId, cancelled.Status));
     }
@@ -135,14 +123,14 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
             using var image = new Image<Rgb24>(320, 240, colour);
             await image.SaveAsJpegAsync(Path.Combine(_folder, name));
         }
-        await _services.GetRequiredService<MediaCatalogService>().SyncFolderAsync(_folder, MediaProcessor.ScanMediaFiles(_folder));
-        return await _services.GetRequiredService<BackgroundMediaWorkflowService>()
+        await _db.Get<MediaCatalogService>().SyncFolderAsync(_folder, MediaProcessor.ScanMediaFiles(_folder));
+        return await _db.Get<BackgroundMediaWorkflowService>()
             .StartAsync(_folder, photos.Select(photo => Path.Combine(_folder, photo.Name)).ToArray(), settings);
     }
 
     private async Task StartWorkerAsync()
     {
-        _worker = ActivatorUtilities.CreateInstance<MediaWorkflowBackgroundService>(_services);
+        _worker = ActivatorUtilities.CreateInstance<MediaWorkflowBackgroundService>(_db.Services);
         await _worker.StartAsync(default);
     }
 
@@ -158,8 +146,8 @@ public sealed class RunPathTests : IClassFixture<StandInFixture>, IAsyncLifetime
                     return run;
                 Assert.True(attempt < 100, $"The run is still {run.Status}.");
             }
-            await _services.GetRequiredService<JobStatusPoller>().PollActiveRunsAsync(default);
-            await _services.GetRequiredService<ResultApplyService>().ApplyPendingAsync();
+            await _db.Get<JobStatusPoller>().PollActiveRunsAsync(default);
+            await _db.Get<ResultApplyService>().ApplyPendingAsync();
             await Task.Delay(100);
         }
     }

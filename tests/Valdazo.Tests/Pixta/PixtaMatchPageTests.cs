@@ -3,8 +3,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
-using Valdazo.Composition;
 using Valdazo.Models;
 using Valdazo.Services;
 using Valdazo.Tests.Data;
@@ -15,8 +13,8 @@ namespace Valdazo.Tests.Pixta;
 
 public sealed class PixtaMatchPageTests : IDisposable
 {
-    private readonly TestDb _db = new();
-    private readonly ServiceProvider _services;
+    private readonly TestDb _db;
+    private readonly Dictionary<string, MediaContentInfo> _content = [];
     private readonly string _shoot1;
     private readonly string _shoot2;
 
@@ -26,6 +24,7 @@ public sealed class PixtaMatchPageTests : IDisposable
     /// </summary>
     public PixtaMatchPageTests()
     {
+        _db = new(services => services.AddSingleton<IMediaContentReader>(new ContentReader(_content)));
         _shoot1 = Directory.CreateDirectory(Path.Combine(_db.Root, "shoot1")).FullName;
         _shoot2 = Directory.CreateDirectory(Path.Combine(_db.Root, "shoot2")).FullName;
         var content = new Dictionary<string, MediaContentInfo>
@@ -36,32 +35,23 @@ public sealed class PixtaMatchPageTests : IDisposable
             [Path.Combine(_shoot2, "same.jpg")] = new(null, "Pier", "", ["pier"]),
             [Path.Combine(_shoot1, "sky.jpg")] = new(null, "Sky", "", ["sky"]),
         };
-        foreach (var path in content.Keys)
+        foreach (var (path, info) in content)
+        {
+            _content.Add(path, info);
             File.WriteAllBytes(path, [1, 2, 3]);
-        var catalog = new MediaCatalogService(_db.Factory, new ContentReader(content), new MediaMetadataEvents(),
-            new RunStatusBroadcaster(), NullLogger<MediaCatalogService>.Instance);
+        }
         foreach (var folder in new[] { _shoot1, _shoot2 })
-            catalog.SyncFolderAsync(folder, MediaProcessor.ScanMediaFiles(folder)).GetAwaiter().GetResult();
-        _services = new ServiceCollection()
-            .AddLogging()
-            .AddSingleton<IMediaCatalogService>(catalog)
-            .AddSingleton<INotificationService, NotificationService>()
-            .AddViewModels()
-            .BuildServiceProvider();
+            _db.Get<IMediaCatalogService>().SyncFolderAsync(folder, MediaProcessor.ScanMediaFiles(folder)).GetAwaiter().GetResult();
     }
 
-    public void Dispose()
-    {
-        _services.Dispose();
-        _db.Dispose();
-    }
+    public void Dispose() => _db.Dispose();
 
     [AvaloniaFact]
     public async Task APixtaCsvWithAnAmbiguousRowLoadsResolvesAndExportsTheChosenValues()
     {
         var csv = Path.Combine(_db.Root, "upload_form.csv");
         File.WriteAllText(csv, "file_id,file_name,title,tags,comment\n,sea.jpg,,,\n,sky.jpg,,,\n,same.jpg,,,\n,gone.jpg,,,\n");
-        var vm = _services.GetRequiredService<PixtaMatchViewModel>();
+        var vm = _db.Get<PixtaMatchViewModel>();
         var window = new Window { DataTemplates = { new ViewLocator() }, Content = vm };
         window.Show();
 
@@ -91,7 +81,7 @@ public sealed class PixtaMatchPageTests : IDisposable
         var csv = Path.Combine(_db.Root, "form.csv");
         if (text is not null)
             File.WriteAllText(csv, text);
-        var vm = _services.GetRequiredService<PixtaMatchViewModel>();
+        var vm = _db.Get<PixtaMatchViewModel>();
 
         await vm.LoadAsync(csv);
 

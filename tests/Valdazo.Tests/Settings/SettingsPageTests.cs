@@ -5,12 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
-using Valdazo.Composition;
 using Valdazo.Services;
-using Valdazo.Services.Navigation;
 using Valdazo.Services.Upload;
+using Valdazo.Tests.Data;
 using Valdazo.ViewModels;
 using Valdazo.ViewModels.Upload;
 using Valdazo.Views;
@@ -20,44 +17,14 @@ using Xunit;
 namespace Valdazo.Tests.Settings;
 
 /// <summary>
-/// The Settings page as a user drives it, with its view models built by the program's
-/// ViewModelRegistrations. The stock logins go to the Secret Service (run inside .ci/run's D-Bus
-/// session).
+/// The Settings page as a user drives it, over the program's services (TestDb). The stock logins
+/// go to the Secret Service (run inside .ci/run's D-Bus session).
 /// </summary>
 public sealed class SettingsPageTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("valdazo-settings-").FullName;
+    private readonly TestDb _db = new();
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
-    /// <summary>
-    /// The view model registrations, with the services they take registered the way the
-    /// program's InfrastructureRegistrations and UploadRegistrations register them, the stock
-    /// connections kept in the test's folder; the queue and the tray are stand-ins.
-    /// </summary>
-    private ServiceProvider Services()
-    {
-        var services = new ServiceCollection().AddLogging().AddProcessing().AddNavigation().AddViewModels();
-        services.AddSingleton(new QueueViewModel());
-        services.AddSingleton<ITrayController, DesignTimeTrayController>();
-        services.AddSingleton<INotificationService, NotificationService>();
-        services.AddSingleton<IThumbnailService, DesignTimeThumbnailService>();
-        services.AddSingleton<IAboutDialog, DesignTimeAboutDialog>();
-        services.AddSingleton(sp => new UpdateService(sp.GetRequiredService<ILogger<UpdateService>>(), CancellationToken.None));
-        services.AddSingleton<ManualUpdateCheck>();
-        services.AddSingleton(StockPresetCatalog.Shipped);
-        services.AddSingleton(sp => new StockConnectionStore(
-            sp.GetRequiredService<ILogger<StockConnectionStore>>(), StockPresetCatalog.Shipped, _dir));
-        services.AddSingleton<IStockCredentialStore, KeychainStockCredentialStore>();
-        services.AddSingleton<IEffectiveConnectionProvider, EffectiveConnectionProvider>();
-        services.AddSingleton<IUploadTransportFactory, UploadTransportFactory>();
-        services.AddSingleton<IStockConnectionTester, StockConnectionTester>();
-        services.AddSingleton<StockConnectionEditor>();
-        services.AddSingleton<StockCredentialQueue>();
-        var provider = services.BuildServiceProvider();
-        provider.GetRequiredService<INavigationHost>().Bind(_ => { });
-        return provider;
-    }
+    public void Dispose() => _db.Dispose();
 
     private static Window Show(Control page)
     {
@@ -86,8 +53,7 @@ public sealed class SettingsPageTests : IDisposable
     [AvaloniaFact]
     public void LanguageSavedInThePage_ChangesTheText()
     {
-        using var services = Services();
-        var page = new SettingsView { DataContext = services.GetRequiredService<SettingsWindowViewModel>() };
+        var page = new SettingsView { DataContext = _db.Get<SettingsWindowViewModel>() };
         var window = Show(page);
         try
         {
@@ -124,19 +90,18 @@ public sealed class SettingsPageTests : IDisposable
     [AvaloniaFact]
     public async Task CustomServerAddedInTheForm_IsStoredWithItsLoginInTheKeyring()
     {
-        using var services = Services();
-        var page = new StockConnectionsView { DataContext = services.GetRequiredService<StockConnectionsViewModel>() };
+        var page = new StockConnectionsView { DataContext = _db.Get<StockConnectionsViewModel>() };
         var window = Show(page);
         try
         {
             await AddCustomServer(window, page, "ftp.example.org", "2121", "/photos", "valdazo", "valdazo-upload");
 
-            var saved = services.GetRequiredService<StockConnectionStore>().Current.Connections.Single();
+            var saved = _db.Get<StockConnectionStore>().Current.Connections.Single();
             Assert.Equal((null, "Local FTP", "ftp.example.org", 2121, "/photos", true),
                 (saved.PresetId, saved.Name, saved.Overrides.Host, saved.Overrides.Port, saved.Overrides.PhotoDir, saved.HasCredentials));
-            var login = await services.GetRequiredService<IStockCredentialStore>().GetAsync(saved.Id);
+            var login = await _db.Get<IStockCredentialStore>().GetAsync(saved.Id);
             Assert.Equal(("valdazo", "valdazo-upload"), (login?.Login, login?.Password));
-            await services.GetRequiredService<StockCredentialQueue>().RemoveAsync(saved.Id);
+            await _db.Get<StockCredentialQueue>().RemoveAsync(saved.Id);
         }
         finally
         {
@@ -155,8 +120,7 @@ public sealed class SettingsPageTests : IDisposable
     {
         var server = File.ReadAllLines(Environment.GetEnvironmentVariable("VALDAZO_SERVERS_ENV") ?? "/tmp/valdazo-servers.env")
             .Select(line => line.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
-        using var services = Services();
-        var connections = services.GetRequiredService<StockConnectionsViewModel>();
+        var connections = _db.Get<StockConnectionsViewModel>();
         var page = new StockConnectionsView { DataContext = connections };
         var window = Show(page);
         try
@@ -169,7 +133,7 @@ public sealed class SettingsPageTests : IDisposable
 
             var testLine = page.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Classes.Contains("test-line"));
             Assert.Equal((true, failed), (testLine.Text!.Contains(expected), testLine.Classes.Contains("failed")));
-            await services.GetRequiredService<StockCredentialQueue>().RemoveAsync(connections.Form.ConnectionId!.Value);
+            await _db.Get<StockCredentialQueue>().RemoveAsync(connections.Form.ConnectionId!.Value);
         }
         finally
         {

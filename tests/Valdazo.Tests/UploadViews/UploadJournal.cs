@@ -1,6 +1,6 @@
 using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using Valdazo.Data.Entities;
 using Valdazo.Services;
 using Valdazo.Services.Upload;
@@ -9,34 +9,27 @@ using Valdazo.Tests.Data;
 namespace Valdazo.Tests.UploadViews;
 
 /// <summary>
-/// The upload engine over a real SQLite journal, with two destinations: Shutterstock (takes JPEG)
-/// and 123RF Video (video only). Folders are seeded as the catalog holds them after metadata was
-/// written into their files.
+/// The upload engine as the program's services wire it (TestDb), with App.Services pointing at
+/// them for the views, and two destinations: Shutterstock (takes JPEG) and 123RF Video (video
+/// only). Folders are seeded as the catalog holds them after metadata was written into their files.
 /// </summary>
 internal sealed class UploadJournal : IDisposable
 {
     private static readonly byte[] FileBytes = [0xFF, 0xD8, 0xFF, 0xD9];
-    private readonly TestDb _db = new();
+    private readonly TestDb _db = new(services => services.AddSingleton<IStockCredentialStore, Logins>());
 
     public UploadJournal()
     {
-        Store = new StockConnectionStore(NullLogger<StockConnectionStore>.Instance, StockPresetCatalog.Shipped, _db.Root);
         Store.Update(s => s with { Connections = [Connection("shutterstock"), Connection("123rf-video")] });
-        var connections = new EffectiveConnectionProvider(Store, StockPresetCatalog.Shipped,
-            new StockCredentialQueue(Store, new Logins(), NullLogger<StockCredentialQueue>.Instance));
-        var catalog = new MediaCatalogService(_db.Factory, null!, new MediaMetadataEvents(),
-            new RunStatusBroadcaster(), NullLogger<MediaCatalogService>.Instance);
-        Plans = new UploadPlanService(_db.Factory, catalog,
-            new FolderConfigService(_db.Factory, NullLogger<FolderConfigService>.Instance), connections);
-        Queue = new UploadQueueService(_db.Factory, Plans, connections, Runtime, NullLogger<UploadQueueService>.Instance);
-        Overview = new UploadOverviewService(_db.Factory, Plans);
+        App.Services = _db.Services;
     }
 
-    public StockConnectionStore Store { get; }
-    public UploadRuntime Runtime { get; } = new();
-    public UploadPlanService Plans { get; }
-    public UploadQueueService Queue { get; }
-    public UploadOverviewService Overview { get; }
+    public T Get<T>() where T : notnull => _db.Get<T>();
+    public StockConnectionStore Store => Get<StockConnectionStore>();
+    public UploadRuntime Runtime => Get<UploadRuntime>();
+    public UploadPlanService Plans => Get<UploadPlanService>();
+    public UploadQueueService Queue => Get<UploadQueueService>();
+    public UploadOverviewService Overview => Get<UploadOverviewService>();
 
     /// <summary>A folder whose files have their metadata written (the catalog's Saved state).</summary>
     public async Task<string> AddFolderAsync(string name, params string[] files)
@@ -93,6 +86,7 @@ internal sealed class UploadJournal : IDisposable
     public void Dispose()
     {
         Store.FlushAsync().GetAwaiter().GetResult();
+        App.Services = null;
         _db.Dispose();
     }
 

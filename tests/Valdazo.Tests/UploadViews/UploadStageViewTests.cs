@@ -7,8 +7,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using Valdazo.Data.Entities;
 using Valdazo.Models;
 using Valdazo.Services;
@@ -118,11 +116,7 @@ public class UploadStageViewTests
     /// <summary>The stage and the slot panel over the folder (its one photo is a.jpg).</summary>
     private static async Task<(FolderUploadViewModel, UploadStageView, UploadFilePanel)> OpenAsync(UploadJournal journal, string folder)
     {
-        // The file table takes its thumbnails from the program's services.
-        App.Services ??= new ServiceCollection().AddSingleton<IThumbnailService, DesignTimeThumbnailService>().BuildServiceProvider();
-        var vm = new FolderUploadViewModel(journal.Plans, journal.Queue, journal.Runtime, journal.Store,
-            new MediaMetadataEvents(), new RunStatusBroadcaster(), null!, new NotificationService(),
-            LocalizationService.Instance, NullLogger<FolderUploadViewModel>.Instance);
+        var vm = journal.Get<FolderUploadViewModel>();
         var file = new FileRowItem { FileName = "a.jpg", FilePath = Path.Combine(folder, "a.jpg") };
         vm.Bind(new ObservableCollection<FileRowItem> { file }, vm.SetSelectedFile);
         vm.SetActive(true);
