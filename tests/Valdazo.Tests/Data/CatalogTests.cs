@@ -1,5 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.DependencyInjection;
 using Valdazo.Data.Entities;
 using Valdazo.Models;
 using Valdazo.Services;
@@ -9,7 +9,7 @@ namespace Valdazo.Tests.Data;
 
 public sealed class CatalogTests : IDisposable
 {
-    private readonly TestDb _db = new();
+    private readonly TestDb _db = new(services => services.AddSingleton<IMediaContentReader>(new TitleFromNameReader()));
     private readonly string _folder;
     private readonly MediaCatalogService _catalog;
     private readonly LocalRunService _runs;
@@ -19,10 +19,8 @@ public sealed class CatalogTests : IDisposable
         _folder = Directory.CreateDirectory(Path.Combine(_db.Root, "photos")).FullName;
         foreach (var name in new[] { "a.jpg", "b.jpg", "c.jpg" })
             File.WriteAllBytes(Path.Combine(_folder, name), [1, 2, 3]);
-        var broadcaster = new RunStatusBroadcaster();
-        var events = new MediaMetadataEvents();
-        _catalog = new MediaCatalogService(_db.Factory, new TitleFromNameReader(), events, broadcaster, NullLogger<MediaCatalogService>.Instance);
-        _runs = new LocalRunService(_db.Factory, new UuidV7LocalIdGenerator(), broadcaster, events, NullLogger<LocalRunService>.Instance);
+        _catalog = _db.Get<MediaCatalogService>();
+        _runs = _db.Get<LocalRunService>();
     }
 
     public void Dispose() => _db.Dispose();
