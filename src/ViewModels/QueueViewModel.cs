@@ -93,7 +93,12 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
     public object? StagePanelContent => IsUploadStage ? Upload : null;
 
     [RelayCommand]
-    private void SelectStage(WorkspaceStage stage) => ShowStage(stage);
+    private async Task SelectStage(WorkspaceStage stage)
+    {
+        // The upload plan reads the folder's saved config, so the job card's live values are saved first.
+        if (stage == WorkspaceStage.Upload) await SaveCurrentFolderConfigAsync();
+        ShowStage(stage);
+    }
 
     private void ShowStage(WorkspaceStage stage)
     {

@@ -53,6 +53,15 @@ public partial class ExportDialog : Window
         }
     }
 
+    protected override void OnOpened(EventArgs e)
+    {
+        base.OnOpened(e);
+        // The window is activated and takes the focus on open, so Esc reaches OnKeyDown before
+        // anything inside is clicked.
+        Activate();
+        Focus();
+    }
+
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
@@ -120,6 +129,8 @@ public partial class ExportDialog : Window
             var dest = chosen[0].Path.LocalPath;
             try
             {
+                // The export reads the folder's saved config, so the job card's live values are saved first.
+                await _queue.SaveCurrentFolderConfigAsync();
                 var copied = await _exportService.ExportFolderAsync(
                     _queue.ImageDirectory,
                     dest,

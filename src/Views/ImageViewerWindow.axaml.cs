@@ -64,6 +64,10 @@ public partial class ImageViewerWindow : Window
 
     private async void OnOpenedAsync(object? sender, EventArgs e)
     {
+        // Nothing inside can take focus, so the window is activated and takes the focus itself;
+        // otherwise Esc and 0 go to the owner's focused element, not to OnKeyDownHandler.
+        Activate();
+        Focus();
         try
         {
             var path = _filePath;

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Valdazo.Models;
@@ -7,6 +9,7 @@ using Valdazo.Services;
 using Valdazo.Services.Export;
 using Valdazo.ViewModels;
 using Valdazo.Views;
+using Valdazo.Views.Controls;
 
 namespace Valdazo.Tests.Queue;
 
@@ -48,5 +51,24 @@ public class ExportTests
         Assert.All(files.Values, lines => Assert.StartsWith("beach.jpg,", Assert.Single(lines[1..])));
         Assert.All(files.Values, lines => Assert.Contains("sea", lines[1]));
         Assert.Contains(",1,0,0,0,", files["dreamstime_photo"][1]);
+    }
+
+    [AvaloniaFact]
+    public async Task Escape_closes_the_dialog_opened_from_the_job_card_while_a_field_of_the_card_has_the_focus()
+    {
+        await using var ws = new QueueWorkspace();
+        var photo = await ws.MakeAsync("beach.jpg", "blue");
+        await ws.Queue.SetImageDirectoryAsync(ws.Folder);
+        await ws.Services.GetRequiredService<IMetadataEditService>().SaveEditAsync(ws.Folder, photo, false,
+            new MediaMetadata { Title = "Blue beach", Description = "An empty blue beach", Keywords = ["sea"] });
+        var card = new JobConfigCard { DataContext = ws.Queue };
+        var window = ws.Show(card);
+        Assert.True(card.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible).Focus());
+
+        QueueWorkspace.Click(window, card.FindControl<Button>("ExportButton")!);
+        var dialog = Assert.IsType<ExportDialog>(Assert.Single(window.OwnedWindows));
+        dialog.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+
+        Assert.Empty(window.OwnedWindows);
     }
 }

@@ -59,6 +59,8 @@ public class FilePreviewTests
         await ws.MakeAsync("beach.jpg", "blue");
         await ws.Queue.SetImageDirectoryAsync(ws.Folder);
         var window = ws.Show(new FilePreview { DataContext = ws.Queue.Selection }, 400, 1000);
+        // The owner keeps a focused control, as after any click on the main window.
+        Assert.True(window.GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible).Focus());
 
         QueueWorkspace.Click(window, window.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "PreviewHotspot"));
         var viewer = Assert.IsType<ImageViewerWindow>(Assert.Single(window.OwnedWindows));

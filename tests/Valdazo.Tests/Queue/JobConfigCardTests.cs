@@ -1,7 +1,10 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
 using Valdazo.Controls;
+using Valdazo.Models;
+using Valdazo.Services;
 using Valdazo.Views.Controls;
 
 namespace Valdazo.Tests.Queue;
@@ -32,5 +35,20 @@ public class JobConfigCardTests
         Assert.Contains("~180", titleSlider.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
         Assert.Equal("Italy", country.Text);
         Assert.Contains("Italy", country.ItemsSource!.Cast<string>());
+    }
+
+    [AvaloniaFact]
+    public async Task Switching_to_the_upload_stage_hands_the_cards_editorial_switch_to_the_upload_plan()
+    {
+        await using var ws = new QueueWorkspace();
+        await ws.MakeAsync("beach.jpg");
+        await ws.Queue.SetImageDirectoryAsync(ws.Folder);
+        var window = ws.Show(new JobConfigCard { DataContext = ws.Queue });
+
+        window.GetVisualDescendants().OfType<ToggleSwitch>().Single().IsChecked = true;
+        await ws.Queue.SelectStageCommand.ExecuteAsync(WorkspaceStage.Upload);
+
+        // The plan reads the folder's saved config.
+        Assert.True((await ws.Services.GetRequiredService<IFolderConfigService>().LoadAsync(ws.Folder))!.IsEditorial);
     }
 }

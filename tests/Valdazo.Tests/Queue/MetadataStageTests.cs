@@ -4,6 +4,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.VisualTree;
 using Valdazo.Models;
+using Valdazo.Services;
 using Valdazo.Views;
 
 namespace Valdazo.Tests.Queue;
@@ -58,6 +59,34 @@ public class MetadataStageTests
         QueueWorkspace.Click(window, header);
         Assert.Equal(["waves.mp4", "logo.svg", "beach.jpg", "alps.jpg"], list.Items.Cast<FileRowItem>().Select(r => r.FileName));
         Assert.Same(Application.Current!.FindResource("IconChevronDown"), arrow.Data);
+    }
+
+    [AvaloniaFact]
+    public async Task Every_sort_header_fits_its_column_with_its_arrow_in_every_language()
+    {
+        var (ws, window, _) = await OpenShootAsync();
+        await using var _ = ws;
+        var headers = window.GetVisualDescendants().OfType<Button>()
+            .Where(b => b.CommandParameter is "Name" or "Title" or "Description" or "Keywords" or "Status").ToList();
+
+        try
+        {
+            foreach (var language in new[] { "en", "de", "pl", "ru", "uk" })
+            {
+                LocalizationService.Instance.SetLanguage(language);
+                window.UpdateLayout();
+                foreach (var header in headers)
+                {
+                    var label = (Control)header.Content!;
+                    label.Measure(Size.Infinity);
+                    Assert.True(label.DesiredSize.Width <= header.Bounds.Width, $"{language}: {header.CommandParameter}");
+                }
+            }
+        }
+        finally
+        {
+            LocalizationService.Instance.SetLanguage("en");
+        }
     }
 
     [AvaloniaFact]

@@ -109,13 +109,41 @@ public sealed class SettingsPageTests : IDisposable
         }
     }
 
+    [AvaloniaFact]
+    public async Task DuplicatingAStock_TagsTheCopyWithItsAccountNameOnce()
+    {
+        var connections = _db.Get<StockConnectionsViewModel>();
+        var page = new StockConnectionsView { DataContext = connections };
+        var window = Show(page);
+        try
+        {
+            Click(window, page.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "Shutterstock"));
+            Field(page, "Login").Text = "valdazo";
+            Field(page, "Password").Text = "valdazo-upload";
+            Click(window, ButtonWith(page, "Save"));
+            await connections.Form!.CommitCommand.ExecutionTask!;
+            var original = connections.Form!;
+            Click(window, ButtonWith(page, "Duplicate"));
+            await original.DuplicateCommand.ExecutionTask!;
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "Copy: Account 2");
+            foreach (var connection in _db.Get<StockConnectionStore>().Current.Connections)
+                await _db.Get<StockCredentialQueue>().RemoveAsync(connection.Id);
+        }
+        finally
+        {
+            window.Close();
+        }
+    }
+
     /// <summary>
     /// Tests the server against the local FTP server of .ci/servers.sh: the form's test line says
     /// how the test went, naming the step a failure stopped at.
     /// </summary>
     [AvaloniaTheory]
     [InlineData("", ": OK", false)]
-    [InlineData("-wrong", ": failed at signing in", true)]
+    [InlineData("-wrong", ": failed at signing in. ", true)]
     public async Task TestingTheConnection_ShowsTheResultInTheForm(string passwordSuffix, string expected, bool failed)
     {
         var server = File.ReadAllLines(Environment.GetEnvironmentVariable("VALDAZO_SERVERS_ENV") ?? "/tmp/valdazo-servers.env")

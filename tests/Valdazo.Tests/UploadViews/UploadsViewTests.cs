@@ -25,6 +25,8 @@ public class UploadsViewTests
         var month = Shown(view).SelectMany(t => t.Inlines ?? []).OfType<Run>().Select(r => r.Text);
         Assert.Contains(vm.Months.Single().Name, month);
         Assert.Contains("✓", Shown(view).Select(t => t.Text));
+        // Each stock's bar stays inside its cell of the row.
+        Assert.All(view.GetVisualDescendants().OfType<ProgressBar>(), bar => Assert.InRange(bar.Bounds.Width, 1, ((Control)bar.Parent!).Bounds.Width));
         var text = LocalizationService.Instance.Text;
         Assert.NotNull(Button(view, text.Format("Uploads_RetryFormat", 1)));
 
