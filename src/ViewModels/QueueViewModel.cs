@@ -640,7 +640,7 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
         // The stage is switched only when the folder actually opened.
         if (await TryOpenDirectoryAsync(folderPath))
         {
-            ShowStage(stage);
+            await SelectStage(stage);
         }
     }
 

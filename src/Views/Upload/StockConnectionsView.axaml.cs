@@ -893,9 +893,9 @@ public partial class StockConnectionsView : UserControl
         var details = new StackPanel { Spacing = 1 };
         row.Children.Add(details);
 
-        // LastChildFill is off so the edited tag docks left like the others and does not stretch
-        // over the rest of the header.
-        var header = new DockPanel { LastChildFill = false };
+        // The tags dock right and are measured first, so they keep their full text and the name,
+        // the last child, fills what is left and trims. Left alignment keeps them beside the name.
+        var header = new DockPanel { HorizontalAlignment = HorizontalAlignment.Left };
         details.Children.Add(header);
 
         var name = new TextBlock
@@ -904,13 +904,11 @@ public partial class StockConnectionsView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        DockPanel.SetDock(name, Dock.Left);
         name.Bind(TextBlock.TextProperty, new Binding("Title"));
         name.Bind(TextBlock.ForegroundProperty, name.GetResourceObservable("InkBrush"));
-        header.Children.Add(name);
 
         var label = new Border { Margin = new Thickness(6, 0, 0, 0) };
-        DockPanel.SetDock(label, Dock.Left);
+        DockPanel.SetDock(label, Dock.Right);
         label.Classes.Add("tag");
         label.Classes.Add("accent");
         // The label tag is hidden when AccountTag is null or empty, so no empty accent pill shows.
@@ -918,10 +916,9 @@ public partial class StockConnectionsView : UserControl
         var labelText = new TextBlock();
         labelText.Bind(TextBlock.TextProperty, new Binding("AccountTag"));
         label.Child = labelText;
-        header.Children.Add(label);
 
         var edited = new Border { Margin = new Thickness(6, 0, 0, 0) };
-        DockPanel.SetDock(edited, Dock.Left);
+        DockPanel.SetDock(edited, Dock.Right);
         edited.Classes.Add("tag");
         edited.Bind(Visual.IsVisibleProperty, new Binding("IsEdited"));
         var editedText = new TextBlock();
@@ -930,6 +927,8 @@ public partial class StockConnectionsView : UserControl
         ApplyValue(editedText, TextBlock.TextProperty, new LocalizeExtension("Stocks_TagEdited").ProvideValue(null!));
         edited.Child = editedText;
         header.Children.Add(edited);
+        header.Children.Add(label);
+        header.Children.Add(name);
 
         var login = new TextBlock
         {

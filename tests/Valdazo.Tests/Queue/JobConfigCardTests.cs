@@ -37,8 +37,10 @@ public class JobConfigCardTests
         Assert.Contains("Italy", country.ItemsSource!.Cast<string>());
     }
 
-    [AvaloniaFact]
-    public async Task Switching_to_the_upload_stage_hands_the_cards_editorial_switch_to_the_upload_plan()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)] // the Uploads page's Open on the folder that is already open
+    public async Task Switching_to_the_upload_stage_hands_the_cards_editorial_switch_to_the_upload_plan(bool reopen)
     {
         await using var ws = new QueueWorkspace();
         await ws.MakeAsync("beach.jpg");
@@ -46,7 +48,7 @@ public class JobConfigCardTests
         var window = ws.Show(new JobConfigCard { DataContext = ws.Queue });
 
         window.GetVisualDescendants().OfType<ToggleSwitch>().Single().IsChecked = true;
-        await ws.Queue.SelectStageCommand.ExecuteAsync(WorkspaceStage.Upload);
+        await (reopen ? ws.Queue.OpenAsync(ws.Folder, WorkspaceStage.Upload) : ws.Queue.SelectStageCommand.ExecuteAsync(WorkspaceStage.Upload));
 
         // The plan reads the folder's saved config.
         Assert.True((await ws.Services.GetRequiredService<IFolderConfigService>().LoadAsync(ws.Folder))!.IsEditorial);

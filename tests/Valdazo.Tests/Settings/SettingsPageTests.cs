@@ -138,6 +138,44 @@ public sealed class SettingsPageTests : IDisposable
     }
 
     /// <summary>
+    /// Edited second Shutterstock accounts whose login or connection failed: in every language
+    /// their rows show the account and Edited tags whole beside the status, the name giving way.
+    /// </summary>
+    [AvaloniaFact]
+    public void StockRows_ShowTheirTagsWholeBesideAFailedTest()
+    {
+        StockConnection Shutterstock(string account) => new()
+        {
+            Id = Guid.NewGuid(), PresetId = "shutterstock", Name = "Shutterstock", AccountName = account,
+            HasCredentials = true, Overrides = new(Host: "127.0.0.1")
+        };
+        var store = _db.Get<StockConnectionStore>();
+        store.Update(settings => settings with { Connections = [Shutterstock(""), Shutterstock("Account 2"), Shutterstock("Account 3")] });
+        foreach (var connection in store.Current.Connections)
+            store.TrySetLastTest(connection.Id, new StockConnectionTest(DateTimeOffset.Now, ConnectionTestOutcome.Failed,
+                connection.AccountName == "Account 2" ? ConnectionTestStep.Login : ConnectionTestStep.Connect, null), store.TestRevision(connection.Id));
+        try
+        {
+            foreach (var language in new[] { "en", "de", "pl", "ru", "uk" })
+            {
+                LocalizationService.Instance.SetLanguage(language);
+                var page = new StockConnectionsView { DataContext = _db.Get<StockConnectionsViewModel>() };
+                var window = Show(page);
+                var tags = page.GetVisualDescendants().OfType<ListBox>().SelectMany(list => list.GetVisualDescendants()).OfType<TextBlock>()
+                    .Where(t => t.IsEffectivelyVisible && t.Parent is Border border && border.Classes.Contains("tag")).ToList();
+
+                Assert.Equal(5, tags.Count);
+                Assert.All(tags, t => Assert.True(t.TextLayout.Width <= t.Bounds.Width + 0.5, $"{language}: {t.Text} is cut"));
+                window.Close();
+            }
+        }
+        finally
+        {
+            LocalizationService.Instance.SetLanguage("en");
+        }
+    }
+
+    /// <summary>
     /// Tests the server against the local FTP server of .ci/servers.sh: the form's test line says
     /// how the test went, naming the step a failure stopped at.
     /// </summary>
