@@ -247,10 +247,10 @@ public sealed class AuthService : IAuthService, INotifyPropertyChanged
                 _state = next;
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
-                // Any failure, including network errors, ends the session and clears stored
-                // tokens.
+                // Any failure other than the caller cancelling, including network errors, ends the
+                // session and clears stored tokens.
                 _logger.LogWarning(ex, "Refresh failed, forcing local logout");
                 await _store.ClearAsync();
                 _state = null;
