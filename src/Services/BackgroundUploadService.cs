@@ -255,6 +255,11 @@ public sealed class BackgroundUploadService
                     await ctx.SaveChangesAsync(ct);
                     return;
                 }
+                catch (Exception refreshEx) when (refreshEx is not OperationCanceledException)
+                {
+                    // A failed refresh falls through to the standard backoff below.
+                    _logger.LogWarning(refreshEx, "Failed to refresh upload link for local job {JobId}", job.Id);
+                }
             }
             // fall through to standard backoff once retry budget is exhausted
         }
