@@ -278,8 +278,8 @@ public sealed class ExifToolService  :
 				}
 				catch (OperationCanceledException) when (ct.IsCancellationRequested)
 				{
-					// On shutdown only the current request is cancelled. Requests still in the
-					// queue are never completed by this loop.
+					// On shutdown the current request is cancelled here. Requests still in the
+					// queue are cancelled when the loop exits.
 					request.Cancel(ct);
 					KillProcess();
 					return;
@@ -297,6 +297,13 @@ public sealed class ExifToolService  :
 		}
 		catch (OperationCanceledException)
 		{
+		}
+		finally
+		{
+			while (_queue.Reader.TryRead(out var pending))
+			{
+				pending.Cancel(ct);
+			}
 		}
 	}
 
