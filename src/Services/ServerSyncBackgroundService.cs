@@ -43,9 +43,9 @@ public sealed class ServerSyncBackgroundService : BackgroundService
                 int applied = await _apply.ApplyPendingAsync(stoppingToken).ConfigureAwait(false);
                 didWork = polled > 0 || applied > 0;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
-                // Only cancellation stops the loop; any other exception is logged and the loop
+                // Only host shutdown stops the loop; any other exception is logged and the loop
                 // keeps running.
                 break;
             }
