@@ -104,7 +104,7 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
 
             Bitmap? bmp = null;
             // Cancellation ends only this request; any other failure leaves bmp null, and OnReady
-            // may then be called with null despite the non-null signature.
+            // is then not called.
             try { bmp = await LoadOrGenerateAsync(req.FilePath, req.IsVideo, req.Ct); }
             catch (OperationCanceledException) { continue; }
             catch { /* file illeggibile, ignoriamo */ }
@@ -114,7 +114,7 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
             if (bmp is not null)
                 PutInMemoryCache(req.FilePath, bmp);
 
-            if (req.Ct.IsCancellationRequested)
+            if (bmp is null || req.Ct.IsCancellationRequested)
                 continue;
 
             // Callbacks run on the UI thread; cancellation is checked again there because the
