@@ -75,10 +75,20 @@ public sealed class SshNetSftpTransport : IUploadTransport, IAsyncDisposable
         await client.ConnectAsync(ct);
     }
 
-    public Task EnsureDirectoryAsync(string remoteDir, CancellationToken ct)
+    public async Task EnsureDirectoryAsync(string remoteDir, CancellationToken ct)
     {
         SftpClient client = Client();
-        return client.ChangeDirectoryAsync(remoteDir, ct);
+        string current = remoteDir.StartsWith('/') ? "/" : string.Empty;
+        foreach (string part in remoteDir.Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            current = current.Length == 0 || current.EndsWith('/') ? current + part : current + "/" + part;
+            if (!await client.ExistsAsync(current, ct))
+            {
+                await client.CreateDirectoryAsync(current, ct);
+            }
+        }
+
+        await client.ChangeDirectoryAsync(remoteDir, ct);
     }
 
     public async Task<UploadResult> UploadAsync(string localPath, string remotePath,
