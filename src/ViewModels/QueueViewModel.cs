@@ -570,6 +570,7 @@ public partial class QueueViewModel : ObservableObject, IFolderWorkspace
             _logger.LogError(ex, "Failed to start background processing");
             _notifications.Show(_texts.Text["Queue_NotificationBackgroundFailedTitle"], ex.Message, NotificationType.Error);
             Progress = QueueProgress.Ready;
+            ShowRunning(false);
             // Refreshing after a failure shows whatever state the catalog recorded for the files.
             await RefreshFileRowsFromCatalogAsync();
         }
