@@ -84,8 +84,11 @@ public sealed class FluentFtpTransport : IUploadTransport, IAsyncDisposable
         await client.Connect(ct);
     }
 
-    public Task EnsureDirectoryAsync(string remoteDir, CancellationToken ct) =>
-        Client().SetWorkingDirectory(remoteDir, ct);
+    public async Task EnsureDirectoryAsync(string remoteDir, CancellationToken ct)
+    {
+        await Client().CreateDirectory(remoteDir, ct);
+        await Client().SetWorkingDirectory(remoteDir, ct);
+    }
 
     /// <summary>
     /// Sends one file, with a positive signal of what the connection should

@@ -15,7 +15,7 @@ public interface IUploadTransport : IAsyncDisposable
     Task ConnectAsync(CancellationToken ct);
 
     /// <summary>
-    /// Makes <paramref name="remoteDir"/> the working directory.
+    /// Creates <paramref name="remoteDir"/> where it is missing and makes it the working directory.
     /// </summary>
     Task EnsureDirectoryAsync(string remoteDir, CancellationToken ct);
 
