@@ -95,6 +95,27 @@ public sealed class UploadEngineTests
             (failed.Outcome, failed.Step, failed.ErrorKind));
     }
 
+    [AvaloniaTheory]
+    [InlineData(UploadProtocol.Ftp)]
+    [InlineData(UploadProtocol.Sftp)]
+    public async Task The_connection_test_creates_a_missing_remote_folder(UploadProtocol protocol)
+    {
+        await using var host = new UploadHost();
+        var id = await host.AddConnectionAsync(null, protocol, UploadHost.Password);
+        var key = protocol.ToString().ToUpperInvariant();
+        var missing = $"new-{Guid.NewGuid():N}";
+        var remoteDir = $"{UploadHost.Servers[$"VALDAZO_{key}_DIR"]}/{missing}/photos";
+        host.Get<StockConnectionEditor>().SetOverrides(id, new StockConnectionOverrides(protocol, UploadHost.Servers["VALDAZO_SERVER_HOST"],
+            int.Parse(UploadHost.Servers[$"VALDAZO_{key}_PORT"]), PhotoDir: remoteDir, VideoDir: remoteDir));
+
+        var result = await host.Get<IStockConnectionTester>().TestAsync(id);
+
+        var created = Path.Combine(UploadHost.Servers["VALDAZO_UPLOAD_DIR"], key.ToLowerInvariant(), missing);
+        Assert.True(Directory.Exists(Path.Combine(created, "photos")));
+        Directory.Delete(created, recursive: true);
+        Assert.Equal(ConnectionTestOutcome.Ok, result.Outcome);
+    }
+
     [AvaloniaFact]
     public async Task A_wrong_password_stops_the_account_and_the_corrected_login_sends_the_files()
     {
