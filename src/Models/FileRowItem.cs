@@ -111,7 +111,7 @@ public partial class FileRowItem : ObservableObject
 
     /// <summary>
     /// Character count text for the length indicator; "—" until the row has generated metadata
-    /// (requirement: no count and no metric before generation).
+    /// (no count and no metric before generation).
     /// </summary>
     public string TitleLengthText => HasGeneratedMetadata ? TitleLength.ToString() : "—";
 
@@ -119,7 +119,7 @@ public partial class FileRowItem : ObservableObject
         HasGeneratedMetadata ? DescriptionLength.ToString() : "—";
 
     /// <summary>
-    /// Ok / Warning / Exceeded. Requirements: no severity before generation, no warning at
+    /// Ok / Warning / Exceeded: no severity before generation, no warning at
     /// exactly the limit, Warning within limit+5, Exceeded above (and always above 200).
     /// </summary>
     public LengthSeverity TitleLengthSeverity =>

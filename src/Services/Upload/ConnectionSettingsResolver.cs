@@ -13,7 +13,7 @@ public static class ConnectionSettingsResolver
     public static ConnectionDefaults DefaultsOf(StockPreset? preset) =>
         preset?.Defaults ?? ConnectionDefaults.CustomServer;
 
-    /// <summary>A retired service no longer takes new material (§4.1).</summary>
+    /// <summary>A retired service no longer takes new material.</summary>
     public static bool AcceptsUploads(StockPreset? preset) => preset is not { Retired: true };
 
     /// <summary>
@@ -148,7 +148,7 @@ public static class ConnectionSettingsResolver
     }
 }
 
-/// <summary>Which of the four states a connection card shows (§4.2, §4.3).</summary>
+/// <summary>Which of the four states a connection card shows.</summary>
 public static class ConnectionStatusRules
 {
     /// <summary>

@@ -14,7 +14,7 @@ public sealed record ArchiveView(
     IReadOnlyList<ArchiveMonth> Months);
 
 /// <summary>
-/// Pure archive logic (SPEC §9.4): which folders are archived (finished and no longer
+/// Pure archive logic: which folders are archived (finished and no longer
 /// needing attention) and how they are grouped by year/month with file counts. Pure
 /// function of the queue; year/month bucketing uses the active home zone, the same
 /// policy as the History filter perspective.

@@ -13,7 +13,7 @@ namespace Valdazo.Services.Upload;
 /// for each destination account that has queued slots, and finishes the sessions
 /// that have nothing left to send. The actual transfers live in
 /// UploadAccountWorker. On stop it cancels the workers and puts every upload that
-/// did not finish back in the queue (Requirement 9.5).
+/// did not finish back in the queue.
 /// </summary>
 public sealed class UploadOrchestrator : BackgroundService
 {
@@ -110,7 +110,7 @@ public sealed class UploadOrchestrator : BackgroundService
     {
         // After a crash or a forced close, the sessions that were left Running
         // are interrupted and the slots that were left Uploading go back to the
-        // queue (Requirement 10.5).
+        // queue.
         try
         {
             // Recovery finishes before the events are hooked and the loop starts, so no pass sees
@@ -138,13 +138,13 @@ public sealed class UploadOrchestrator : BackgroundService
         _store.LoadFailedCleared -= OnSettingsLoadFailedCleared;
 
         // Every transfer is cancelled, and every upload that did not finish goes
-        // back to the queue (Requirement 9.5).
+        // back to the queue.
         await Task.Run(StopWorkersAndInterruptAsync, CancellationToken.None).ConfigureAwait(false);
 
         await base.StopAsync(cancellationToken).ConfigureAwait(false);
     }
 
-    /// Interrupts the journal left behind by a previous run (Requirement 10.5).
+    /// Interrupts the journal left behind by a previous run.
     internal async Task RecoverAsync(CancellationToken ct)
     {
         var (sessions, records, affected) = await InterruptJournalAsync(ct).ConfigureAwait(false);
@@ -163,7 +163,7 @@ public sealed class UploadOrchestrator : BackgroundService
     }
 
     /// Stops the workers, gives them StopTimeout to finish, and interrupts
-    /// whatever is left (Requirement 9.5).
+    /// whatever is left.
     private async Task StopWorkersAndInterruptAsync()
     {
         // Cancelling first makes the loop and every worker's token stop before their Done tasks
@@ -319,7 +319,7 @@ public sealed class UploadOrchestrator : BackgroundService
     }
 
     /// Null when the destinations could not be listed: a failure must not be
-    /// mistaken for an empty set of destinations (Requirement 4.6).
+    /// mistaken for an empty set of destinations.
     private async Task<IReadOnlyList<EffectiveConnectionSettings>?> TryGetDestinationsAsync(CancellationToken ct)
     {
         try
@@ -423,7 +423,7 @@ public sealed class UploadOrchestrator : BackgroundService
 
     /// <summary>
     /// Puts back in the queue the slots left Uploading for an account that has no
-    /// live worker in this orchestrator (Requirement 10.5), and refreshes their
+    /// live worker in this orchestrator, and refreshes their
     /// folders.
     /// </summary>
     private async Task RequeueOrphanedUploadsAsync(CancellationToken ct)
@@ -576,7 +576,7 @@ public sealed class UploadOrchestrator : BackgroundService
 
     /// <summary>
     /// Drops the queued slots of removed destinations and then tries to finish
-    /// every running session (Requirement 9.3, 10.1). The workers never do this:
+    /// every running session. The workers never do this:
     /// each one only sees its own slots.
     /// </summary>
     internal async Task FinishSessionsAsync(CancellationToken ct)
@@ -649,7 +649,7 @@ public sealed class UploadOrchestrator : BackgroundService
         if (keepOpen)
         {
             // With automatic uploads on, the files that became ready join the
-            // open session instead of the session ending (Requirement 8.1).
+            // open session instead of the session ending.
             var appended = plan.Files.Where(f => f.HasReady).Select(f => f.FileName).ToList();
             if (appended.Count > 0)
             {
@@ -664,7 +664,7 @@ public sealed class UploadOrchestrator : BackgroundService
 
         // The session is not done while it still has queued or running slots, or,
         // with automatic uploads on, while files of the folder are still being
-        // described (Requirement 8.1, 9.1, 9.3).
+        // described.
         if (await ctx.UploadRecords.AnyAsync(
                 r => r.SessionId == sessionId && (r.State == UploadRecordState.Queued || r.State == UploadRecordState.Uploading), ct)
             || (keepOpen && plan.DescribingCount > 0))
@@ -701,7 +701,7 @@ public sealed class UploadOrchestrator : BackgroundService
     }
 
     /// Shows how many files of the session were uploaded, to how many stocks, and
-    /// how many failed (Requirement 9.6, 23.6).
+    /// how many failed.
     private async Task ShowFinishedToastAsync(ValdazoDbContext ctx, int sessionId)
     {
         var uploaded = await ctx.UploadRecords.AsNoTracking()

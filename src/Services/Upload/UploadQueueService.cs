@@ -20,7 +20,7 @@ namespace Valdazo.Services.Upload;
 /// and then lets the engine (<see cref="UploadRuntime"/>) do the actual uploading in the
 /// background. The queue items themselves (<see cref="UploadRecord"/>) stay a flat,
 /// account-bucketed fact the engine consumes; the run gives them a name, a pause state,
-/// and a history of past runs (DEC-012).
+/// and a history of past runs.
 ///
 /// None of this is fire-and-forget server work: a command's only job is to put the
 /// database into the right state and wake the loop.
@@ -36,7 +36,7 @@ public sealed class UploadQueueService(
 
     /// <summary>
     /// Queues every Ready slot of the folder: creates one queue record per account
-    /// bucket and file. Buckets whose connection is gone are skipped (DEC-005).
+    /// bucket and file. Buckets whose connection is gone are skipped.
     /// </summary>
     /// <param name="fileNames">null = every file; otherwise only these files.</param>
     public Task<int> StartAsync(
@@ -84,7 +84,7 @@ public sealed class UploadQueueService(
 
     /// <summary>
     /// Add the folder's Ready slots (in the given files) to the open run as plain queue
-    /// items, without changing the run's state — the clipboard-monitoring path (DEC-013):
+    /// items, without changing the run's state — the clipboard-monitoring path:
     /// new images land on the same run, so it keeps uploading and holds new ones for the
     /// next run once finished (slots already queued there are left alone). A no-op when
     /// the folder has no open run.
@@ -214,7 +214,7 @@ public sealed class UploadQueueService(
     public Task<int> RetryUndismissedAsync(string folderPath, CancellationToken ct = default)
         => RequeueAsync(folderPath, IsFailed, (folder, plan) =>
         {
-            // Both sides compared on account ids (DEC-005): a re-added connection is the
+            // Both sides compared on account ids: a re-added connection is the
             // same account.
             var enabledKeys = new HashSet<string>(StringComparer.Ordinal);
             // plan.Targets and plan.TargetSummaries are read by the same index, so they must stay
@@ -246,7 +246,7 @@ public sealed class UploadQueueService(
 
     /// <summary>
     /// Chooses the records whose slot is among the given slot keys and passes
-    /// <paramref name="planned"/> — matched by account (DEC-005) and file name.
+    /// <paramref name="planned"/> — matched by account and file name.
     /// </summary>
     private static Func<UploadRecord, bool> PlannedSlotsChooser(
         UploadPlan plan, IReadOnlyCollection<UploadSlotKey> slots, Func<UploadSlot, bool> planned)
@@ -456,7 +456,7 @@ public sealed class UploadQueueService(
         }, ct);
 
     /// <summary>
-    /// Dismisses the folder's failure banner (DEC-007). Nothing is deleted — the failed
+    /// Dismisses the folder's failure banner. Nothing is deleted — the failed
     /// records stay with their reasons as history, and reappear in a later banner if new
     /// failures happen.
     /// </summary>
@@ -470,7 +470,7 @@ public sealed class UploadQueueService(
     /// <summary>
     /// Turns one account's upload to this folder on or off, for good. Turning it off
     /// also removes the queued work it hadn't started; turning it on puts it back in the
-    /// next run (DEC-010).
+    /// next run.
     /// </summary>
     public Task SetConnectionEnabledAsync(
         string folderPath, Guid connectionId, bool enabled, CancellationToken ct = default)

@@ -51,7 +51,7 @@ public sealed record ArchiveChip(
 /// no provider call, no file contents. DISCOVERED is derived in the UI by diffing this against a live
 /// Graph page; it never lives here, because it is the only state that needs the network.
 ///
-/// Per ADR-0022 (three states) and ADR-0025 (no listable folders, no per-file scans).
+/// Three states; no listable folders, no per-file scans.
 /// </summary>
 public sealed record FolderJournalFacts(
     /// <summary>
@@ -60,11 +60,11 @@ public sealed record FolderJournalFacts(
     /// </summary>
     string FolderPath,
     /// <summary>
-    /// Non-null exactly when an Upload is open for this folder — the row's run state (ADR-0022).
+    /// Non-null exactly when an Upload is open for this folder — the row's run state.
     /// </summary>
     UploadSessionState? OpenState,
     /// <summary>
-    /// Why the open run is paused (ADR-0024).
+    /// Why the open run is paused.
     /// </summary>
     UploadPauseReason? PauseReason,
     /// <summary>
@@ -82,7 +82,7 @@ public sealed record FolderJournalFacts(
     int JournalFileCount,
     /// <summary>
     /// Per-account tally from manifests alone. Spans every TargetConnection the user
-    /// has a saved folder mapping for (per ADR-0025), not just the one obtained token. Keyed by
+    /// has a saved folder mapping for, not just the one obtained token. Keyed by
     /// <see cref="TargetProgress.AccountKey"/> — stable provider account id, falling back to
     /// <c>EmailAddress:&lt;normalised-email&gt;</c> when no provider id is known (personal Graph v1
     /// for a managed account, a legacy row not yet re-consented) so two rows for one account

@@ -17,9 +17,9 @@ public sealed record UploadFooter(string Text, bool ShowAddToUpload, string AddT
 /// in the current language, what the footer says, and what the stock summary reads.</summary>
 /// <remarks>
 /// Everything here is a function of view-model state — no window, no patch, no database, no network.
-/// That is the point: a button whose label and behaviour can disagree (the production bug this
-/// prevents) must be decided in one place the tests can drive, with and without a picture on
-/// screen. If a new rule wants the window or a display setting, it does not belong here.
+/// That is the point: a button whose label and behaviour can disagree must be decided in one place
+/// the tests can drive, with and without a picture on screen. If a new rule wants the window or a
+/// display setting, it does not belong here.
 /// </remarks>
 public static class UploadActionRules
 {

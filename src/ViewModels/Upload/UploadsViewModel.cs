@@ -279,9 +279,8 @@ public sealed partial class UploadsViewModel : ObservableObject, IDisposable
         {
             // The service changed this folder's state whatever that state is now.
             MarkDirty(folderPath);
-            // Passes true, unlike the event handlers, which pass false; the shown code does not
-            // say what the flag does inside the refresher.
-            _refresher?.Request(true);
+            // Re-read at once, unlike the event handlers, which let the refresher coalesce.
+            _refresher?.Request(immediate: true);
         }
     }
 
