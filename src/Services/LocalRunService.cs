@@ -136,7 +136,7 @@ public sealed class LocalRunService
             .Include(run => run.Jobs)
             .Where(run => run.FolderId == folder.Id && CancellableStatuses.Contains(run.Status))
             .ToListAsync(ct);
-        var paths = new List<string>();
+        var cancelledRunIds = new List<string>();
         foreach (var run in runs)
         {
             run.Status = LocalRunStatus.Cancelled;
@@ -157,13 +157,13 @@ public sealed class LocalRunService
                 }
                 job.UpdatedAt = DateTime.UtcNow;
             }
-            paths.Add(run.Id);
+            cancelledRunIds.Add(run.Id);
         }
         await ctx.SaveChangesAsync(ct);
         // Notifications go out after the single save, so a failed save announces nothing.
-        foreach (var path in paths)
+        foreach (var runId in cancelledRunIds)
         {
-            _broadcaster.Notify(new RunStatusChange(folder.Id, path));
+            _broadcaster.Notify(new RunStatusChange(folder.Id, runId));
         }
         return runs.Where(run => run.ServerRunId is not null).Select(run => run.ServerRunId!).ToList();
     }

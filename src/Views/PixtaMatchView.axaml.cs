@@ -22,7 +22,7 @@ public partial class PixtaMatchView : UserControl
         InitializeComponent();
         // Each ambiguity is drawn by the code-built card below; the cards' builders read no service.
         AmbiguityList.ItemTemplate = new FuncDataTemplate<PixtaAmbiguityViewModel>(
-            (_, _) => (Control)XamlClosure_12.Build_2(null!));
+            (_, _) => (Control)AmbiguityCardBuilder.Build(null!));
     }
 
     /// <summary>
@@ -47,13 +47,13 @@ public partial class PixtaMatchView : UserControl
         }
     }
 
-    private partial class XamlClosure_12
+    private class AmbiguityCardBuilder
     {
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var card = new Border
             {
-                Background = new ImmutableSolidColorBrush(4294967295u),
+                Background = new ImmutableSolidColorBrush(Colors.White),
                 Padding = new Thickness(14.0, 12.0, 14.0, 4.0),
                 Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
             };
@@ -136,7 +136,7 @@ public partial class PixtaMatchView : UserControl
             var candidates = new ItemsControl
             {
                 ItemTemplate = new FuncDataTemplate<PixtaCandidateViewModel>(
-                    (_, _) => (Control)ContentBuilder.BuildContent(serviceProvider))
+                    (_, _) => (Control)CandidateOptionBuilder.Build(serviceProvider))
             };
             candidates.Bind(ItemsControl.ItemsSourceProperty, new Binding("Candidates"));
             content.Children.Add(candidates);
@@ -157,14 +157,14 @@ public partial class PixtaMatchView : UserControl
     }
 
     // Modèle d'une option de filtre : radio groupé + code, titre et description
-    private class ContentBuilder
+    private class CandidateOptionBuilder
     {
         /// <summary>
         /// Bindings resolve by name against the radio's inherited data context, so renaming
         /// GroupName, IsChosen, SourcePath, Title or KeywordsPreview on the candidate model breaks them
         /// silently.
         /// </summary>
-        public static object BuildContent(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var radio = new RadioButton
             {
@@ -172,23 +172,23 @@ public partial class PixtaMatchView : UserControl
             };
             // Options sharing a GroupName uncheck each other when one is picked.
             radio.Bind(RadioButton.GroupNameProperty, new Binding("GroupName"));
-            // TwoWay writes the user's pick back to IsSelected.
+            // TwoWay writes the user's pick back to IsChosen.
             radio.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChosen") { Mode = BindingMode.TwoWay });
             radio.Margin = new Thickness(0, 0, 0, 8);
 
             var panel = new StackPanel { Spacing = 3 };
             radio.Content = panel;
 
-            var code = new TextBlock();
-            panel.Children.Add(code);
-            code.Bind(TextBlock.TextProperty, new Binding("SourcePath"));
+            var sourcePath = new TextBlock();
+            panel.Children.Add(sourcePath);
+            sourcePath.Bind(TextBlock.TextProperty, new Binding("SourcePath"));
             // Without a current application or a FontFamily resource under that key, the default
             // font stays.
             if (Application.Current?.TryFindResource("JetBrainsMono", out var font) == true && font is FontFamily mono)
-                code.FontFamily = mono;
-            code.FontSize     = 11;
-            code.Foreground   = new ImmutableSolidColorBrush(0xFF6B6F7A);
-            code.TextTrimming = TextTrimming.CharacterEllipsis;
+                sourcePath.FontFamily = mono;
+            sourcePath.FontSize     = 11;
+            sourcePath.Foreground   = new ImmutableSolidColorBrush(0xFF6B6F7A);
+            sourcePath.TextTrimming = TextTrimming.CharacterEllipsis;
 
             var title = new TextBlock();
             panel.Children.Add(title);
@@ -197,12 +197,12 @@ public partial class PixtaMatchView : UserControl
             title.Foreground   = new ImmutableSolidColorBrush(0xFF0E0F12);
             title.TextWrapping = TextWrapping.Wrap;
 
-            var description = new TextBlock();
-            panel.Children.Add(description);
-            description.Bind(TextBlock.TextProperty, new Binding("KeywordsPreview"));
-            description.FontSize     = 11;
-            description.Foreground   = new ImmutableSolidColorBrush(0xFF9BA0AF);
-            description.TextTrimming = TextTrimming.CharacterEllipsis;
+            var keywordsPreview = new TextBlock();
+            panel.Children.Add(keywordsPreview);
+            keywordsPreview.Bind(TextBlock.TextProperty, new Binding("KeywordsPreview"));
+            keywordsPreview.FontSize     = 11;
+            keywordsPreview.Foreground   = new ImmutableSolidColorBrush(0xFF9BA0AF);
+            keywordsPreview.TextTrimming = TextTrimming.CharacterEllipsis;
 
             return radio;
         }

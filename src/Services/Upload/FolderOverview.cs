@@ -34,13 +34,13 @@ public static class UploadOverviewBuilder
 	public static FolderOverview Build(FolderJournalFacts facts, UploadPlan plan)
 	{
 		// A slot counts as failed on a target only while its failure is still undismissed.
-		bool FileNotDismissed(int targetIndex, FileUploadPlan file) =>
+		bool HasUndismissedFailure(int targetIndex, FileUploadPlan file) =>
 			file.Slots[targetIndex].State == SlotState.Failed
 			&& facts.UndismissedFailures.Contains(new FailedSlot(plan.Targets[targetIndex].AccountKey, file.FileName));
 
 		// A file is retryable when any enabled target holds an undismissed failure for it.
 		bool FileHasRetryable(FileUploadPlan f) =>
-			Enumerable.Range(0, plan.Targets.Count).Any(i => plan.TargetSummaries[i].Enabled && FileNotDismissed(i, f));
+			Enumerable.Range(0, plan.Targets.Count).Any(i => plan.TargetSummaries[i].Enabled && HasUndismissedFailure(i, f));
 
 		// Loop rows: every plan target that is enabled and owns work in this folder, in list order.
 		List<TargetProgress> targetRows = [];
@@ -56,7 +56,7 @@ public static class UploadOverviewBuilder
 			UploadTarget target = plan.Targets[i];
 			// Disabled targets skipped above never get a row, so their failures only reach
 			// failedFiles, never a row's count.
-			int targetFailedFiles = plan.Files.Count(f => FileNotDismissed(i, f));
+			int targetFailedFiles = plan.Files.Count(f => HasUndismissedFailure(i, f));
 			targetRows.Add(new TargetProgress(
 				target.ConnectionId, target.AccountKey, target.DisplayName, target.Initials, target.AccountName,
 				summary.Uploaded, summary.Eligible, targetFailedFiles));

@@ -165,11 +165,11 @@ public static class UploadErrorClassifier
 
             // With CompletionCode "550" the prefix becomes "Code: 550 Message: ", and only the
             // text after it is kept.
-            string withoutPrefix = prefix
+            string expandedPrefix = prefix
                 .Replace("{0}", command.CompletionCode);
 
-            if (e.Message.StartsWith(withoutPrefix, StringComparison.Ordinal))
-                return e.Message[withoutPrefix.Length..];
+            if (e.Message.StartsWith(expandedPrefix, StringComparison.Ordinal))
+                return e.Message[expandedPrefix.Length..];
         }
 
         return e.Message;

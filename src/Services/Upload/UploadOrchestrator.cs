@@ -704,19 +704,19 @@ public sealed class UploadOrchestrator : BackgroundService
     /// how many failed.
     private async Task ShowFinishedToastAsync(ValdazoDbContext ctx, int sessionId)
     {
-        var uploaded = await ctx.UploadRecords.AsNoTracking()
+        var endedRecords = await ctx.UploadRecords.AsNoTracking()
             .Where(r => r.SessionId == sessionId
                 && (r.State == UploadRecordState.Uploaded || r.State == UploadRecordState.Failed))
             .Select(r => new { r.State, r.FileName, r.AccountKey })
             .ToListAsync();
 
-        var uploadedRecords = uploaded.Where(r => r.State == UploadRecordState.Uploaded).ToList();
+        var uploadedRecords = endedRecords.Where(r => r.State == UploadRecordState.Uploaded).ToList();
         // Counts are of distinct files and accounts: one file sent to three stocks counts as one
         // file and three stocks, e.g. two files each sent to three accounts give 2 files and 3
         // stocks.
         var fileCount = uploadedRecords.Select(r => r.FileName).Distinct(StringComparer.Ordinal).Count();
         var stockCount = uploadedRecords.Select(r => r.AccountKey).Distinct(StringComparer.Ordinal).Count();
-        var failedFileCount = uploaded
+        var failedFileCount = endedRecords
             .Where(r => r.State == UploadRecordState.Failed)
             .Select(r => r.FileName)
             .Distinct(StringComparer.Ordinal)

@@ -42,7 +42,7 @@ public sealed class UploadPlanService
         => BuildPlanAsync(folderPath, readDiskSizes: true, ct);
 
     /// <summary>
-    /// The plan with <see cref="PlannedFile.SizeOnDisk"/> left unset. Meant for callers that
+    /// The plan with <see cref="PlannerFile.SizeOnDisk"/> left unset. Meant for callers that
     /// match rows by path alone, where the disk read would be pure waste.
     /// </summary>
     public Task<UploadPlan> GetPlanWithoutDiskSizesAsync(

@@ -47,7 +47,7 @@ public static class UploadPlanner
         // Dot-files never surface as rows.
         var visibleFiles = input.Files.Where(f => !f.FileName.StartsWith('.')).ToList();
 
-        var fileSlots = new List<FileUploadPlan>(visibleFiles.Count);
+        var filePlans = new List<FileUploadPlan>(visibleFiles.Count);
 
         foreach (var file in visibleFiles)
         {
@@ -62,7 +62,7 @@ public static class UploadPlanner
 
             // HasReady and the counts only consider enabled accounts: a state that lives on a
             // hidden column must not light up anything.
-            fileSlots.Add(BuildFilePlan(file, slots, enabledByTarget, uploadedRecords));
+            filePlans.Add(BuildFilePlan(file, slots, enabledByTarget, uploadedRecords));
         }
 
         var summaries = new List<TargetUploadSummary>(input.Targets.Count);
@@ -71,20 +71,20 @@ public static class UploadPlanner
         {
             // Each summary takes the slot at the same index from every file, which relies on every
             // file having one slot per target in target order.
-            var slots = fileSlots.Select(f => f.Slots[index]).ToList();
+            var slots = filePlans.Select(f => f.Slots[index]).ToList();
             summaries.Add(Summarize(input.Targets[index], enabledByTarget[index], slots));
         }
 
-        var readyFiles = fileSlots.Count(f => f.HasReady);
+        var readyFiles = filePlans.Count(f => f.HasReady);
 
         var activeGenerationCount = visibleFiles.Count(f => f.InActiveGeneration);
 
-        var missingMetadata = fileSlots.Count(f => f.MetadataStatus != FileRowStatus.Saved);
+        var missingMetadata = filePlans.Count(f => f.MetadataStatus != FileRowStatus.Saved);
 
         return new UploadPlan(
             input.FolderPath,
             input.Targets,
-            fileSlots,
+            filePlans,
             summaries,
             readyFiles,
             activeGenerationCount,

@@ -136,7 +136,7 @@ public sealed class UploadQueueService(
             var folderId = folder.Id;
             var seen = new HashSet<(string Key, string File)>();
             var targets = new List<(string Key, string File)>();
-            var excluded = false;
+            var exclude = false;
 
             foreach (var (fileName, key, slot) in PlannedSlots(plan, slots))
             {
@@ -149,7 +149,7 @@ public sealed class UploadQueueService(
                 // excluded, every target is excluded. Only when all of them are already excluded
                 // does the call un-exclude them.
                 if (slot.State != SlotState.Excluded)
-                    excluded = true;
+                    exclude = true;
             }
 
             if (targets.Count == 0)
@@ -159,7 +159,7 @@ public sealed class UploadQueueService(
             await using var tx = await ctx.Database.BeginTransactionAsync(ct);
             foreach (var (key, file) in targets)
             {
-                if (excluded)
+                if (exclude)
                 {
                     // Queued work for the slot goes; a slot without any record keeps its
                     // exclusion as a row of its own.

@@ -57,7 +57,7 @@ public static class ConnectionPresentation
         var protocolLabel = protocol.ToString().ToUpperInvariant();
         // Without a host the line is the protocol alone. Otherwise it is protocol, separator and
         // host:port, with the port written in invariant culture.
-        var hostLine = host.Length == 0
+        var summary = host.Length == 0
             ? protocolLabel
             : $"{protocolLabel} · {host}:{port.ToString(CultureInfo.InvariantCulture)}";
 
@@ -86,7 +86,7 @@ public static class ConnectionPresentation
 
         // The resolved host fills HostLine, and the protocol-and-port line fills Summary.
         return new ConnectionLook(
-            Title(connection, preset, text), host, hostLine, edited, tag, kind);
+            Title(connection, preset, text), host, summary, edited, tag, kind);
     }
 
     public static string Title(StockConnection? connection, StockPreset? preset, UiText text)

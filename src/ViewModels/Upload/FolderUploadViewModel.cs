@@ -595,11 +595,11 @@ public sealed partial class FolderUploadViewModel : ObservableObject, IDisposabl
             {
                 // Inactive: only the uploaded percent is refreshed, without
                 // disk sizes. The full rebuild runs once the screen is active.
-                var counter = await _plans.GetPlanWithoutDiskSizesAsync(path, ct)
+                var planWithoutSizes = await _plans.GetPlanWithoutDiskSizesAsync(path, ct)
                     .ConfigureAwait(false);
                 // Checked on the UI thread: a cancelled rebuild must not overwrite a newer
                 // percent.
-                _postToUi(() => { if (!ct.IsCancellationRequested) ApplyUploadedPercent(path, counter); });
+                _postToUi(() => { if (!ct.IsCancellationRequested) ApplyUploadedPercent(path, planWithoutSizes); });
                 return;
             }
 

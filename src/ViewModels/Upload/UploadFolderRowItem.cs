@@ -188,8 +188,8 @@ public sealed partial class UploadFolderRowItem(string path) : ObservableObject
         var newBars = folder.Targets
             .Select(t =>
             {
-                var (name, fill, full, tip) = UploadOverviewText.Bar(t, stoppedAccountKeys.Contains(t.AccountKey), text);
-                return new TargetBarItem(name, fill, full, tip);
+                var (name, fill, isError, tip) = UploadOverviewText.Bar(t, stoppedAccountKeys.Contains(t.AccountKey), text);
+                return new TargetBarItem(name, fill, isError, tip);
             })
             .ToArray();
         // SequenceEqual compares the items pairwise with Equals and also compares the counts. Only
@@ -199,8 +199,8 @@ public sealed partial class UploadFolderRowItem(string path) : ObservableObject
         var newChips = folder.Chips
             .Select(c =>
             {
-                var (title, errorLine, tooltip) = UploadOverviewText.Chip(c, text);
-                return new ArchiveChipItem(title, errorLine, c.IsComplete, tooltip);
+                var (initials, badge, tooltip) = UploadOverviewText.Chip(c, text);
+                return new ArchiveChipItem(initials, badge, c.IsComplete, tooltip);
             })
             .ToArray();
         // Same rule as the bars: the chip list is replaced only when an item or the count differs.

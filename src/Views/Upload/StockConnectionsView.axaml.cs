@@ -1001,44 +1001,44 @@ public partial class StockConnectionsView : UserControl
     }
 
     /// <summary>
-    /// The chip's template is the Root border of RootBuilder, registered by name so the chip
+    /// The chip's template is the Root border of ChipRootBuilder, registered by name so the chip
     /// styles reach it.
     /// </summary>
     private static IControlTemplate CreateChipTemplate()
     {
         return new FuncControlTemplate<ToggleButton>((_, scope) =>
         {
-            var root = (Border)RootBuilder.BuildContent(EmptyServices);
+            var root = (Border)ChipRootBuilder.Build(EmptyServices);
             scope.Register("Root", root);
             return root;
         });
     }
 
-    private class RootBuilder
+    private class ChipRootBuilder
     {
         /// <summary>
         /// TemplateBindings resolve against the templated parent, so this tree only picks up
         /// its colours, frame, corners, padding and content when applied as a
         /// TemplatedControl's template.
         /// </summary>
-        public static object BuildContent(System.IServiceProvider _)
+        public static object Build(System.IServiceProvider _)
         {
-            Border rootInstance = new Border();
-            rootInstance.Name = "Root";
-            AvaloniaObjectExtensions.Bind(rootInstance, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
-            AvaloniaObjectExtensions.Bind(rootInstance, Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
-            AvaloniaObjectExtensions.Bind(rootInstance, Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
-            AvaloniaObjectExtensions.Bind(rootInstance, Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
+            Border root = new Border();
+            root.Name = "Root";
+            AvaloniaObjectExtensions.Bind(root, Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+            AvaloniaObjectExtensions.Bind(root, Border.BorderBrushProperty, new TemplateBinding(TemplatedControl.BorderBrushProperty));
+            AvaloniaObjectExtensions.Bind(root, Border.BorderThicknessProperty, new TemplateBinding(TemplatedControl.BorderThicknessProperty));
+            AvaloniaObjectExtensions.Bind(root, Border.CornerRadiusProperty, new TemplateBinding(TemplatedControl.CornerRadiusProperty));
             // Padding sits inside the border, so it insets the presenter, not the frame.
-            AvaloniaObjectExtensions.Bind(rootInstance, Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+            AvaloniaObjectExtensions.Bind(root, Decorator.PaddingProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
             ContentPresenter contentPresenter = new ContentPresenter();
-            rootInstance.Child = contentPresenter;
+            root.Child = contentPresenter;
             // Template priority outranks style setters, but a local value on the presenter
             // still replaces this centring.
             contentPresenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center, BindingPriority.Template);
             contentPresenter.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
             contentPresenter.Bind(ContentPresenter.ContentProperty, (IBinding)new TemplateBinding(ContentControl.ContentProperty));
-            return rootInstance;
+            return root;
         }
     }
 }

@@ -167,7 +167,7 @@ namespace Valdazo.Views.Upload
             // Registered before the tree is built, so templates created below can look up
             // "RelocateStrip" among this control's resources.
             Resources.Add("RelocateStrip", new FuncDataTemplate<UploadFolderRowItem>(
-                (_, _) => (Control)UploadsViewMarkup.BuildContent(services)));
+                (_, _) => (Control)UploadsViewMarkup.BuildRelocateStrip(services)));
 
             // Horizontal scrolling is disabled so children are measured to the view's width; that
             // is what lets the trimming and wrapping styles above take effect instead of the page
@@ -356,7 +356,7 @@ namespace Valdazo.Views.Upload
             months.Bind(ItemsControl.ItemsSourceProperty, new Binding("Months"));
             months.Bind(Visual.IsVisibleProperty, new Binding("HasArchive"));
             months.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)UploadsViewMarkup.BuildSpacedStackPanel(services));
-            months.ItemTemplate = new FuncDataTemplate<ArchiveMonthItem>((_, _) => (Control)UploadsViewMarkup.BuildFolderListPanel(services));
+            months.ItemTemplate = new FuncDataTemplate<ArchiveMonthItem>((_, _) => (Control)UploadsViewMarkup.BuildArchiveMonth(services));
 
             // Gives this control its own name scope and completes it at once, so nothing can be
             // registered in it afterwards.
@@ -476,7 +476,7 @@ namespace Valdazo.Views.Upload
             // Each items control gets its own panel instance from the template, so a panel is
             // never shared between rows.
             targets.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)UploadsViewMarkup.BuildColumnGrid(services));
-            targets.ItemTemplate = new FuncDataTemplate<TargetBarItem>((_, _) => (Control)UploadsViewMarkup.BuildProgressRowsPanel(services));
+            targets.ItemTemplate = new FuncDataTemplate<TargetBarItem>((_, _) => (Control)UploadsViewMarkup.BuildTargetBar(services));
             header.Children.Add(targets);
 
             // Actions
@@ -583,7 +583,7 @@ namespace Valdazo.Views.Upload
 
         private class UploadsViewMarkup
         {
-            public static object BuildContent(IServiceProvider serviceProvider)
+            public static object BuildRelocateStrip(IServiceProvider serviceProvider)
             {
                 var border = new Border
                 {
@@ -723,7 +723,7 @@ namespace Valdazo.Views.Upload
                 return grid;
             }
 
-            public static object BuildProgressRowsPanel(IServiceProvider serviceProvider)
+            public static object BuildTargetBar(IServiceProvider serviceProvider)
             {
                 // A transparent brush, unlike no background, makes gaps between children hit-testable,
                 // so the tooltip shows anywhere over the row.
@@ -788,7 +788,7 @@ namespace Valdazo.Views.Upload
                 return panel;
             }
 
-            public static object BuildFolderListPanel(IServiceProvider serviceProvider)
+            public static object BuildArchiveMonth(IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel { Spacing = 10 };
 
@@ -922,14 +922,14 @@ namespace Valdazo.Views.Upload
 
                 // The content is bound to the folder item itself, so the RelocateStrip template
                 // receives the folder. The strip is shown only while IsRelocating is true.
-                var expander = new ContentControl
+                var relocateStrip = new ContentControl
                 {
                     [!ContentControl.ContentProperty] = new Avalonia.Data.Binding(),
                     [!IsVisibleProperty] = new Avalonia.Data.Binding { Path = "IsRelocating" }
                 };
                 // "RelocateStrip" lives in the page's own resources, so it is found once the row is in
                 // the page's tree.
-                BindResource(expander, ContentControl.ContentTemplateProperty, "RelocateStrip");
+                BindResource(relocateStrip, ContentControl.ContentTemplateProperty, "RelocateStrip");
 
                 var row = new Border
                 {
@@ -938,7 +938,7 @@ namespace Valdazo.Views.Upload
                         Children =
                         {
                             grid,
-                            expander
+                            relocateStrip
                         }
                     }
                 };
