@@ -127,8 +127,7 @@ public class App : Application
     private static async Task FlushPendingWritesAsync(
         StockCredentialQueue queue, StockConnectionStore store, INewBadgeStore badges)
     {
-        var tasks = new Task[] { queue.FlushAsync(), store.FlushAsync(), badges.FlushAsync() };
-        await Task.WhenAll(tasks).ConfigureAwait(false);
+        await Task.WhenAll(queue.FlushAsync(), store.FlushAsync(), badges.FlushAsync()).ConfigureAwait(false);
         // The store is flushed again after the others finish, since the credential queue flush can
         // leave new writes pending in the store.
         await store.FlushAsync().ConfigureAwait(false);

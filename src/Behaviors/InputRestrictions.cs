@@ -55,8 +55,7 @@ public static class InputRestrictions
         {
             // char.IsDigit accepts any Unicode decimal digit, not only 0 to 9, and a pasted or
             // committed string is rejected whole if any character fails.
-            bool allDigits = e.Text.All(char.IsDigit);
-            if (!allDigits) e.Handled = true;
+            if (!e.Text.All(char.IsDigit)) e.Handled = true;
         }
     }
 }

@@ -30,7 +30,7 @@ public static class MediaProcessor
             SearchOption.TopDirectoryOnly))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (UploadFormatsExtensions.FromFileName(file) == 0)
+            if (UploadFormatsExtensions.FromFileName(file) == UploadFormats.None)
                 continue;
             if (Path.GetFileName(file).StartsWith('.'))
                 continue;

@@ -152,7 +152,7 @@ public partial class ExportDialogViewModel : ObservableObject {
         return Formats
             .Where(o => o.IsSelected)
             .Select(o => o.Format.Id == "dreamstime"
-                ? (ICsvExportFormat)new DreamstimeCsvExportFormat(ds)
+                ? new DreamstimeCsvExportFormat(ds)
                 : o.Format)
             .ToList();
     }

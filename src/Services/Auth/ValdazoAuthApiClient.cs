@@ -21,9 +21,8 @@ public sealed class ValdazoAuthApiClient : IValdazoAuthApiClient
         // session.
         var response = await _http.PostAsJsonAsync("auth/exchange", new { code, codeVerifier }, ct);
         response.EnsureSuccessStatusCode();
-        var login = await response.Content.ReadFromJsonAsync<LoginResponse>(ct)
+        return await response.Content.ReadFromJsonAsync<LoginResponse>(ct)
             ?? throw new InvalidOperationException("Empty exchange response.");
-        return login;
     }
 
     public async Task<TokenPair> RefreshAsync(string refreshToken, CancellationToken ct = default)
@@ -31,9 +30,8 @@ public sealed class ValdazoAuthApiClient : IValdazoAuthApiClient
         // The old refresh token is sent; the response carries a new pair that replaces it.
         var response = await _http.PostAsJsonAsync("auth/refresh", new { refreshToken }, ct);
         response.EnsureSuccessStatusCode();
-        var pair = await response.Content.ReadFromJsonAsync<TokenPair>(ct)
+        return await response.Content.ReadFromJsonAsync<TokenPair>(ct)
             ?? throw new InvalidOperationException("Empty refresh response.");
-        return pair;
     }
 
     public async Task LogoutAsync(string refreshToken, CancellationToken ct = default)

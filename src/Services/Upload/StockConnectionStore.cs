@@ -230,7 +230,8 @@ public sealed class StockConnectionStore
     /// Keeps the number of simultaneous uploads between 1 and 8.
     /// </summary>
     private static UploadSettings Clamp(UploadSettings settings) =>
-        settings with { SimultaneousUploads = Math.Clamp(settings.SimultaneousUploads, 1, 8) };
+        settings with { SimultaneousUploads = Math.Clamp(settings.SimultaneousUploads,
+            UploadSettings.MinSimultaneousUploads, UploadSettings.MaxSimultaneousUploads) };
 
     private UploadSettings Load()
     {

@@ -685,7 +685,7 @@ public sealed class UploadOrchestrator : BackgroundService
                     r => r.SessionId == sessionId && (r.State == UploadRecordState.Queued || r.State == UploadRecordState.Uploading)))
             .ExecuteUpdateAsync(x => x
                 .SetProperty(s => s.State, UploadSessionState.Finished)
-                .SetProperty(s => s.FinishedAt, (DateTime?)now), ct);
+                .SetProperty(s => s.FinishedAt, now), ct);
         // Zero also covers a session already finished by an earlier pass, so the log, refresh and
         // toast happen once per session.
         if (ended == 0)

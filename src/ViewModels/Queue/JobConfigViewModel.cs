@@ -232,7 +232,7 @@ public partial class JobConfigViewModel : ObservableObject, INotifyDataErrorInfo
             {
                 text.Format("JobConfig_SummaryTitleFormat", TitleLength),
                 text.Format("JobConfig_SummaryDescriptionFormat", DescriptionLength),
-                text.Plural("JobConfig_SummaryKeywords", ("count", (object)KeywordsCount)),
+                text.Plural("JobConfig_SummaryKeywords", ("count", KeywordsCount)),
             };
             // Fields that are off or blank add nothing. The minimal summary is title, description
             // and keyword count joined by " · ".

@@ -11,7 +11,7 @@ public static class QueueProgressText
         QueueProgressKind.Ready => text["Queue_StatusReady"],
         QueueProgressKind.SelectFolder => text["Queue_StatusSelectFolder"],
         QueueProgressKind.CreatingBackgroundRun => text["Queue_StatusCreatingBackgroundRun"],
-        QueueProgressKind.StartedInBackground => text.Plural("Queue_StartedInBackground", ("count", (object)progress.Total)),
+        QueueProgressKind.StartedInBackground => text.Plural("Queue_StartedInBackground", ("count", progress.Total)),
         QueueProgressKind.Committing => text["Queue_StatusCommitting"],
         QueueProgressKind.Uploading => text.Format("Queue_StatusUploading", progress.Done, progress.Total),
         QueueProgressKind.Processing => text.Format("Queue_StatusProcessing", progress.Done, progress.Total),

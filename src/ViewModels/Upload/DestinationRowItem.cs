@@ -99,10 +99,9 @@ public sealed partial class DestinationRowItem : ObservableObject
         // Title is set first because HeaderTooltip below is built from it, e.g. "Title · SFTP".
         Title = TitleFor(target);
         Initials = target.Initials;
-        Valdazo.Services.Upload.UploadProtocol protocol = target.Protocol;
         // The protocol's enum name in upper case, so ProtocolText never depends on culture or
         // translation.
-        ProtocolText = protocol.ToString().ToUpperInvariant();
+        ProtocolText = target.Protocol.ToString().ToUpperInvariant();
         HeaderTooltip = Title + " · " + ProtocolText;
         IsEnabled = summary.Enabled;
 
@@ -116,10 +115,10 @@ public sealed partial class DestinationRowItem : ObservableObject
         // count leaves them empty.
         HasFailed = summary.Failed > 0;
         FailedText = HasFailed
-            ? text.Plural("Upload_Dest_Errors", ("count", (object)summary.Failed))
+            ? text.Plural("Upload_Dest_Errors", ("count", summary.Failed))
             : "";
         FailedTooltip = HasFailed
-            ? text.Plural("Upload_Dest_ErrorsTooltip", ("count", (object)summary.Failed))
+            ? text.Plural("Upload_Dest_ErrorsTooltip", ("count", summary.Failed))
             : "";
         // Status goes last so the header, bar and counts are current when the status line changes.
         ApplyStatus(status);

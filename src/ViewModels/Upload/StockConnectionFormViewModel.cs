@@ -104,14 +104,13 @@ public sealed partial class StockConnectionFormViewModel : ObservableObject
                 return t["Stocks_KeychainReadError"];
             if (RemoveRefused)
                 return t[IsClear ? "Stocks_ClearRefused" : "Stocks_RemoveRefused"];
-            var error = TestError switch
+            return TestError switch
             {
                 TestConnectionError.CredentialsUnreadable => t["Stocks_KeychainReadError"],
                 TestConnectionError.LoginRequired when Current() is not { HasCredentials: true }
                     => t["Stocks_LoginRequired"],
                 _ => null,
             };
-            return error;
         }
     }
 

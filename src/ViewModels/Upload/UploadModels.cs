@@ -48,9 +48,8 @@ public static class UploadOverviewText
                 // The historical verdict lists no stopped accounts.
                 noSummaryParts = false;
                 tone = StatusTone.Danger;
-                var failedOpen = folder.LastFinishedAt;
                 // A failed folder with no finished time shows the failed part alone.
-                if (failedOpen is { } finished)
+                if (folder.LastFinishedAt is { } finished)
                     parts.Add(text.Format("Uploads_State_FinishedFormat", ShortDay(JournalTime.ToLocal(finished, zone), text.Language)));
                 parts.Add(FailedPart(folder, text));
                 break;
