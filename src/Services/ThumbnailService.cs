@@ -22,7 +22,7 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
     private const int ThumbSize = 72;
     private const int WorkerCount = 3;
     /// <summary>
-    /// Past 512 entries, the least recently used bitmap is evicted and disposed.
+    /// Past 512 entries, the least recently used bitmap is evicted.
     /// </summary>
     private const int MemoryCacheCapacity = 512;
 
@@ -251,10 +251,9 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
             {
                 var oldest = _lruList.Last!;
                 _lruIndex.Remove(oldest.Value.Key);
+                // The evicted bitmap is not disposed: a row that got it from an earlier callback
+                // may still show it, so it is left to the garbage collector.
                 _lruList.RemoveLast();
-                // The evicted bitmap is disposed here, so a consumer still holding it from an
-                // earlier callback can see it disposed.
-                oldest.Value.Bmp.Dispose();
             }
         }
     }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media.Imaging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Valdazo.Models;
 using Valdazo.Services;
@@ -32,5 +33,30 @@ public class PreviewServiceTests
         Assert.True(cache.GetSizeBytes() > 0);
         cache.Clear();
         Assert.Equal(0, cache.GetSizeBytes());
+    }
+
+    [AvaloniaFact]
+    public async Task A_shown_thumbnail_stays_drawable_after_more_thumbnails_push_it_out_of_the_memory_cache()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        using (var ffmpeg = Process.Start("ffmpeg",
+            ["-v", "error", "-f", "lavfi", "-i", "color=red:size=16x16", "-frames:v", "600", Path.Combine(dir, "%03d.png")]))
+            await ffmpeg.WaitForExitAsync();
+        var localData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        using var thumbnails = new ThumbnailService(new SvgRasterizer());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", localData);
+
+        // A row keeps the first thumbnail it was handed while the other 599 files load.
+        Bitmap? shown = null;
+        foreach (var file in Directory.GetFiles(dir, "*.png").Order())
+        {
+            var ready = new TaskCompletionSource<Bitmap>();
+            thumbnails.Request(file, false, CancellationToken.None, ready.SetResult);
+            var bitmap = await ready.Task;
+            shown ??= bitmap;
+        }
+
+        Assert.Equal(72, shown!.PixelSize.Width);
     }
 }
