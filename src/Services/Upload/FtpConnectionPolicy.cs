@@ -200,7 +200,7 @@ internal static class FtpConnectionPolicy
         // being lost.
         if (inner is OperationCanceledException or TimeoutException or
             IOException or SocketException ||
-            inner.GetType() == typeof(InvalidOperationException) && !controlConnected)
+            inner.GetType() == typeof(InvalidOperationException) && controlConnected)
         {
             return UploadEnding.Threw;
         }

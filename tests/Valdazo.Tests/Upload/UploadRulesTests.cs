@@ -43,4 +43,14 @@ public sealed class UploadRulesTests
         var slot = plan.Files.Single().Slots.Single();
         Assert.Equal((state, reason), (slot.State, slot.Reason));
     }
+
+    /// <summary>A data-path fault keeps the FTP connection; the same throw after the control channel closed does not.</summary>
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public void An_ftp_upload_that_throws_keeps_the_connection_only_while_the_control_channel_answers(bool controlConnected, bool fileOnly)
+    {
+        var ending = FtpConnectionPolicy.EndingOfThrow(new InvalidOperationException("not connected"), controlConnected);
+        Assert.Equal(fileOnly ? UploadEnding.Threw : UploadEnding.Faulted, ending);
+    }
 }
